@@ -1,0 +1,822 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace obnovik.util
+{
+    public abstract class Log
+    {
+        public static TextWriter errorFile;
+        public static TextWriter traceFile;
+        public static TextWriter warningFile;
+        public static TextWriter fatalFile;
+
+        public static String traceEnv;
+        public static String errorEnv;
+        public static String warningEnv;
+        public static String fatalEnv;
+
+        public static int traceLevel;
+        public static CustomRichTextBox logBox;
+        public static bool winMode;
+
+        public static Hashtable messages;
+        public static Hashtable persistentMessages;
+        public static String sSource;
+        public static String sLog;
+        public static bool isOpenFlag;
+        public static Queue logMessages;
+
+        public static int lastMessageLength; // length of the last message (to remove it)
+        public static bool lastLineRemoved;
+
+        public static int I;
+        public static int W;
+        public static int E;
+        public static int F;
+
+        public static System.Windows.Forms.RichTextBox VALogBox;
+
+        public static int scrollPos;
+
+        static Log()
+        {
+            logBox = null;
+            sSource = null;
+            isOpenFlag = false;
+            logMessages = null;
+            lastMessageLength = -1;
+            lastLineRemoved = false;
+            I = 0;
+            W = 1;
+            E = 2;
+            F = 3;
+            scrollPos = 0;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static String version()
+        {
+            return "$Id$";
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Open(String path, CustomRichTextBox l, int t)
+        {
+            if (isOpenFlag)
+            {
+                return;
+            }
+
+            if (l != null)
+            {
+                l.Text = "";
+            }
+
+            try
+            {
+                errorFile =
+                    TextWriter.Synchronized(
+                        new StreamWriter(path + "/" + Process.GetCurrentProcess().ProcessName + ".error.log"));
+                traceFile =
+                    TextWriter.Synchronized(
+                        new StreamWriter(path + "/" + Process.GetCurrentProcess().ProcessName + ".trace.log"));
+                warningFile =
+                    TextWriter.Synchronized(
+                        new StreamWriter(path + "/" + Process.GetCurrentProcess().ProcessName + ".warning.log"));
+                fatalFile =
+                    TextWriter.Synchronized(
+                        new StreamWriter(path + "/" + Process.GetCurrentProcess().ProcessName + ".fatal.log"));
+            }
+            catch (Exception)
+            {
+                if (l != null)
+                {
+                    l.SelectionColor = Color.Red;
+                    l.SelectedText = l.SelectedText + (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) +
+                                     "LOGFILE NOT OPENED!!!!!!!!!";
+                    l.SelectedText = l.SelectedText + "\r\n";
+                    l.SelectionStart = l.Text.Length;
+                    l.SelectionLength = 0;
+                    l.ScrollToCaret();
+                }
+                errorFile = null;
+                traceFile = null;
+                warningFile = null;
+                fatalFile = null;
+            }
+
+            traceEnv = Environment.GetEnvironmentVariable("ABC_TRACE");
+            errorEnv = Environment.GetEnvironmentVariable("ABC_ERROR");
+            warningEnv = Environment.GetEnvironmentVariable("ABC_WARNING");
+            fatalEnv = Environment.GetEnvironmentVariable("ABC_FATAL");
+
+            traceLevel = t;
+
+            if (l != null)
+            {
+                logBox = l;
+                winMode = true;
+            }
+            else
+            {
+                winMode = false;
+                messages = new Hashtable();
+                persistentMessages = new Hashtable();
+            }
+
+            sSource = "Application";
+            sLog = "Application";
+
+            if (!winMode)
+            {
+                if (!EventLog.SourceExists(sSource))
+                {
+                    EventLog.CreateEventSource(sSource, sLog);
+                }
+            }
+            logMessages = new Queue();
+            isOpenFlag = true;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Close()
+        {
+            if (errorFile != null) errorFile.Flush();
+            if (errorFile != null) errorFile.Close();
+            if (traceFile != null) traceFile.Flush();
+            if (traceFile != null) traceFile.Close();
+            if (warningFile != null) warningFile.Flush();
+            if (warningFile != null) warningFile.Close();
+            if (fatalFile != null) fatalFile.Flush();
+            if (fatalFile != null) fatalFile.Close();
+            isOpenFlag = false;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Flush()
+        {
+            if (errorFile != null) errorFile.Flush();
+            if (traceFile != null) traceFile.Flush();
+            if (warningFile != null) warningFile.Flush();
+            if (fatalFile != null) fatalFile.Flush();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Error(String sessionId, String msg)
+        {
+            bool b;
+            if (errorEnv != null)
+            {
+                b = errorEnv.Equals("console");
+            }
+            else
+            {
+                b = false;
+            }
+            if (b)
+            {
+                Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
+                return;
+            }
+
+            if (!winMode)
+            {
+                if (sSource != null && messages != null)
+                {
+                    EventLog.WriteEntry(sSource, msg, EventLogEntryType.Error);
+                }
+            }
+
+            if (errorFile != null)
+            {
+                errorFile.WriteLine(DateTime.Now.ToString() + " | " + (sessionId != null ? sessionId : "n/a") + " | " +
+                                    msg);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Trace(String sessionId, String msg)
+        {
+            bool b = traceLevel == 1;
+            if (b)
+            {
+                bool c;
+                if (traceEnv != null)
+                {
+                    c = traceEnv.Equals("console");
+                }
+                else
+                {
+                    c = false;
+                }
+                if (c)
+                {
+                    Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
+                }
+                else
+                {
+                    if (traceFile != null)
+                    {
+                        traceFile.WriteLine(DateTime.Now.ToString() + " | " +
+                                            (sessionId != null ? sessionId : "n/a") + " | " + msg);
+                    }
+                }
+
+                if (!winMode)
+                {
+                    if (sSource != null)
+                    {
+                        EventLog.WriteEntry(sSource, msg);
+                    }
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Warning(String sessionId, String msg)
+        {
+            bool b;
+            if (warningEnv != null)
+            {
+                b = warningEnv.Equals("console");
+            }
+            else
+            {
+                b = false;
+            }
+            if (b)
+            {
+                Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
+            }
+            else
+            {
+                if (warningFile != null)
+                {
+                    warningFile.WriteLine(DateTime.Now.ToString() + " | " + (sessionId != null ? sessionId : "n/a") +
+                                          " | " + msg);
+                }
+                if (!winMode)
+                {
+                    if (sSource != null && messages != null)
+                    {
+                        EventLog.WriteEntry(sSource, msg, EventLogEntryType.Warning);
+                    }
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Stat(String sessionId, String msg)
+        {
+            if (!winMode)
+            {
+                if (sSource != null && messages != null)
+                {
+                    EventLog.WriteEntry(sSource, msg, EventLogEntryType.Information);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Fatal(String sessionId, Microsoft.Office.Interop.Excel.Application xlApp, String msg)
+        {
+            bool t;
+            if (fatalEnv != null)
+            {
+                t = fatalEnv.Equals("console");
+            }
+            else
+            {
+                t = false;
+            }
+            if (t)
+            {
+                Console.WriteLine(DateTime.Now.ToString() + " | " + msg + "\n");
+            }
+            else
+            {
+                if (fatalFile != null)
+                {
+                    fatalFile.WriteLine(DateTime.Now.ToString() + " | " + (sessionId != null ? sessionId : "n/a") + " | " +
+                                        msg);
+                }
+                Console.WriteLine(DateTime.Now.ToString() + " | " + msg + "\n");
+
+                if (!winMode && sSource != null && messages != null && persistentMessages != null)
+                {
+                    EventLog.WriteEntry(sSource, msg, EventLogEntryType.Error);
+
+                    if (sessionId != null)
+                    {
+                        Queue s;
+                        if (!messages.ContainsKey(sessionId))
+                        {
+                            s = new System.Collections.Queue();
+                            messages.Add(sessionId, s);
+                        }
+                        else
+                        {
+                            s = (System.Collections.Queue) messages[sessionId];
+                        }
+                        s.Enqueue("FATAL: " + msg);
+
+                        if (!persistentMessages.ContainsKey(sessionId))
+                        {
+                            List<String> ac = new List<String>();
+                            ac.Add(DateTime.Now.ToString() + " | " + msg);
+                            persistentMessages.Add(sessionId, ac);
+                        }
+                        else
+                        {
+                            List<string> z = (List<string>) persistentMessages[sessionId];
+                            z.Add(DateTime.Now.ToString() + " | " + msg);
+                        }
+                    }
+                }
+            }
+
+            if (winMode)
+            {
+                TextBox(sessionId, Log.F, msg);
+            }
+
+            // Exception thrown in ALL modes
+            throw new abcException(msg);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBox(String sessionId, int msgType, String msg)
+        {
+            AddLogMessage(new LogMsg(sessionId, msgType, msg));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBoxRaw(String sessionId, int msgType, String msg, bool pref, bool cr)
+        {
+            try
+            {
+                if (winMode && logBox != null)
+                {
+                    if (msgType == Log.I)
+                    {
+                        if (!msg.Equals(""))
+                        {
+                            logBox.SelectionColor = Color.Black;
+                            if (pref)
+                            {
+                                logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " I ";
+                            }
+                            logBox.SelectedText = msg;
+                            lastMessageLength = (17 + msg.Length);
+                        }
+                        else
+                        {
+                            logBox.SelectedText = "";
+                        }
+                        if (cr)
+                        {
+                            logBox.SelectedText = "\r\n";
+                        }
+                    }
+                    else if (msgType == Log.W)
+                    {
+                        if (!msg.Equals(""))
+                        {
+                            logBox.SelectionColor = Color.Orange;
+                            if (pref)
+                            {
+                                logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " W ";
+                            }
+                            logBox.SelectedText = msg;
+                            lastMessageLength = (20 + msg.Length);
+                        }
+                        else
+                        {
+                            logBox.SelectedText = "";
+                        }
+                        if (cr)
+                        {
+                            logBox.SelectedText = "\r\n";
+                        }
+                    }
+                    else if (msgType == Log.E)
+                    {
+                        if (!msg.Equals(""))
+                        {
+                            logBox.SelectionColor = Color.Red;
+                            if (pref)
+                            {
+                                logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " E ";
+                            }
+                            logBox.SelectedText = msg;
+                            lastMessageLength = (18 + msg.Length);
+                        }
+                        else
+                        {
+                            logBox.SelectedText = "";
+                        }
+                        if (cr)
+                        {
+                            logBox.SelectedText = "\r\n";
+                        }
+                    }
+                    else if (msgType == Log.F)
+                    {
+                        if (!msg.Equals(""))
+                        {
+                            logBox.SelectionColor = Color.Violet;
+                            if (pref)
+                            {
+                                logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " F ";
+                            }
+                            logBox.SelectedText = msg;
+                            lastMessageLength = (18 + msg.Length);
+                        }
+                        else
+                        {
+                            logBox.SelectedText = "";
+                        }
+                        if (cr)
+                        {
+                            logBox.SelectedText = "\r\n";
+                        }
+                    }
+
+                    if (logBox.VerticalPosition == 0)
+                    {
+                        scrollPos = 0;
+                    }
+
+                    // scroll to the bottom
+                    if (logBox.VerticalPosition >= scrollPos)
+                    {
+                        logBox.SelectionStart = logBox.Text.Length + 1;
+                        logBox.SelectionLength = 0;
+                        if (!lastLineRemoved)
+                        {
+                            scrollPos = logBox.VerticalPosition;
+                            logBox.ScrollToCaret();
+                        }
+                        else
+                        {
+                            lastLineRemoved = false;
+                        }
+                    }
+                }
+                else
+                {
+                    if (messages != null)
+                    {
+                        if (sessionId != null)
+                        {
+                            Queue aa;
+                            if (!messages.ContainsKey(sessionId))
+                            {
+                                aa = new System.Collections.Queue();
+                                messages.Add(sessionId, aa);
+                            }
+                            else
+                            {
+                                aa = (System.Collections.Queue) messages[sessionId];
+                            }
+                            aa.Enqueue(msg);
+                        }
+                    }
+
+                    if (persistentMessages != null)
+                    {
+                        if (sessionId != null)
+                        {
+                            if (!persistentMessages.ContainsKey(sessionId))
+                            {
+                                List<String> ab = new List<String>();
+                                ab.Add(DateTime.Now.ToString() + " | " + msg);
+                                persistentMessages.Add(sessionId, ab);
+                            }
+                            else
+                            {
+                                List<String> ab = (List<String>) persistentMessages[sessionId];
+                                ab.Add(DateTime.Now.ToString() + " | " + msg);
+                            }
+                        }
+                    }
+                }
+
+                string pre = "";
+                Color color = Color.Black;
+                if (VALogBox != null)
+                {
+                    if (msgType == Log.I)
+                    {
+                        color = Color.Black;
+                        pre = " I ";
+                    }
+                    if (msgType == Log.W)
+                    {
+                        pre = " W ";
+                        color = Color.Orange;
+                    }
+                    if (msgType == Log.E)
+                    {
+                        pre = " E ";
+                        color = Color.Red;
+                    }
+                    if (msgType == Log.F)
+                    {
+                        pre = " F ";
+                        color = Color.Violet;
+                    }
+                    VALogBox.SelectionColor = color;
+                    VALogBox.AppendText((DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + pre + msg + "\r\n");
+                }
+            }
+            catch (Exception ad)
+            {
+                Log.TextBox(sessionId, Log.E, "Exception: " + ad.ToString());
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBox(String sessionId, String msg)
+        {
+            TextBox(sessionId, Log.I, msg);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void DisplayLogMessages()
+        {
+            if (logMessages != null)
+            {
+                bool lockTaken = false;
+                try
+                {
+                    Monitor.Enter(logMessages, ref lockTaken);
+                    while (logMessages.Count > 0)
+                    {
+                        LogMsg lm = (LogMsg) logMessages.Dequeue();
+                        Log.TextBoxRaw(lm.getSessionId(), lm.getType(), lm.getMsg(), true, true);
+                    }
+                }
+                finally
+                {
+                    if (lockTaken) Monitor.Exit(logMessages);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void AddLogMessage(LogMsg lm)
+        {
+            if (logMessages != null)
+            {
+                bool lockTaken = false;
+                try
+                {
+                    Monitor.Enter(logMessages, ref lockTaken);
+                    logMessages.Enqueue(lm);
+                }
+                finally
+                {
+                    if (lockTaken) Monitor.Exit(logMessages);
+                }
+            }
+            if (!winMode)
+            {
+                if (messages != null && persistentMessages != null && lm.getSessionId() != null)
+                {
+                    String msg_prfx = "";
+                    if (lm.getType() == Log.I)
+                    {
+                        msg_prfx = " I - ";
+                    }
+                    else
+                    {
+                        if (lm.getType() == Log.E)
+                        {
+                            msg_prfx = " E - ";
+                        }
+                        else
+                        {
+                            if (lm.getType() == Log.W)
+                            {
+                                msg_prfx = " W - ";
+                            }
+                        }
+                    }
+
+                    Queue aa;
+                    if (!messages.ContainsKey(lm.getSessionId()))
+                    {
+                        aa = new System.Collections.Queue();
+                        messages.Add(lm.getSessionId(), aa);
+                    }
+                    else
+                    {
+                        aa = (System.Collections.Queue) messages[lm.getSessionId()];
+                    }
+                    aa.Enqueue(msg_prfx + lm.getMsg());
+
+                    if (lm.getType() == Log.E || lm.getType() == Log.W)
+                    {
+                        if (!persistentMessages.ContainsKey(lm.getSessionId()))
+                        {
+                            List<String> ac = new List<String>();
+                            ac.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            persistentMessages.Add(lm.getSessionId(), ac);
+                        }
+                        else
+                        {
+                            List<String> ac = (List<String>) persistentMessages[lm.getSessionId()];
+                            ac.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                        }
+                    }
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBoxRemove(int count)
+        {
+            if (winMode)
+            {
+                bool l;
+                if (logBox != null)
+                {
+                    l = true;
+                }
+                else
+                {
+                    l = false;
+                }
+                if (l)
+                {
+                    int c = logBox.Text.Length;
+                    // This is error prone because lines that contain Asian multibyte characters are wider than twice the size of the printable chars.
+                    if (c > count)
+                    {
+                        logBox.Text = logBox.Text.Remove(c - count - 1, count);
+                    }
+
+                    bool m;
+                    if (logBox.VerticalPosition == 0)
+                    {
+                        m = true;
+                    }
+                    else
+                    {
+                        m = false;
+                    }
+                    if (m)
+                    {
+                        scrollPos = 0;
+                    }
+
+                    // scroll to the bottom
+                    if (logBox.VerticalPosition >= scrollPos)
+                    {
+                        logBox.SelectionStart = c;
+                        logBox.SelectionLength = 0;
+                    }
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBoxRemoveLastLine()
+        {
+            if (winMode)
+            {
+                bool l;
+                if (logBox != null)
+                {
+                    l = true;
+                }
+                else
+                {
+                    l = false;
+                }
+                if (l)
+                {
+                    bool c;
+                    if (lastMessageLength >= 0)
+                    {
+                        c = true;
+                    }
+                    else
+                    {
+                        c = false;
+                    }
+                    if (c)
+                    {
+                        TextBoxRemove(lastMessageLength + 1);
+                        lastMessageLength = -1;
+                        lastLineRemoved = true;
+                    }
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBoxCls()
+        {
+            if (winMode)
+            {
+                logBox.Text = "";
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static Hashtable getMessages()
+        {
+            return messages;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static List<String> getPersistentMessages(String sessionId)
+        {
+            if (persistentMessages != null)
+            {
+                if (persistentMessages.ContainsKey(sessionId))
+                {
+                    List<String> v = (List<String>) persistentMessages[sessionId];
+                    return v;
+                }
+            }
+
+            return new List<String>();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void SetTraceLevel(int level)
+        {
+            traceLevel = level;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static bool isOpen()
+        {
+            return isOpenFlag;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void ClearTextBox()
+        {
+            if (winMode)
+            {
+                VALogBox.Clear();
+                VALogBox.SelectionStart = 0;
+                scrollPos = 0;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void removeSessionLogs(String sessionId)
+        {
+            bool l;
+            if (messages != null)
+            {
+                l = messages.ContainsKey(sessionId);
+            }
+            else
+            {
+                l = false;
+            }
+            if (l)
+            {
+                messages.Remove(sessionId);
+            }
+            bool c;
+            if (persistentMessages != null)
+            {
+                c = persistentMessages.ContainsKey(sessionId);
+            }
+            else
+            {
+                c = false;
+            }
+            if (c)
+            {
+                persistentMessages.Remove(sessionId);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void resetSessionPersistentLogs(String sessionId)
+        {
+            if (persistentMessages != null)
+            {
+                if (persistentMessages.ContainsKey(sessionId))
+                {
+                    persistentMessages[sessionId] = new List<string>();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using log4net;
+using log4net.Config;
+using Quartz;
+using System.Threading.Tasks;
+
+namespace QuartzJobs
+{
+    internal class ScheduledJob : IJob
+    {
+        public async Task Execute(IJobExecutionContext e)
+        {
+        }
+    }
+}
