@@ -96,7 +96,7 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                                         if ("X509Certificate" == node.Name) {
                                             var cert = new X509Certificate2();
                                             byte[] pemble = Convert.FromBase64String(node.InnerText);
-                                            cert.Import(pemble);
+                                            cert = new X509Certificate2(pemble);
                                             var sb = new StringBuilder();
                                             sb.AppendLine("-----BEGIN CERTIFICATE-----");
                                             sb.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
@@ -144,7 +144,7 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                                         if ("X509Certificate" == node.Name) {
                                             var cert = new X509Certificate2();
                                             byte[] pemble = Convert.FromBase64String(node.InnerText);
-                                            cert.Import(pemble);
+                                            cert = new X509Certificate2(pemble);
                                             var sb = new StringBuilder();
                                             sb.AppendLine("-----BEGIN CERTIFICATE-----");
                                             sb.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
