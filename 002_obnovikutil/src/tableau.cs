@@ -22,7 +22,25 @@ namespace obnovik.entities
 				ArrayList customAttributeTypes
 				)
 		{
-			bool moduleEnabled = false;
+			bool moduleEnabled;
+			String dataSource = getAggregatedStreamsDataSource(sessionId, instanceName, vaAbcPath, out moduleEnabled);
+
+			if (dataSource != null)
+			{
+				writeTableauWDCFile(sessionId, fileName, commandText, dataSource, customAttributeNames, customAttributeTypes, moduleEnabled);
+			}
+		}
+
+		/* the data source of the aggregated streams' report files, and whether the licence module is enabled */
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private static String getAggregatedStreamsDataSource(
+				String sessionId, 
+				String instanceName,
+				String vaAbcPath,
+				out bool moduleEnabled
+				)
+		{
+			moduleEnabled = false;
 
 			// create hashtable with license modules
 			Hashtable licenseModules;
@@ -122,7 +140,7 @@ namespace obnovik.entities
 				{
 					obnovik.util.Log.TextBox(sessionId, "Process description: " + variableName + " wasn't found from Obnovik Configuration and Siperian server.properties file.");
 					obnovik.util.Log.Error(sessionId, "Process description: " + variableName + " wasn't found from Obnovik Configuration and Siperian server.properties file.");
-					return;
+					return null;
 				}
 
 				en = Environment.GetEnvironmentVariables().GetEnumerator();
@@ -156,8 +174,77 @@ namespace obnovik.entities
 				dataSource = "" + hostname + "" + serverValue;
 			}
 
-			writeTableauWDCFile(sessionId, fileName, commandText, dataSource, customAttributeNames, customAttributeTypes, moduleEnabled);
+			return dataSource;
+		}
 
+		/* adds a column and its Power Query type (Int64, Number, DateTime, ...) to the column type transformation */
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static String addTransformColumnType(String transform, String columnName, String columnType)
+		{
+			if (transform == null)
+			{
+				transform = "Table.TransformColumnTypes(Columns, {";
+			}
+			else
+			{
+				transform = transform + ", ";
+			}
+
+			return transform + "{\"" + columnName + "\", " + columnType + ".Type}";
+		}
+
+		/* closes the column type transformation with the culture of the values */
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static String closeTansformColumnType(String transform, String culture)
+		{
+			if (transform == null)
+			{
+				return null;
+			}
+
+			return transform + "}, \"" + culture + "\")";
+		}
+
+		/* writes the Power Query (M) file of an aggregated stream: its OData feed, the columns and their types */
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static void createPowerQueryFileForAggregatedStreams(
+				String sessionId, 
+				String fileName,
+				String commandText,
+				String instanceName,
+				String vaAbcPath,
+				String columnList,
+				String transform
+				)
+		{
+			bool moduleEnabled;
+			String dataSource = getAggregatedStreamsDataSource(sessionId, instanceName, vaAbcPath, out moduleEnabled);
+
+			if (dataSource == null)
+			{
+				return;
+			}
+
+			String feed = dataSource + "/share/webservices/Web.Entidad.Data.DataService.svc/" + System.Web.HttpUtility.UrlEncode(commandText);
+
+			System.IO.StreamWriter strmWriter = new System.IO.StreamWriter(fileName, false, new System.Text.UTF8Encoding(false));
+			strmWriter.WriteLine("let");
+			strmWriter.WriteLine("    Source = OData.Feed(\"" + feed.Replace("\"", "\"\"") + "\"),");
+
+			if (transform == null)
+			{
+				strmWriter.WriteLine("    Columns = Table.SelectColumns(Source, {" + columnList + "})");
+				strmWriter.WriteLine("in");
+				strmWriter.WriteLine("    Columns");
+			}
+			else
+			{
+				strmWriter.WriteLine("    Columns = Table.SelectColumns(Source, {" + columnList + "}),");
+				strmWriter.WriteLine("    #\"Changed Type\" = " + transform);
+				strmWriter.WriteLine("in");
+				strmWriter.WriteLine("    #\"Changed Type\"");
+			}
+			strmWriter.Close();
 		}
 	}
 }

@@ -1,10 +1,14 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 
 using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 
 namespace obnovik.entities
@@ -54,6 +58,102 @@ namespace obnovik.entities
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static object LowerCaseOf(object text) => ((string)text).ToLower();
+
+        /* the text of a cell: shared and inline strings resolved, booleans as FALSE / TRUE, other values as stored;
+         * with canBeDate a number whose cell format is a date comes back as a date */
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetOpenXmlValue(string sessionId, string sheetName, int row, int column, Cell cell,
+            SharedStringItem[] stpList, CellFormats cellFormats, NumberingFormats numberingFormats, bool canBeDate)
+        {
+            if (cell.DataType != null && cell.DataType.Value == CellValues.SharedString)
+            {
+                return StringItemText(stpList[int.Parse(cell.CellValue.Text)]);
+            }
+
+            if (cell.DataType != null && cell.DataType.Value == CellValues.InlineString)
+            {
+                return StringItemText(cell.InlineString);
+            }
+
+            if (cell.CellValue == null)
+            {
+                return null;
+            }
+
+            string value = cell.CellValue.Text;
+
+            if (cell.DataType != null && cell.DataType.Value == CellValues.Boolean)
+            {
+                return value.Equals("0") ? "FALSE" : "TRUE";
+            }
+
+            if ((cell.DataType != null && cell.DataType.Value != CellValues.Number) || !canBeDate || cell.StyleIndex == null || cellFormats == null)
+            {
+                return value;
+            }
+
+            CellFormat cellFormat = cellFormats.Elements<CellFormat>().ElementAtOrDefault((int)cell.StyleIndex.Value);
+            if (cellFormat == null || cellFormat.NumberFormatId == null)
+            {
+                return value;
+            }
+
+            // built-in date and time formats
+            uint formatId = cellFormat.NumberFormatId.Value;
+            bool isDate = (formatId >= 14 && formatId <= 22) || (formatId >= 27 && formatId <= 36)
+                || (formatId >= 45 && formatId <= 47) || (formatId >= 50 && formatId <= 58);
+
+            // custom formats: date codes outside quoted text, escaped characters and [...] sections
+            if (!isDate && numberingFormats != null)
+            {
+                NumberingFormat numberingFormat = numberingFormats.Elements<NumberingFormat>().Where(new NumberingFormatFilter { formatId = formatId }.IsMatch).FirstOrDefault();
+                if (numberingFormat != null && numberingFormat.FormatCode != null)
+                {
+                    string code = Regex.Replace(numberingFormat.FormatCode.Value, "\"[^\"]*\"|[\\\\_*].|\\[[^\\]]*\\]", "");
+                    isDate = code.IndexOfAny("dmyhsDMYHS".ToCharArray()) != -1;
+                }
+            }
+
+            double number;
+            if (isDate && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number))
+            {
+                return DateTime.FromOADate(number).ToString();
+            }
+
+            return value;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static string GetOpenXmlValue(string sessionId, string sheetName, int row, int column, Cell cell,
+            SharedStringTablePart stringTablePart, CellFormats cellFormats, NumberingFormats numberingFormats, bool canBeDate)
+        {
+            if (cell.DataType != null && cell.DataType.Value == CellValues.SharedString)
+            {
+                return StringItemText(stringTablePart.SharedStringTable.Elements<SharedStringItem>().ElementAt(int.Parse(cell.CellValue.Text)));
+            }
+
+            return GetOpenXmlValue(sessionId, sheetName, row, column, cell, (SharedStringItem[])null, cellFormats, numberingFormats, canBeDate);
+        }
+
+        /* the text of a string item, its runs joined, without the phonetic runs */
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static string StringItemText(RstType item)
+        {
+            if (item.Text != null)
+            {
+                return item.Text.Text;
+            }
+
+            string text = "";
+            foreach (Run run in item.Elements<Run>())
+            {
+                if (run.Text != null)
+                {
+                    text += run.Text.Text;
+                }
+            }
+            return text;
+        }
 
         private sealed class NumberingFormatFilter
         {

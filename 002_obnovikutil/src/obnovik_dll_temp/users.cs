@@ -18,6 +18,8 @@ namespace obnovik.util
     public class users
     {
         public static String defaultLanguage = "en-US";
+        public static String CURVERSION = obnovik.util_lic.license.version();
+        public static String genericUserName = "root";
 
         /** List of users. */
         private Hashtable users_list = null;

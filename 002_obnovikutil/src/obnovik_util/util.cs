@@ -12,7 +12,6 @@ using DocumentFormat.OpenXml;
 using Excel = Microsoft.Office.Interop.Excel;
 using Microsoft.Win32;
 using OtpNet;
-using Obnovik.Share.Password.Encryption;
 using obnovik.util;
 
 
@@ -74,7 +73,7 @@ namespace obnovik.entities
                     }
                 }
                 sW.Close();
-                SetCustomDescription(customOdataDesDoc, existingCustomDescFileName);
+                SaveXml(customOdataDesDoc, existingCustomDescFileName);
                 copyFile(sessionId, path + "\\" + sourceName + ".det", path + "\\" + sourceName + "\\" + sourceName + ".det");
 
                 try

@@ -5,8 +5,6 @@ using System.Collections;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using ExceptionHandling;
-using obnovik.vXML;
 
 namespace obnovik.util
 {
@@ -47,6 +45,79 @@ namespace obnovik.util
 
 			odataStreamDirs = new ArrayList();
 			customStreams = new ArrayList();
+		}
+
+		/** loads the config file written by saveOdataStreamsConfigFile */
+		public odataStreamsConfig(string sess, string cf) {
+			odataStreamDirs = new ArrayList();
+			customDir = null;
+			customStreams = new ArrayList();
+			stat = true;
+
+			session = sess;
+			configFile = cf;
+
+			// no config file yet: an empty configuration
+			if (!File.Exists(configFile)) {
+				return;
+			}
+
+			XmlDocument doc = new XmlDocument();
+			doc.XmlResolver = null;
+			try {
+				// the file is written AES encrypted, with the same key and initial value
+				Aes aes = Aes.Create();
+				aes.Key = Encoding.ASCII.GetBytes("REPLACE_WITH_A_32_CHARACTER_KEY!");
+				aes.IV = Encoding.ASCII.GetBytes("REPLACE_WITH_IV!");
+
+				ICryptoTransform cyptoTransform = aes.CreateDecryptor(aes.Key, aes.IV);
+				using (FileStream fileStream = new FileStream(configFile, FileMode.Open, FileAccess.Read)) {
+					using (CryptoStream cryptoStream = new CryptoStream(fileStream, cyptoTransform, CryptoStreamMode.Read)) {
+						using (StreamReader streamReader = new StreamReader(cryptoStream)) {
+							doc.LoadXml(streamReader.ReadToEnd());
+						}
+					}
+				}
+			} catch (Exception e) {
+				Log.Error(session, "Could not read the odata streams configuration " + configFile + ": " + e.Message);
+				stat = false;
+				return;
+			}
+
+			if (!doc.DocumentElement.Name.Equals("odataStreamsConfig")) {
+				Log.Error(session, "Could not read the odata streams configuration " + configFile + ": unknown format.");
+				stat = false;
+				return;
+			}
+
+			XmlNodeList nodes = doc.GetElementsByTagName("odataStreamDir");
+			for (int i = 0; i < nodes.Count; i++) {
+				odataStreamDirs.Add(WebUtility.HtmlDecode(nodes[i].InnerText));
+			}
+
+			// an empty custom directory was saved from an unset one
+			nodes = doc.GetElementsByTagName("odataCustomDir");
+			if (nodes.Count == 1 && !nodes[0].InnerText.Equals("")) {
+				customDir = WebUtility.HtmlDecode(nodes[0].InnerText);
+			}
+
+			nodes = doc.GetElementsByTagName("customStream");
+			for (int i = 0; i < nodes.Count; i++) {
+				string name = null;
+				ArrayList fileList = new ArrayList();
+
+				for (int k = 0; k < nodes[i].ChildNodes.Count; k++) {
+					XmlNode child = nodes[i].ChildNodes[k];
+					if (child.Name.Equals("name")) {
+						name = WebUtility.HtmlDecode(child.InnerText);
+					}
+					if (child.Name.Equals("fileName")) {
+						fileList.Add(WebUtility.HtmlDecode(child.InnerText));
+					}
+				}
+
+				customStreams.Add(new customStreamConfig(session, name, fileList));
+			}
 		}
 		
 		/** removes the custom odata streams that have no files left */

@@ -47,7 +47,7 @@ namespace obnovik.entities
 
                 odSC = new obnovik.util.odataStreamsConfig(sessionId, vaInstallPath + @"\OData.json");
 
-                myStreams = (System.Collections.ArrayList)odSC.getCustomStreamList();
+                myStreams = (System.Collections.ArrayList)odSC.getCustomOdataStreams();
                 processedStreams = new System.Collections.ArrayList();
 
                 // check all the streams
@@ -537,7 +537,7 @@ namespace obnovik.entities
                             System.IO.StreamWriter sw = new System.IO.StreamWriter(runningFile, false, System.Text.Encoding.Unicode);
                             sw.Close();
 
-                            Thread loaderThread = new Thread(new ThreadStart(() => runExtractLoader(sessionId, path, streamName, tdsFile, mergedDoc, extractFiles)));
+                            Thread loaderThread = new Thread(new ThreadStart(() => createAggregatedStreamFiles_th(sessionId, streamName, path, extractFiles, mergedDoc, tdsFile)));
                             loaderThread.Start();
                         }
                     }
@@ -575,13 +575,13 @@ namespace obnovik.entities
                     if (onlyPlaceholders)
                     {
                         obnovik.util.Log.TextBox(sessionId, Strings.R20MaikDqi(27756) + folderName + Strings.R20MaikDqi(27786));
-                        obnovik.util.Log.Info(sessionId, Strings.R20MaikDqi(27830) + folderName + Strings.R20MaikDqi(27786));
+                        obnovik.util.Log.Trace(sessionId, Strings.R20MaikDqi(27830) + folderName + Strings.R20MaikDqi(27786));
                         System.IO.Directory.Delete(path + Strings.R20MaikDqi(10266) + folderName, true);
                     }
                     else
                     {
                         obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.W, Strings.R20MaikDqi(27920) + folderName + Strings.R20MaikDqi(27944));
-                        obnovik.util.Log.Warn(sessionId, Strings.R20MaikDqi(28106) + folderName + Strings.R20MaikDqi(27944));
+                        obnovik.util.Log.Warning(sessionId, Strings.R20MaikDqi(28106) + folderName + Strings.R20MaikDqi(27944));
                     }
                 }
 

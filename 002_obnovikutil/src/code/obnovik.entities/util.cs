@@ -16,14 +16,14 @@ using System.Web;
 
 namespace obnovik.entities
 {
-    public static class util
+    public static partial class util
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string removeSpecialCharacters(string text, string replaceMinus)
         {
             if (string.IsNullOrEmpty(text))
             {
-                obnovik.util.Log.Error(error: null, message: "removeSpecialCharacters(text: NULL)!");
+                obnovik.util.Log.Error(null, "removeSpecialCharacters(text: NULL)!");
                 return null;
             }
             if (string.IsNullOrWhiteSpace(value: text))
@@ -59,7 +59,7 @@ namespace obnovik.entities
             .Replace(oldValue: "̸", newValue: "_").Replace(oldValue: "᾽", newValue: "_")
             .Replace(oldValue: "−", newValue: "_").Replace(oldValue: @"\", newValue: "_")
             .Replace(oldValue: @"@\", newValue: "_").Replace(oldValue: "'", newValue: "_")
-            .Replace(oldValue: "*", newValue: "_").Replace(oldValue: "", newValue: "_")
+            .Replace(oldValue: "*", newValue: "_")
             .Replace(oldValue: "Ä", newValue: "Ae").Replace(oldValue: "Ü", newValue: "Ue")
             .Replace(oldValue: "Ö", newValue: "Oe").Replace(oldValue: "ä", newValue: "ae")
             .Replace(oldValue: "ü", newValue: "ue").Replace(oldValue: "ö", newValue: "oe")

@@ -98,7 +98,7 @@ namespace obnovik.entities
 
 				odataStreamsConfig odataStreamsConfig = new odataStreamsConfig(null, odataStreamsConfigFilename);
 				string[] streams = null;
-				ArrayList odataStreamsList = (ArrayList)odataStreamsConfig.getOdataStreams();
+				ArrayList odataStreamsList = (ArrayList)odataStreamsConfig.getOdataDirectories();
 				if (odataStreamsList != null)
 				{
 					streams = new String[odataStreamsList.Count];
@@ -107,7 +107,7 @@ namespace obnovik.entities
 						streams[i] = (String)odataStreamsList[i];
 					}
 				}
-				String odataStreamsHomeDirectory = (String)odataStreamsConfig.getOdataStreamsHomeDirectory();
+				String odataStreamsHomeDirectory = (String)odataStreamsConfig.getCustomOdataDirectory();
 
 				if (streams == null && odataStreamsHomeDirectory == null)
 				{
@@ -127,7 +127,7 @@ namespace obnovik.entities
 
 				if (odataStreamsHomeDirectory != null)
 				{
-					if (!checkOdataStreamsHomeDirectory(null, odataStreamsHomeDirectory, EADHOME, instanceName, culture))
+					if (!checkCustomODataSources(null, odataStreamsHomeDirectory, EADHOME, instanceName, culture))
 					{
 						Log.TextBox((string)null, Log.E, "OData streams home directory is not valid");
 						Log.Error(null, "OData streams home directory is not valid");
@@ -240,7 +240,7 @@ namespace obnovik.entities
 								}
 
 								ArrayList saveRequired = new ArrayList();
-								customStreamCfg customStreamCfg = getCustomStreamCfg(customStream, datasourceHome, userName, instanceConfig, odataStreamsHomeDirectory, saveRequired);
+								customStreamCfg customStreamCfg = customStream.getCustomStreamCfg(datasourceHome, userName, instanceConfig, odataStreamsHomeDirectory, saveRequired);
 								if (customStreamCfg == null)
 								{
 									Log.Warning(null, "No configuration for custom stream " + streamName);
@@ -256,7 +256,7 @@ namespace obnovik.entities
 									}
 								}
 
-								if (customStreamCfg.getMode() < 4)
+								if (customStreamCfg.getPrivilegeLevel() < 4)
 								{
 									continue;
 								}

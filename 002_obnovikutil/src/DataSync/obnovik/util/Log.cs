@@ -41,6 +41,24 @@ namespace obnovik.util
         public static int E;
         public static int F;
 
+        // prefixes, extensions and source types of getExternalSourceType (upper case, as compared there)
+        public const String HTTP = "HTTP://";
+        public const String HTTPS = "HTTPS://";
+        public const String CSV_EXTENTION = ".CSV";
+        public const String TXT_EXTENTION = ".TXT";
+        public const String TSV_EXTENTION = ".TSV";
+        public const String DAT_EXTENTION = ".DAT";
+        public const String JSON_EXTENTION = ".JSON";
+        public const String JS_EXTENTION = ".JS";
+        public const String EXTERNAL_SP_SOURCE_XML = "EXTERNAL_SP_SOURCE";
+        public const String HTTP_DIR_SHAREPOINT = "HTTP_DIR_SHAREPOINT";
+        public const String CSV_DIR = "CSV_DIR";
+        public const String JSON_DIR = "JSON_DIR";
+        public const String GLOBAL_SET_TYPE = "GLOBAL_SET_TYPE";
+        public const String XML_DIR = "XML_DIR";
+        public const String HTTP_DIR = "HTTP_DIR";
+        public const String GLOBAL_ENTITY_TYPE = "GLOBAL_ENTITY_TYPE";
+
         public static System.Windows.Forms.RichTextBox VALogBox;
 
         public static int scrollPos;
@@ -199,6 +217,12 @@ namespace obnovik.util
                 errorFile.WriteLine(DateTime.Now.ToString() + " | " + (sessionId != null ? sessionId : "n/a") + " | " +
                                     msg);
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void Error(String msg)
+        {
+            Error(null, msg);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -547,6 +571,12 @@ namespace obnovik.util
         public static void TextBox(String sessionId, String msg)
         {
             TextBox(sessionId, Log.I, msg);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public static void TextBox(int msgType, String msg)
+        {
+            TextBox(null, msgType, msg);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -3,7 +3,7 @@ using System.Collections;
 using System.IO;
 
 namespace obnovik.entities {
-	public static class util {
+	public static partial class util {
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool newJsonReportSource(string path, string modelName, string odataDescDocFileName, System.Collections.Hashtable jsonReportTable) {
 			try {

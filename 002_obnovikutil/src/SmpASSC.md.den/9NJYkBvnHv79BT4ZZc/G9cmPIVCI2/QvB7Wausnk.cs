@@ -205,7 +205,7 @@ namespace obnovik.entities {
                                         continue;
                                     }
 
-                                    int curRow = Convert.ToInt32(row.RowIndex);
+                                    int curRow = Convert.ToInt32(row.RowIndex.Value);
                                     string curValue = GetOpenXmlValue(sessionId, "",
                                         curRow, curCellCol, cell,
                                         stringTablePart, cellFormats, numberingFormats, canBeDate);
