@@ -138,10 +138,10 @@ namespace obnovik.entities
 
                     if (lastCol < colSize)
                     {
-                        for (newCol = lastCol + 1; newCol < colSize + 1; newCol++)
+                        for (newCol = lastCol + 2; newCol < colSize + 1; newCol++)
                         {
                             Cell newCell = new Cell();
-                            newCell.CellReference = GetExcelColumnName(newCol) + index.ToString();
+                            newCell.CellReference = GetExcelColumnName(newCol - 1) + index.ToString();
 
                             var job = data[dataRow, newCol - 1] != null && nonStringColumnList.Contains(newCol - 1);
                             if (job)
