@@ -74,6 +74,7 @@ namespace WindowsService_WELRATIX
 
                     Service_WELRATIX_Import myServ = new Service_WELRATIX_Import(ServiceName, dicConfig[Obnovik_Server_File], ConfigurationFilePath);
                     myServ.RunSchedulerLoop();
+                    new Service_WELRATIX(ConfigurationFilePath).RunCycle();
                 }
                 else
                 {
@@ -81,7 +82,8 @@ namespace WindowsService_WELRATIX
 
                     ServiceBase.Run(new ServiceBase[]
                     {
-                        new Service_WELRATIX_Import(ServiceName, dicConfig[Obnovik_Server_File], ConfigurationFilePath)
+                        new Service_WELRATIX_Import(ServiceName, dicConfig[Obnovik_Server_File], ConfigurationFilePath),
+                        new Service_WELRATIX(ConfigurationFilePath)
                     });
                 }
             }

@@ -9,6 +9,7 @@ namespace QuartzJobs
     {
         public async Task Execute(IJobExecutionContext e)
         {
+            WindowsService_WELRATIX.Service_WELRATIX_Import.OnTimedEvent(null, null);
         }
     }
 }

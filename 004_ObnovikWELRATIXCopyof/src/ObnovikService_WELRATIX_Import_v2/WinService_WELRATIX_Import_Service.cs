@@ -51,6 +51,25 @@ namespace WindowsService_WELRATIX
             archiveFilePath = "Archive";
         }
 
+        public Service_WELRATIX_Import(string name, Obnovik_Service_Configuration configuration, string configurationFilePath)
+        {
+            InitializeComponent(name);
+            importDictionary = configuration.importMappings;
+            Obnovik_Object_List_BO.SQL = new Obnovik_SQL(Path.Combine(configurationFilePath, "Obnovik-Server-Config.exe.config"));
+            sched = null;
+            aTimer = null;
+            if (!string.IsNullOrEmpty(configuration.importCronTimer))
+            {
+                sched = new StdSchedulerFactory().GetScheduler().Result;
+                sched.ScheduleJob(JobBuilder.Create<QuartzJobs.ScheduledJob>().Build(), TriggerBuilder.Create().WithCronSchedule(configuration.importCronTimer).Build());
+            }
+            else if (!string.IsNullOrEmpty(configuration.importTimer))
+            {
+                aTimer = new System.Timers.Timer(Convert.ToDouble(configuration.importTimer));
+                aTimer.Elapsed += OnTimedEvent;
+            }
+        }
+
         internal void RunSchedulerLoop()
         {
             if (sched == null)

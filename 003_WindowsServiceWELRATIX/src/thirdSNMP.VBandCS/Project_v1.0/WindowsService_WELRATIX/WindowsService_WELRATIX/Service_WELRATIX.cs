@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
@@ -59,6 +60,10 @@ namespace WindowsService_WELRATIX
 
         public Service_WELRATIX(string workingDirectory)
         {
+            InitializeComponent("Service_WELRATIX");
+            Obnovik_Service_Configuration configuration = AbstractProgram.Get_Configuration_List(Path.Combine(workingDirectory, "WELRATIX_Import-Config.xml"))[Path.Combine(workingDirectory, "Obnovik-Server.dll")];
+            timer = new Timer(Convert.ToDouble(configuration.alertTimer));
+            timer.Elapsed += OnElapsed;
             _logger = new EventViewerLog("Windows Service Check");
             _semaphoreSlim = new SemaphoreSlim(1, 1);
         }
