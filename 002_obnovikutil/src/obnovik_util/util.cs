@@ -195,7 +195,7 @@ namespace obnovik.entities
                 {
                     // Files stored on SharePoint are recognised by their host
                     Uri uri = new Uri(sourceName);
-                    bool isSharePoint = uri.Host.IndexOf("sp.local") == uri.Host.Length - 14;
+                    bool isSharePoint = uri.Host.EndsWith("sp.local");
 
                     if (isSharePoint)
                     {

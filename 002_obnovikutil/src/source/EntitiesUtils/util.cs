@@ -164,7 +164,7 @@ namespace obnovik.entities
 							String instanceConfigFile = streamPath + "/config/instanceConfig.xml";
 							if (File.Exists(instanceConfigFile))
 							{
-								modelDescription odataStreamPublicationConfig = new modelDescription(null, streamName, streamPath + "/config/modelDescription.xml", instanceConfigFile, null);
+								modelDescription odataStreamPublicationConfig = new modelDescription(null, streamName, streamPath, instanceConfigFile, null);
 								Boolean isStreamPublicationEnable = odataStreamPublicationConfig.getODataPublishing();
 								if (!isStreamPublicationEnable)
 								{
