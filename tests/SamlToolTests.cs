@@ -52,7 +52,7 @@ namespace Enterprise.Tests
         // The encryption key holds no certificate: reading it instead of the signing key fails.
         private static string Keys() =>
             "<KeyDescriptor use=\"encryption\"><KeyInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><X509Data><X509Certificate>AAAA</X509Certificate></X509Data></KeyInfo></KeyDescriptor>" +
-            $"<KeyDescriptor use=\"signing\"><KeyInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\"><X509Data><X509Certificate>\n{Cert}\n</X509Certificate></X509Data></KeyInfo></KeyDescriptor>";
+            $"<KeyDescriptor use=\"signing\"><ds:KeyInfo xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"><ds:X509Data><ds:X509Certificate>\n{Cert}\n</ds:X509Certificate></ds:X509Data></ds:KeyInfo></KeyDescriptor>";
 
         private static string Entity(string id, string role, params string[] children) =>
             $"<EntityDescriptor xmlns=\"urn:oasis:names:tc:SAML:2.0:metadata\" entityID=\"{id}\"><{role}>{Keys()}{string.Concat(children)}</{role}></EntityDescriptor>";

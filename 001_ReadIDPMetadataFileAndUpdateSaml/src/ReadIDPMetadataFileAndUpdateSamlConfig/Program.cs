@@ -89,11 +89,11 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                             Console.WriteLine("element:" + keyInfo);
                             foreach (XmlNode item in keyInfo.ChildNodes)
                             {
-                                if ("X509Data" == item.Name)
+                                if ("X509Data" == item.LocalName)
                                 {
                                     foreach (XmlNode node in item.ChildNodes)
                                     {
-                                        if ("X509Certificate" == node.Name) {
+                                        if ("X509Certificate" == node.LocalName) {
                                             var cert = new X509Certificate2();
                                             byte[] pemble = Convert.FromBase64String(node.InnerText);
                                             cert = new X509Certificate2(pemble);
@@ -137,11 +137,11 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
 
                             foreach (XmlNode item in keyInfo.ChildNodes)
                             {
-                                if ("X509Data" == item.Name)
+                                if ("X509Data" == item.LocalName)
                                 {
                                     foreach (XmlNode node in item.ChildNodes)
                                     {
-                                        if ("X509Certificate" == node.Name) {
+                                        if ("X509Certificate" == node.LocalName) {
                                             var cert = new X509Certificate2();
                                             byte[] pemble = Convert.FromBase64String(node.InnerText);
                                             cert = new X509Certificate2(pemble);
