@@ -1,8 +1,10 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Xunit;
@@ -46,6 +48,14 @@ namespace Enterprise.Tests
                 wb.AddNewPart<CalculationChainPart>().CalculationChain = new CalculationChain(new CalculationCell { CellReference = "C4", SheetId = 1 });
             }
             return path;
+        }
+
+        // numbers are written the same under a locale with a decimal comma
+        static void InFrench(Action write)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try { write(); } finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         static Row R(uint index, params Cell[] cells) => new Row(cells) { RowIndex = index };
@@ -119,7 +129,7 @@ namespace Enterprise.Tests
         public void WritesNewFileAddsSheetAndRefusesAnExistingOne()
         {
             string path = Path.Combine(dir, "out.xlsx");
-            Assert.True(util.writeDataToOpenXml("x", path, "One", new object[,] { { "Name", "Qty", null }, { "a", 3, 2.5 }, { null, "b", 1.25m } }));
+            InFrench(() => Assert.True(util.writeDataToOpenXml("x", path, "One", new object[,] { { "Name", "Qty", null }, { "a", 3, 2.5 }, { null, "b", 1.25m } })));
             Assert.True(util.writeDataToOpenXml("x", path, "Two", new object[,] { { "H" }, { "v" } }));
             Assert.False(util.writeDataToOpenXml("x", path, "One", new object[,] { { "H" } }));
             Assert.False(util.writeDataToOpenXml("x", path, "Three", null));
@@ -136,16 +146,17 @@ namespace Enterprise.Tests
         public void ReplacesASheetsDataKeepingItsHeader()
         {
             string path = Path.Combine(dir, "rep.xlsx");
-            util.writeDataToOpenXml("x", path, "One", new object[,] { { "Name", "Qty" }, { "a", 1 }, { "b", 2 } });
+            util.writeDataToOpenXml("x", path, "One", new object[,] { { "Name", "Qty", "Note" }, { "a", 1, "x" }, { "b", 2, "y" } });
             object[,] data = new object[5, 4]; // [line, column] from 1; lines 2 to 4, columns A to C
-            for (int i = 2; i <= 4; i++) { data[i, 1] = "n" + i; data[i, 2] = i * 10; data[i, 3] = "c" + i; }
+            for (int i = 2; i <= 4; i++) { data[i, 1] = "n" + i; data[i, 2] = i + 0.5; data[i, 3] = "c" + i; }
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
             {
+                doc.WorkbookPart.WorksheetParts.First().Worksheet.Descendants<Cell>().Single(c => c.CellReference == "B3").Remove(); // a sparse line
                 Assert.False(util.replaceExcelSheet("x", doc, doc.WorkbookPart, "Nope", data, new ArrayList { 2 }));
-                Assert.True(util.replaceExcelSheet("x", doc, doc.WorkbookPart, "One", data, new ArrayList { 2 }));
+                InFrench(() => Assert.True(util.replaceExcelSheet("x", doc, doc.WorkbookPart, "One", data, new ArrayList { 2 })));
             }
             string[,] d = ReadSheet(path, "One", 4, 4);
-            Assert.Equal(new[] { "Name", "Qty", null, null, "n2", "20", "c2", null, "n3", "30", "c3", null, "n4", "40", "c4", null },
+            Assert.Equal(new[] { "Name", "Qty", "Note", null, "n2", "2.5", "c2", null, "n3", "3.5", "c3", null, "n4", "4.5", "c4", null },
                 Enumerable.Range(1, 4).SelectMany(i => Enumerable.Range(1, 4).Select(j => d[i, j])));
         }
 
@@ -162,17 +173,31 @@ namespace Enterprise.Tests
                 util.setCellValue("9", CellValues.Number, 0u, 9, "A", ws, wb);            // no line 8 before it: refused
                 util.setCellValue("hi", CellValues.String, 5, "C", ws, wb);               // adds line 5 after line 4
                 util.setCellValue("42", CellValues.Number, 3, "B", ws, wb);
+                util.setCellValue("7", CellValues.Number, 0u, 4, "A", ws, wb);           // A4, then B4, before C4
+                util.setCellValue("8", CellValues.Number, 4, "B", ws, wb);
+                // another sheet's entry at the same address; an entry without sheet id has the one before it
+                wb.CalculationChainPart.CalculationChain.PrependChild(new CalculationCell { CellReference = "C4", SheetId = 2 });
+                wb.CalculationChainPart.CalculationChain.AppendChild(new CalculationCell { CellReference = "B9" });
                 util.setCellNullValue(4, "C", ws, wb);
-                Assert.Empty(wb.CalculationChainPart.CalculationChain.Elements<CalculationCell>());
+                Assert.Equal(new[] { "C4:2", "B9:1" }, wb.CalculationChainPart.CalculationChain.Elements<CalculationCell>().Select(c => c.CellReference + ":" + c.SheetId));
+                Assert.Equal(new[] { "A4", "B4", "C4" }, ws.Worksheet.Descendants<Row>().Single(r => r.RowIndex == 4).Elements<Cell>().Select(c => c.CellReference.Value));
             }
             string[,] d = ReadSheet(path, "Data", 9, 3);
             Assert.Equal("new\ntext", d[2, 2]);
             Assert.Equal("42", d[3, 2]);
+            Assert.Equal(new[] { "7", "8" }, new[] { d[4, 1], d[4, 2] });
             Assert.Null(d[4, 3]);
             Assert.Equal("hi", d[5, 3]);
             Assert.Equal(new[] { "fig", null, null, "3.5", null }, new[] { d[6, 1], d[6, 2], d[7, 1], d[7, 2], d[9, 1] });
             using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
                 Assert.Null(doc.WorkbookPart.WorksheetParts.First().Worksheet.Descendants<Cell>().Single(c => c.CellReference == "C4").CellFormula);
+
+            // a workbook without formulas has no calculation chain
+            string plain = Path.Combine(dir, "plain.xlsx");
+            util.writeDataToOpenXml("x", plain, "P", new object[,] { { "H" }, { 5 } });
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(plain, true))
+                util.setCellNullValue(2, "A", doc.WorkbookPart.WorksheetParts.First(), doc.WorkbookPart);
+            Assert.Null(ReadSheet(plain, "P", 2, 1)[2, 1]);
         }
 
         [Fact]
@@ -183,8 +208,10 @@ namespace Enterprise.Tests
             Assert.Equal("path_to_file_csv_x_y", util.removeSpecialCharacters("path/to\\file.csv|x\ny", "_"));
             Assert.Equal("   ", util.removeSpecialCharacters("   ", null));
             Assert.Null(util.removeSpecialCharacters(null, null));
+            Assert.Equal("R&D _x_", util.removeSpecialCharacters("R&D <x>", null));
 
             Assert.Equal("Vilnius a(186)", util.convertUnsupportedCharacters("Vilnius δ"));
+            Assert.Equal("A(178)e(151)s(153)z(168)", util.convertUnsupportedCharacters("ąĘšž"));
 
             int[] numbers = { 1, 26, 27, 52, 702, 703, 16384 };
             string[] names = { "A", "Z", "AA", "AZ", "ZZ", "AAA", "XFD" };

@@ -58,7 +58,7 @@ namespace Enterprise.Tests
             Assert.True(Logged("", "Invalid license file!"));
             Assert.True(us.getStatus());
             Assert.Equal(0, us.authenticate("bob", "B", 1)); // an AD user would keep no password
-            Assert.True(us.changePassword("bob", "B", "B2")); // and could not change it
+            Assert.True(us.changePassword("bob", "B", "New!pass1234567")); // and could not change it
         }
 
         [Fact]

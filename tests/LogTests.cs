@@ -88,6 +88,7 @@ namespace Enterprise.Tests
             Log.TextBox("other", Log.E, "elsewhere");
             abcException ex = Assert.Throws<abcException>(() => Log.Fatal("s2", null, "fatal"));
             Assert.Equal("fatal", ex.message);
+            Assert.Equal("fatal", ex.Message);
 
             Assert.Equal(new object[] { " I - info", " W - warn", " E - err", "FATAL: fatal" }, ((Queue)Log.getMessages()["s2"]).ToArray());
             var kept = Log.getPersistentMessages("s2"); // warnings, errors and fatals only

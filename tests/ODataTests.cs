@@ -71,7 +71,7 @@ namespace Enterprise.Tests
             Assert.True(c.removeOdataDirectory(d + "/x"));
             Assert.False(c.removeOdataDirectory(d + "/x"));
             Assert.True(c.changeCustomOdataDirectory(d + "/custom"));
-            Assert.True(c.addCustomOdataStream("s1", new ArrayList { d + "/m1.src.xml" }));
+            Assert.True(c.addCustomOdataStream("s1", new ArrayList { d + "/m1.src.xml", d + "/am1.src.xml" }));
             Assert.False(c.addCustomOdataStream("s1", new ArrayList()));
             Assert.False(c.addCustomOdataStream("a/b", new ArrayList()));
             Assert.True(c.addCustomOdataStream("empty", new ArrayList()));
@@ -85,7 +85,7 @@ namespace Enterprise.Tests
             Assert.Equal(d + "/custom", back.getCustomOdataDirectory());
             var s = Assert.Single(back.getCustomOdataStreams().Cast<customStreamConfig>());
             Assert.Equal("s1", s.getName());
-            Assert.Equal(new[] { d + "/m2.src.xml" }, s.getFileList().Cast<string>());
+            Assert.Equal(new[] { d + "/m2.src.xml", d + "/am1.src.xml" }, s.getFileList().Cast<string>());
             string logged = ODataEnv.Logged(sess);
             Assert.Contains("is already listed", logged);
             Assert.Contains("invalid character", logged);

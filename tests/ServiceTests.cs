@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -63,6 +64,17 @@ namespace Enterprise.Tests
             Assert.Equal("WELRATIX_Import_Service", new Service_WELRATIX_Import("", configuration, config).ServiceName);
             Assert.Equal("Service_WELRATIX", new Service_WELRATIX(config).ServiceName);
             Assert.Contains("Este é o caminho do config: " + config, File.ReadAllText(log));
+        }
+
+        // The program itself, started with a service name of its own (it logs the name beside the exe)
+        [Fact]
+        public void Program_TakesTheNameOfItsServiceNameOption()
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory, name = "Named" + Guid.NewGuid().ToString("N");
+            Directory.CreateDirectory(Path.Combine(bin, "Config"));
+            using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(bin, "WindowsService_WELRATIX.exe") + "\" /ServiceName" + name) { UseShellExecute = false }))
+                Assert.True(program.WaitForExit(60000));
+            Assert.Contains("Load Success: " + name + Environment.NewLine, File.ReadAllText(Path.Combine(bin, "Obnovik-Service_WELRATIX_Import-Log.log")));
         }
 
         [Fact]

@@ -107,7 +107,7 @@ namespace Enterprise.Tests
         {
             Assert.False(new users(Path.Combine(dir, "none.xml"), inst).getStatus());
             File.WriteAllText(Path.Combine(dir, "users.xml"), "<Users></Users>");
-            Assert.Throws<usersException>(() => Load());
+            Assert.StartsWith("File no checked or wrong XML file.", Assert.Throws<usersException>(() => Load()).Message);
         }
 
         [Fact]
@@ -149,8 +149,9 @@ namespace Enterprise.Tests
             Assert.Equal(P, bob.getPreviousPassword());
             Assert.Equal(DateTime.Today, bob.getPasswordModificationDate().Date);
 
-            // The older form: only the old password is checked when no rules are set.
+            // The older form: the old password, then the rules (the default ones when none are set).
             Assert.False(us.changePassword("bob", "wrong", P));
+            Assert.False(us.changePassword("bob", New, "short"));
             Assert.True(us.changePassword("bob", New, P));
             Assert.Equal(0, Load().authenticate("bob", P, 1));
         }
@@ -191,6 +192,7 @@ namespace Enterprise.Tests
             Assert.False(us.changePasswordByAdmin("ann", "ann", T));
             Assert.False(us.changePasswordByAdmin("root", "nobody", T));
             Assert.False(us.changePasswordByAdmin("root", "ann", "Tmp!pass:::1234"));
+            Assert.False(us.changePasswordByAdmin("root", "ann", "short"));
             Assert.True(us.changePasswordByAdmin("root", "ann", T));
 
             user ann = Get(Load(), "ann");
@@ -207,6 +209,7 @@ namespace Enterprise.Tests
             Assert.Equal(-1, us.changePasswordByAdmin("ann", "ann", T, 1));
             Assert.Equal(3, us.changePasswordByAdmin("root", "ann", "Own!pass1234567", 1));
             Assert.Equal(4, us.changePasswordByAdmin("root", "ann", T, 1));
+            Assert.Equal(1, us.changePasswordByAdmin("root", "ann", "short", 1));
             Assert.Equal(0, us.changePasswordByAdmin("root", "ann", "Adm!pass1234567", 1));
             Assert.Equal(0, Load().authenticate("ann", "Adm!pass1234567", 1));
 

@@ -40,7 +40,7 @@ namespace WindowsService_WELRATIX
                 //
                 if ((eArg.IndexOf("/ServiceName") == 0) && (eArg.Length > 12))
                 {
-                    ServiceName = eArg.Substring(11);
+                    ServiceName = eArg.Substring(12);
                 }
             }
 

@@ -26,7 +26,7 @@ public class abcException : System.ApplicationException
 	public static string version() { return((string)"0.1"); }
 
     public abcException() { }
-    public abcException(string m) { message = m; }
-    public abcException(string m, Exception inner) {  message = m; }
+    public abcException(string m) : base(m) { message = m; }
+    public abcException(string m, Exception inner) : base(m, inner) {  message = m; }
     protected abcException(System.Runtime.Serialization.SerializationInfo info,
         System.Runtime.Serialization.StreamingContext context) { }}

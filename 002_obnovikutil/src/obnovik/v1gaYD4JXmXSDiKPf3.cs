@@ -107,6 +107,15 @@ namespace obnovik.entities
                     IEnumerable<Cell> cells = r.Elements<Cell>();
                     if (cells != null)
                     {
+                        // columns omitted before an existing cell get their cell first, to be written below
+                        foreach (Cell cell in cells.ToList())
+                        {
+                            for (newCol = lastCol + 1; newCol < ColumnIndex(cell.CellReference.Value) && newCol < colSize; newCol++)
+                            {
+                                r.InsertBefore(new Cell() { CellReference = GetExcelColumnName(newCol) + index.ToString() }, cell);
+                            }
+                            lastCol = ColumnIndex(cell.CellReference.Value);
+                        }
                         foreach (Cell cell in cells)
                         {
                             col = ColumnIndex(cell.CellReference.Value);
@@ -124,7 +133,7 @@ namespace obnovik.entities
                             var job = data[dataRow, col] != null && nonStringColumnList.Contains(col);
                             if (job)
                             {
-                                cell.CellValue = new CellValue(data[dataRow, col].ToString().Replace("\r\n", "\n"));
+                                cell.CellValue = new CellValue(Convert.ToString(data[dataRow, col], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 cell.DataType = new EnumValue<CellValues>(CellValues.Number);
                             }
                             else
@@ -146,7 +155,7 @@ namespace obnovik.entities
                             var job = data[dataRow, newCol - 1] != null && nonStringColumnList.Contains(newCol - 1);
                             if (job)
                             {
-                                newCell.CellValue = new CellValue(data[dataRow, newCol - 1].ToString().Replace("\r\n", "\n"));
+                                newCell.CellValue = new CellValue(Convert.ToString(data[dataRow, newCol - 1], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 newCell.DataType = new EnumValue<CellValues>(CellValues.Number);
                             }
                             else
@@ -181,7 +190,7 @@ namespace obnovik.entities
                             var job = data[dataRow, col + 1] != null && nonStringColumnList.Contains(col + 1);
                             if (job)
                             {
-                                newCell.CellValue = new CellValue(data[dataRow, col + 1].ToString().Replace("\r\n", "\n"));
+                                newCell.CellValue = new CellValue(Convert.ToString(data[dataRow, col + 1], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 newCell.DataType = new EnumValue<CellValues>(CellValues.Number);
                             }
                             else

@@ -774,19 +774,19 @@ namespace obnovik.util
                     number = ((passwordControlSettings >> 2) & 1) != 0;
                     specialChar = ((passwordControlSettings >> 3) & 1) != 0;
                 }
+            }
 
-                if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
-                                                                          minLength,
-                                                                          modeControl,
-                                                                          specialChar,
-                                                                          number,
-                                                                          upperCase,
-                                                                          lowerCase))
-                {
-                    Log.Error(md, "Change password error : new password is not valid.");
-                    Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
-                    return (false);
-                }
+            if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
+                                                                      minLength,
+                                                                      modeControl,
+                                                                      specialChar,
+                                                                      number,
+                                                                      upperCase,
+                                                                      lowerCase))
+            {
+                Log.Error(md, "Change password error : new password is not valid.");
+                Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
+                return (false);
             }
 
             if (newPassword.IndexOf(":::") != -1)
@@ -1012,19 +1012,19 @@ namespace obnovik.util
                     number = ((passwordControlSettings >> 2) & 1) != 0;
                     specialChar = ((passwordControlSettings >> 3) & 1) != 0;
                 }
+            }
 
-                if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
-                                                                          minLength,
-                                                                          modeControl,
-                                                                          specialChar,
-                                                                          number,
-                                                                          upperCase,
-                                                                          lowerCase))
-                {
-                    Log.Error(md, "changePasswordByAdmin : new password is not valid.");
-                    Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
-                    return (false);
-                }
+            if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
+                                                                      minLength,
+                                                                      modeControl,
+                                                                      specialChar,
+                                                                      number,
+                                                                      upperCase,
+                                                                      lowerCase))
+            {
+                Log.Error(md, "changePasswordByAdmin : new password is not valid.");
+                Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
+                return (false);
             }
 
             if (newPassword.IndexOf(":::") != -1)
@@ -1146,19 +1146,19 @@ namespace obnovik.util
                     number = ((passwordControlSettings >> 2) & 1) != 0;
                     specialChar = ((passwordControlSettings >> 3) & 1) != 0;
                 }
+            }
 
-                if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
-                                                                          minLength,
-                                                                          modeControl,
-                                                                          specialChar,
-                                                                          number,
-                                                                          upperCase,
-                                                                          lowerCase))
-                {
-                    Log.Error(md, "changePasswordByAdmin : new password is not valid.");
-                    Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
-                    return (1);
-                }
+            if (!Obnovik.Share.Password.PasswordAction.IsValidPassword(newPassword,
+                                                                      minLength,
+                                                                      modeControl,
+                                                                      specialChar,
+                                                                      number,
+                                                                      upperCase,
+                                                                      lowerCase))
+            {
+                Log.Error(md, "changePasswordByAdmin : new password is not valid.");
+                Log.TextBox(md, "Change password error : new password is not valid ! Please fix password settings in help menu for user " + name);
+                return (1);
             }
 
             if (newPassword.IndexOf(":::") != -1)

@@ -7,9 +7,9 @@ namespace obnovik.util{
 		public odataStreamsConfigException() {}
 
 		private string m_message;
-		public odataStreamsConfigException ( string m )       { m_message = m; }
+		public odataStreamsConfigException ( string m ) : base(m) { m_message = m; }
 
-		public odataStreamsConfigException ( string m, Exception inner ) : base(m)	{ 
+		public odataStreamsConfigException ( string m, Exception inner ) : base(m, inner)	{ 
 			m_message = m;
 		}
 		protected odataStreamsConfigException ( System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context ) : base ( info, context )	{ }

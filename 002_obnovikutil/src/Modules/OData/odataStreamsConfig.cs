@@ -457,11 +457,12 @@ namespace obnovik.util
 
                 for (int k = 0; k < list.Count; k++) {
                     string files = (string)list[k];
+                    int nameStart = files.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
 
-                    bool gotcha = files.IndexOf(sourceModelName + ".") != -1;
+                    bool gotcha = files.Substring(nameStart).StartsWith(sourceModelName + ".");
                     if (gotcha) {
                         changed = true;
-                        newList.Add(files.Replace(sourceModelName + ".", targetModelName + "."));
+                        newList.Add(files.Substring(0, nameStart) + targetModelName + files.Substring(nameStart + sourceModelName.Length));
                     } else {
                         newList.Add(files);
                     }

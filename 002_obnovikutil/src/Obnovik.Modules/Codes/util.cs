@@ -78,7 +78,7 @@ namespace obnovik.entities
                         {
                             Cell newCell1 = new Cell();
                             newCell1.CellReference = GetExcelColumnName(i + 1) + line.ToString();
-                            row.Append(newCell1);
+                            row.InsertBefore(newCell1, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
                         }
                     }
                     worksheetPart.Worksheet.Save();
@@ -128,10 +128,10 @@ namespace obnovik.entities
                 CalculationChainPart calcChainPart = wbPart.CalculationChainPart;
 
                 // Get the 'calcChain.xml' Root element 
-                CalculationChain xCalcChain = calcChainPart.CalculationChain;
+                CalculationChain xCalcChain = calcChainPart?.CalculationChain;
 
-                // Lets create a list of CalculationCells
-                List<CalculationCell> calcCellArray = xCalcChain.Elements<CalculationCell>().ToList();
+                // Lets create a list of CalculationCells (none without a calculation chain)
+                List<CalculationCell> calcCellArray = xCalcChain == null ? new List<CalculationCell>() : xCalcChain.Elements<CalculationCell>().ToList();
 
                 Cell refCell = null;
                 CalculationCell calculationCell = null;
@@ -177,7 +177,7 @@ namespace obnovik.entities
                             Cell newCell1 = new Cell();
 
                             newCell1.CellReference = GetExcelColumnName(i + 1) + line.ToString();
-                            row.Append(newCell1);
+                            row.InsertBefore(newCell1, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
                         }
                     }
                     worksheetPart.Worksheet.Save();
@@ -193,10 +193,17 @@ namespace obnovik.entities
 
                 string refCellReference = refCell.CellReference;
 
-                calculationCell = calcCellArray.Where(x => x.CellReference == refCellReference).FirstOrDefault();
+                // the entry of this sheet: an entry without sheet id has the one of the entry before it
+                uint sheetId = wbPart.Workbook.Descendants<Sheet>().First(s => s.Id == wbPart.GetIdOfPart(worksheetPart)).SheetId;
+                int chainSheetId = 0;
+                calculationCell = calcCellArray.Where(x => (chainSheetId = x.SheetId != null ? x.SheetId.Value : chainSheetId) == sheetId && x.CellReference == refCellReference).FirstOrDefault();
 
                 if (calculationCell != null)
                 {
+                    // the next entry keeps its sheet
+                    CalculationCell nextCell = calculationCell.NextSibling<CalculationCell>();
+                    if (nextCell != null && nextCell.SheetId == null)
+                        nextCell.SheetId = chainSheetId;
                     calculationCell.Remove();
                     calcCellArray.Remove(calculationCell);
                 }

@@ -145,7 +145,7 @@ namespace obnovik.entities
 
                     if (data[i, j] is double ||
                         data[i, j] is decimal)
-                        t = ConstructCell(whatType, CellValues.Number, 2, workbookpart, i + 1, j + 1);
+                        t = ConstructCell(Convert.ToString(data[i, j], System.Globalization.CultureInfo.InvariantCulture), CellValues.Number, 2, workbookpart, i + 1, j + 1);
                     else if (data[i, j] is Int32)
                         t = ConstructCell(whatType, CellValues.Number, 3, workbookpart, i + 1, j + 1);
                     else

@@ -9,12 +9,12 @@ namespace obnovik.util{
         
         public usersException() {}
 
-        public usersException( string m)
+        public usersException( string m) : base(m)
         {
 			message=m;
         }
 
-        public usersException(string m, Exception inner)
+        public usersException(string m, Exception inner) : base(m, inner)
         {
 			message=m;
         }

@@ -247,12 +247,12 @@ namespace obnovik.entities
         {
             int i = 0;
             String csets = @"ąĄęĘėĖîĮįĮūŪŲųųšŠčČłŁž";
-            String ecsets = @"A(178)a(186)E(159)e(151)E(142)e(134)i(45)I(44)i(190)I(188)U(157)u(101)U(224)u(213)U(147)u(231)U(149)u(232)s(153)S(217)c(208)C(330)l(197)L(196)z(168)";
+            String ecsets = @"A(178)a(186)E(159)e(151)E(142)e(134)i(45)I(44)i(190)I(188)U(157)u(101)U(224)u(213)U(147)s(153)S(217)c(208)C(330)l(197)L(196)z(168)";
             char[] rpairs = csets.ToCharArray();
-            char[] epairs = ecsets.ToCharArray();
+            String[] epairs = ecsets.Split(new char[] { ')' }, StringSplitOptions.RemoveEmptyEntries);
             while (i < csets.Length)
             {
-                s = s.Replace(rpairs[i].ToString(), epairs[i].ToString());
+                s = s.Replace(rpairs[i].ToString(), epairs[i] + ")");
                 i++;
             }
             s = s.Replace(@"δ", @"a(186)");

@@ -75,9 +75,9 @@ namespace obnovik.entities {
                 if (row.Elements<Cell>().Where(cell => cell.CellReference == columnName + line.ToString()).Count() == 0) {
                     for (int columnIndex = 0; columnIndex < ColumnIndex(columnName); columnIndex++) {
                         if (row.Elements<Cell>().Where(cell => cell.CellReference == GetExcelColumnName(columnIndex + 1) + line.ToString()).Count() == 0) {
-                            row.Append(new Cell() {
+                            row.InsertBefore(new Cell() {
                                 CellReference = GetExcelColumnName(columnIndex + 1) + line.ToString()
-                            });
+                            }, row.Elements<Cell>().FirstOrDefault(cell => ColumnIndex(cell.CellReference) > columnIndex + 1));
                         }
                     }
 
