@@ -110,11 +110,12 @@ namespace obnovik.entities
                         // columns omitted before an existing cell get their cell first, to be written below
                         foreach (Cell cell in cells.ToList())
                         {
-                            for (newCol = lastCol + 1; newCol < ColumnIndex(cell.CellReference.Value) && newCol < colSize; newCol++)
+                            col = ColumnIndex(cell.CellReference.Value);
+                            for (newCol = lastCol + 1; newCol < col && newCol < colSize; newCol++)
                             {
                                 r.InsertBefore(new Cell() { CellReference = GetExcelColumnName(newCol) + index.ToString() }, cell);
                             }
-                            lastCol = ColumnIndex(cell.CellReference.Value);
+                            lastCol = col;
                         }
                         foreach (Cell cell in cells)
                         {
