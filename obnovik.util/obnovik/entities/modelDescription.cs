@@ -27,7 +27,7 @@ namespace obnovik.entities
 
         public static string version()
         {
-            return VersionTailor.VersionTailor.currentVersion;
+            return util.version();
         }
 
         public modelDescription(string sess, string n, string pa, string cf, obnovik.util.users curUsers)

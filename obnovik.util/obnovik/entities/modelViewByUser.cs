@@ -17,7 +17,7 @@ namespace obnovik.entities
 		[DataMember] public bool ODataPublishing;
 
         public static string version (){
-            return util01.version();
+            return util.version();
         }
 
 		public modelViewByUser(string n, List<userPrivilege> pl, bool odp)

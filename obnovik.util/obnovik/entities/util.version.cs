@@ -1,6 +1,6 @@
 namespace obnovik.entities
 {
-	public class util01
+	public static partial class util
 	{
 		public static string version() {
 			return obnovik.util_lic.license.version();

@@ -56,7 +56,7 @@ namespace obnovik.util
          */
         public static String version()
         {
-            return (ssw.Conf.swVersion);
+            return (CURVERSION);
         }
         
         /**

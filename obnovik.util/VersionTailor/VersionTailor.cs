@@ -1,7 +1,0 @@
-namespace VersionTailor
-{
-    public class VersionTailor
-    {
-        public static string currentVersion = obnovik.util_lic.license.version();
-    }
-}

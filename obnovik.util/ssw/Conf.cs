@@ -1,9 +1,0 @@
-using System;
-
-namespace ssw
-{
-    public class Conf
-    {
-        public static String swVersion = obnovik.util_lic.license.version();
-    }
-}
