@@ -12,7 +12,7 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
         private const int expectedArgCount = 2;
         private static string fileName;
         private static string samlConfigFile;
-        private static string ipdCerFile;
+        private static string idpCerFile;
 
         private static void ParseArguments(string[] args)
         {
@@ -24,10 +24,10 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
             samlConfigFile = args[1];
             if (args.Length == expectedArgCount)
             {
-                ipdCerFile = "idp.cer";
+                idpCerFile = "idp.cer";
             } else
             {
-                ipdCerFile = args[2];
+                idpCerFile = args[2];
             }
         }
 
@@ -94,14 +94,12 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                                     foreach (XmlNode node in item.ChildNodes)
                                     {
                                         if ("X509Certificate" == node.LocalName) {
-                                            var cert = new X509Certificate2();
-                                            byte[] pemble = Convert.FromBase64String(node.InnerText);
-                                            cert = new X509Certificate2(pemble);
+                                            var cert = new X509Certificate2(Convert.FromBase64String(node.InnerText));
                                             var sb = new StringBuilder();
                                             sb.AppendLine("-----BEGIN CERTIFICATE-----");
                                             sb.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
                                             sb.AppendLine("-----END CERTIFICATE-----");
-                                            File.WriteAllText(ipdCerFile, sb.ToString());
+                                            File.WriteAllText(idpCerFile, sb.ToString());
                                             Console.WriteLine(sb);
                                             break;
                                         }
@@ -142,14 +140,12 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                                     foreach (XmlNode node in item.ChildNodes)
                                     {
                                         if ("X509Certificate" == node.LocalName) {
-                                            var cert = new X509Certificate2();
-                                            byte[] pemble = Convert.FromBase64String(node.InnerText);
-                                            cert = new X509Certificate2(pemble);
+                                            var cert = new X509Certificate2(Convert.FromBase64String(node.InnerText));
                                             var sb = new StringBuilder();
                                             sb.AppendLine("-----BEGIN CERTIFICATE-----");
                                             sb.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
                                             sb.AppendLine("-----END CERTIFICATE-----");
-                                            File.WriteAllText(ipdCerFile, sb.ToString());
+                                            File.WriteAllText(idpCerFile, sb.ToString());
                                             Console.WriteLine(sb);
                                             break;
                                         }
