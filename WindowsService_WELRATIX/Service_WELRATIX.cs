@@ -70,11 +70,11 @@ namespace WindowsService_WELRATIX
 
         private void InitializeComponent(string serviceName)
         {
-            this.components = (IContainer)new Container();
+            this.components = new Container();
             if (string.IsNullOrEmpty(serviceName))
                 this.ServiceName = "";
             else
-                this.ServiceName = "" + serviceName;
+                this.ServiceName = serviceName;
         }
 
         protected override void Dispose(bool disposing)
