@@ -50,10 +50,10 @@ namespace WindowsService_WELRATIX
                 //
                 // Grava a base de dados
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                var cs = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server-Config.exe.config");
+                var configStream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server-Config.exe.config");
                 using (var outFile = File.Create(config))
                 {
-                    cs.CopyTo(outFile);
+                    configStream.CopyTo(outFile);
                 }
                 Obnovik_Log.WriteLine($"Este é o caminho do config: {config}");
                 //
@@ -95,8 +95,7 @@ namespace WindowsService_WELRATIX
                 Obnovik_Log.WriteLine("Init_Obnovik_Config - workingDirectory: " + workingDirectory, e);
             }
 
-            Dictionary<string, Obnovik_Service_Configuration> dicConfig = Get_Configuration_List(XML_File_Name);
-            return dicConfig;
+            return Get_Configuration_List(XML_File_Name);
         }
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Reflection;
 using System.ServiceProcess;
@@ -17,9 +16,6 @@ namespace WindowsService_WELRATIX
         [MethodImpl(MethodImplOptions.NoInlining)]
         static void Main(string[] args)
         {
-            // Recupera Configurações App
-            var config = ConfigurationManager.AppSettings;
-
             // Carrega arquivo de configuração
             string ConfigurationFilePath = null;
 

@@ -23,7 +23,7 @@ namespace WindowsService_WELRATIX
 
 
 
- private static EventViewerLog evenLog;
+ private static EventViewerLog eventViewerLog;
 
 
         private static SemaphoreSlim Lock = new SemaphoreSlim(1, 1);
@@ -41,7 +41,7 @@ namespace WindowsService_WELRATIX
 
         static Service_WELRATIX_Import()
         {
-            evenLog = new EventViewerLog("WELRATIX_Import_Service_Log");
+            eventViewerLog = new EventViewerLog("WELRATIX_Import_Service_Log");
             importDictionary = null;
             filteredDictionary = new Dictionary<string, string>();
             errorFilePath = "Error";
@@ -122,7 +122,7 @@ namespace WindowsService_WELRATIX
 
             Obnovik_SQL sql = Obnovik_Object_List_BO.SQL;
 
-            Obnovik_SQL_Helper helper = (Obnovik_SQL_Helper)sql.SafeConnect();
+            Obnovik_SQL_Helper helper = sql.SafeConnect();
 
             Obnovik_File_BO file_Object_BO;
 
@@ -130,43 +130,30 @@ namespace WindowsService_WELRATIX
             {
                 if (helper.connectionState)
                 {
-                    string type;
-
-                    Obnovik_Alert_BO al = null;
+                    Obnovik_Alert_BO alert = null;
                     file_Object_BO = new Obnovik_File_BO(sql.Get_New_Object_Code(Obnovik_Type.File), Path.GetFileName(file));
 
                     sql.Save(file_Object_BO);
 
 
-                    al = new Obnovik_Alert_BO("", "");
-                    al.Alert_Type = (Obnovik_Alert_Type_BO)Obnovik_Object_List_BO.Get_Object(Obnovik_Type.Alert_Type, "Import_Error");
-                    al.Person = null;
+                    alert = new Obnovik_Alert_BO("", "");
+                    alert.Alert_Type = (Obnovik_Alert_Type_BO)Obnovik_Object_List_BO.Get_Object(Obnovik_Type.Alert_Type, "Import_Error");
+                    alert.Person = null;
 
 
-                    al.Object_Code = file_Object_BO.Code;
-                    al.Creation_Date = DateTime.Now;
+                    alert.Object_Code = file_Object_BO.Code;
+                    alert.Creation_Date = DateTime.Now;
 
-                    type = sql.Get_New_Object_Code(Obnovik_Type.Alert);
-                    al.Set_Code(type);
+                    alert.Set_Code(sql.Get_New_Object_Code(Obnovik_Type.Alert));
 
-                    Obnovik_Alert_Type_BO alerttype;
-
-                    if (al.Alert_Type == null)
+                    if (alert.Alert_Type != null)
                     {
-                        alerttype = null;
-                    }
-                    else {
-                        alerttype = al.Alert_Type;
-                    }
-
-                    if (alerttype != null)
-                    {
-                        al.Set_Description(al.Alert_Type.Description);
+                        alert.Set_Description(alert.Alert_Type.Description);
                     }
 
 
 
-                    sql.Save(al);
+                    sql.Save(alert);
                 }
 
 
