@@ -31,7 +31,7 @@ namespace obnovik.entities {
                 return ret;
             };
             try {
-                Sheet worksheet = workbookPart.Workbook.Descendants<Sheet>().Where(args => (args.Name == sheetName)).SingleOrDefault();
+                Sheet worksheet = workbookPart.Workbook.Descendants<Sheet>().Where(s => (s.Name == sheetName)).SingleOrDefault();
                 if (worksheet == null) {
                     obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, "Worksheetが存在しません。sheetName = " + sheetName);
                     obnovik.util.Log.Error(sessionId, "Worksheetが存在しません。sheetName = " + sheetName);
@@ -59,8 +59,8 @@ namespace obnovik.entities {
                                 continue;
                             };
                             Row row = (Row)reader.LoadCurrentElement();
-                            foreach (OpenXmlElement rr in row.ChildElements) {
-                                Cell cell = (Cell)rr;
+                            foreach (OpenXmlElement element in row.ChildElements) {
+                                Cell cell = (Cell)element;
                                 int columnIndex = ColumnIndex(cell.CellReference);
                                 int lineIndex = LineIndex(cell.CellReference);
                                 if (lineIndex > maxLines) {
@@ -131,8 +131,8 @@ namespace obnovik.entities {
                                 continue;
                             };
                             Row row = (Row)reader.LoadCurrentElement();
-                            foreach (OpenXmlElement rr in row.ChildElements) {
-                                Cell cell = (Cell)rr;
+                            foreach (OpenXmlElement element in row.ChildElements) {
+                                Cell cell = (Cell)element;
                                 int columnIndex = ColumnIndex(cell.CellReference);
                                 int lineIndex = LineIndex(cell.CellReference);
                                 if (lineIndex > maxLines) {

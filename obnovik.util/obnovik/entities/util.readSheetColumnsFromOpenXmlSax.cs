@@ -187,8 +187,8 @@ namespace obnovik.entities {
 
                                 //добавить конец пустых строк
                                 for (int curLine = 0; curLine < row.RowIndex - curRowIndex; curLine++) {
-                                    string[] values1 = new string[maxCols - firstCol + 1];
-                                    retValues.Add(values1);
+                                    string[] emptyValues = new string[maxCols - firstCol + 1];
+                                    retValues.Add(emptyValues);
                                 }
 
                                 //строка со значениями

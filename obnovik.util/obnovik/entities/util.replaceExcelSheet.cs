@@ -28,10 +28,10 @@ namespace obnovik.entities
                 Int32 colSize = data.GetUpperBound(1) + 1;
                 Int32 rowSize = data.GetUpperBound(0) + 1;
                 Int32 existRowCount = 0;
-                object[,] valiArray;
+                object[,] existingValues;
 
-                valiArray = readDataFromOpenXmlSax(sessionId, spreadsheetDocument, workbookPart, sheetName, 1, 1, 1048576, 1, false);
-                if (valiArray == null)
+                existingValues = readDataFromOpenXmlSax(sessionId, spreadsheetDocument, workbookPart, sheetName, 1, 1, 1048576, 1, false);
+                if (existingValues == null)
                 {
                     obnovik.util.Log.Error(sessionId, "Sheet data can't read, Write failed.");
                     obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, "Sheet data can't read, Write failed.");
@@ -39,7 +39,7 @@ namespace obnovik.entities
                     return ret;
                 }
 
-                for (row = 2; valiArray[row, 1] != null; row++)
+                for (row = 2; existingValues[row, 1] != null; row++)
                 {
                     existRowCount++;
                 }

@@ -37,22 +37,22 @@ namespace obnovik.entities
             {
 
                 //変更する行の有無を確認
-                bool isNotHasColumn = line > 1 && worksheetPart.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Where(r => { return r.RowIndex == line; }).Count() == 0;
+                bool isNotHasRow = line > 1 && worksheetPart.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Where(r => { return r.RowIndex == line; }).Count() == 0;
 
-                if (isNotHasColumn)
+                if (isNotHasRow)
                 {
 
-                    SheetData sheetData1 = worksheetPart.Worksheet.GetFirstChild<SheetData>();
-                    bool isNotHasRefRow = sheetData1.Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).Count() == 0;
+                    SheetData sheetData = worksheetPart.Worksheet.GetFirstChild<SheetData>();
+                    bool isNotHasRefRow = sheetData.Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).Count() == 0;
                     if (isNotHasRefRow)
                     {
                         Log.TextBox(Log.E, "セルの行目:" + (line - 1).ToString());
                         Log.Error("セルの行目:" + (line - 1).ToString());
                         return;
                     }
-                    Row refRow = sheetData1.Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).First();
+                    Row refRow = sheetData.Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).First();
                     Row newRow = new Row { RowIndex = (UInt32)line };
-                    sheetData1.InsertAfter(newRow, refRow);
+                    sheetData.InsertAfter(newRow, refRow);
                     worksheetPart.Worksheet.Save();
                 }
 
@@ -66,24 +66,24 @@ namespace obnovik.entities
                 }
 
                 //変更する列を取得
-                var isNotHasCell = row.Elements<Cell>().Where(r => { return r.CellReference == columnName + line.ToString(); }).Count() == 0;
+                var isNotHasCell = row.Elements<Cell>().Where(c => { return c.CellReference == columnName + line.ToString(); }).Count() == 0;
 
                 if (isNotHasCell)
                 {
                     for (int i = 0; i < ColumnIndex(columnName); i++)
                     {
-                        bool isNotHasPrevCell = row.Elements<Cell>().Where(r => { return r.CellReference == GetExcelColumnName(i + 1) + line.ToString(); }).Count() == 0;
+                        bool isNotHasPrevCell = row.Elements<Cell>().Where(c => { return c.CellReference == GetExcelColumnName(i + 1) + line.ToString(); }).Count() == 0;
 
                         if (isNotHasPrevCell)
                         {
-                            Cell newCell1 = new Cell();
-                            newCell1.CellReference = GetExcelColumnName(i + 1) + line.ToString();
-                            row.InsertBefore(newCell1, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
+                            Cell newCell = new Cell();
+                            newCell.CellReference = GetExcelColumnName(i + 1) + line.ToString();
+                            row.InsertBefore(newCell, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
                         }
                     }
                     worksheetPart.Worksheet.Save();
                 }
-                Cell cell = row.Elements<Cell>().Where(r => { return r.CellReference == columnName + line.ToString(); }).First();
+                Cell cell = row.Elements<Cell>().Where(c => { return c.CellReference == columnName + line.ToString(); }).First();
 
 
 
@@ -140,7 +140,7 @@ namespace obnovik.entities
 
                 if (isNotHasRow)
                 {
-                    SheetData sheetData1 = worksheetPart.Worksheet.GetFirstChild<SheetData>();
+                    SheetData sheetData = worksheetPart.Worksheet.GetFirstChild<SheetData>();
                     bool isNotHasRefRow = worksheetPart.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).Count() == 0;
                     if (isNotHasRefRow)
                     {
@@ -150,7 +150,7 @@ namespace obnovik.entities
                     }
                     Row refRow = worksheetPart.Worksheet.GetFirstChild<SheetData>().Elements<Row>().Where(r => { return r.RowIndex == line - 1; }).First();
                     Row newRow = new Row { RowIndex = (UInt32)line };
-                    sheetData1.InsertAfter(newRow, refRow);
+                    sheetData.InsertAfter(newRow, refRow);
                     worksheetPart.Worksheet.Save();
                 }
 
@@ -164,26 +164,26 @@ namespace obnovik.entities
                 }
 
                 //変更する列を取得
-                var isNotHasCell = row.Elements<Cell>().Where(r => { return r.CellReference == columnName + line.ToString(); }).Count() == 0;
+                var isNotHasCell = row.Elements<Cell>().Where(c => { return c.CellReference == columnName + line.ToString(); }).Count() == 0;
 
                 if (isNotHasCell)
                 {
                     for (int i = 0; i < ColumnIndex(columnName); i++)
                     {
-                        bool isNotHasPrevCell = row.Elements<Cell>().Where(r => { return r.CellReference == GetExcelColumnName(i + 1) + line.ToString(); }).Count() == 0;
+                        bool isNotHasPrevCell = row.Elements<Cell>().Where(c => { return c.CellReference == GetExcelColumnName(i + 1) + line.ToString(); }).Count() == 0;
 
                         if (isNotHasPrevCell)
                         {
-                            Cell newCell1 = new Cell();
+                            Cell newCell = new Cell();
 
-                            newCell1.CellReference = GetExcelColumnName(i + 1) + line.ToString();
-                            row.InsertBefore(newCell1, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
+                            newCell.CellReference = GetExcelColumnName(i + 1) + line.ToString();
+                            row.InsertBefore(newCell, row.Elements<Cell>().FirstOrDefault(c => ColumnIndex(c.CellReference) > i + 1));
                         }
                     }
                     worksheetPart.Worksheet.Save();
                 }
 
-                refCell = row.Elements<Cell>().Where(r => { return r.CellReference == columnName + line.ToString(); }).First();
+                refCell = row.Elements<Cell>().Where(c => { return c.CellReference == columnName + line.ToString(); }).First();
 
                 if (refCell == null)
                 {

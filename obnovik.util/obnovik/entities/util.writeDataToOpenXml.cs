@@ -107,23 +107,23 @@ namespace obnovik.entities
             SheetData sheetData = worksheetpart.Worksheet.AppendChild<SheetData>(new SheetData());
 
             DocumentFormat.OpenXml.Spreadsheet.Row row;
-            DocumentFormat.OpenXml.Spreadsheet.Cell t;
+            DocumentFormat.OpenXml.Spreadsheet.Cell cell;
 
             row = new Row() { RowIndex = 1 };
             for (int j = 0; j < columnCount; j++)
             {
-                string line;
+                string header;
                 if (data[0, j] != null)
                 {
-                    line = data[0, j].ToString();
+                    header = data[0, j].ToString();
                 }
                 else
                 {
-                    line = "";
+                    header = "";
                 }
 
-                t = ConstructCell(line, CellValues.String, 4, workbookpart, 1, j + 1);
-                row.Append(t);
+                cell = ConstructCell(header, CellValues.String, 4, workbookpart, 1, j + 1);
+                row.Append(cell);
             }
             sheetData.AppendChild(row);
 
@@ -133,25 +133,25 @@ namespace obnovik.entities
 
                 for (int j = 0; j < columnCount; j++)
                 {
-                    String whatType = "";
+                    String text = "";
                     if (data[i, j] != null)
                     {
-                        whatType = data[i, j].ToString();
+                        text = data[i, j].ToString();
                     }
                     else
                     {
-                        whatType = "";
+                        text = "";
                     }
 
                     if (data[i, j] is double ||
                         data[i, j] is decimal)
-                        t = ConstructCell(Convert.ToString(data[i, j], System.Globalization.CultureInfo.InvariantCulture), CellValues.Number, 2, workbookpart, i + 1, j + 1);
+                        cell = ConstructCell(Convert.ToString(data[i, j], System.Globalization.CultureInfo.InvariantCulture), CellValues.Number, 2, workbookpart, i + 1, j + 1);
                     else if (data[i, j] is Int32)
-                        t = ConstructCell(whatType, CellValues.Number, 3, workbookpart, i + 1, j + 1);
+                        cell = ConstructCell(text, CellValues.Number, 3, workbookpart, i + 1, j + 1);
                     else
-                        t = ConstructCell(whatType, CellValues.String, 1, workbookpart, i + 1, j + 1);
+                        cell = ConstructCell(text, CellValues.String, 1, workbookpart, i + 1, j + 1);
 
-                    row.Append(t);
+                    row.Append(cell);
                 }
                 sheetData.AppendChild(row);
             }
