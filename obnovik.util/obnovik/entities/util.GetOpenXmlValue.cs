@@ -236,7 +236,7 @@ namespace obnovik.entities
             public int rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsMatch(Row row) => (long)(ulong)IndexValue(row.RowIndex) == rowIndex;
+            internal bool IsMatch(Row row) => IndexValue(row.RowIndex) == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal static uint IndexValue(object value)
@@ -268,16 +268,16 @@ namespace obnovik.entities
             public string columnName;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRow(Row row) => (long)(ulong)(uint)(UInt32Value)RowIndexOf(row) == rowIndex;
+            internal bool IsRow(Row row) => (uint)(UInt32Value)RowIndexOf(row) == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRowBefore(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex - 1;
+            internal bool IsRowBefore(Row row) => (uint)row.RowIndex == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsPreviousRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex - 1;
+            internal bool IsPreviousRow(Row row) => (uint)row.RowIndex == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsSameRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex;
+            internal bool IsSameRow(Row row) => (uint)row.RowIndex == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool IsCell(Cell cell) => string.Compare(cell.CellReference.Value, columnName + rowIndex.ToString(), true) == 0;
@@ -314,16 +314,16 @@ namespace obnovik.entities
             public string columnName;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex;
+            internal bool IsRow(Row row) => (uint)row.RowIndex == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRowBefore(Row row) => (long)(ulong)IndexValue(RowIndexOf(row)) == rowIndex - 1;
+            internal bool IsRowBefore(Row row) => IndexValue(RowIndexOf(row)) == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsPreviousRow(Row row) => (long)(ulong)IndexValue(row.RowIndex) == rowIndex - 1;
+            internal bool IsPreviousRow(Row row) => IndexValue(row.RowIndex) == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsSameRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex;
+            internal bool IsSameRow(Row row) => (uint)row.RowIndex == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool IsCell(Cell cell) => string.Compare(cell.CellReference.Value, (string)JoinText(columnName, rowIndex.ToString()), true) == 0;
@@ -387,16 +387,16 @@ namespace obnovik.entities
             public string columnName;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex;
+            internal bool IsRow(Row row) => (uint)row.RowIndex == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsRowBefore(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex - 1;
+            internal bool IsRowBefore(Row row) => (uint)row.RowIndex == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsPreviousRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex - 1;
+            internal bool IsPreviousRow(Row row) => (uint)row.RowIndex == rowIndex - 1;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
-            internal bool IsSameRow(Row row) => (long)(ulong)(uint)row.RowIndex == rowIndex;
+            internal bool IsSameRow(Row row) => (uint)row.RowIndex == rowIndex;
 
             [MethodImpl(MethodImplOptions.NoInlining)]
             internal bool IsCell(Cell cell) => string.Compare(cell.CellReference.Value, columnName + rowIndex.ToString(), true) == 0;

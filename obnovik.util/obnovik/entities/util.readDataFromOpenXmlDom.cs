@@ -180,7 +180,7 @@ namespace obnovik.entities {
 				// Récupération de l'emplacement des chaines de caractères
 			    SharedStringTablePart stringTablePart = workbookPart.SharedStringTablePart;
 			    CellFormats cellFormats = workbookPart.WorkbookStylesPart.Stylesheet.CellFormats;
-				NumberingFormats numberingFormats = ((Stylesheet)workbookPart.WorkbookStylesPart.Stylesheet).NumberingFormats;
+				NumberingFormats numberingFormats = workbookPart.WorkbookStylesPart.Stylesheet.NumberingFormats;
 
 				if (worksheetPart != null)
 				{

@@ -177,7 +177,7 @@ namespace obnovik.entities {
                         UInt32 curRowIndex = (UInt32) firstLine;
                         foreach (Row row in rows) {
                             if (row != null) {
-                                if ((long) (row.RowIndex) < firstLine) {
+                                if (row.RowIndex < firstLine) {
                                     continue;
                                 }
 

@@ -36,7 +36,7 @@ namespace obnovik.entities
                 text = "_" + text;
             }
             if (null != replaceMinus)
-                text = text.ToString().Replace(oldValue: "-", newValue: replaceMinus);
+                text = text.Replace(oldValue: "-", newValue: replaceMinus);
             return text = new XText(value: text).Value
             .Replace(oldValue: "'", newValue: "_")
             .Replace(oldValue: "´", newValue: "_")

@@ -86,7 +86,7 @@ namespace obnovik.entities
 
                 #region シートにPOLを書き込む
                 IEnumerable<Row> rows = worksheetPart.Worksheet.GetFirstChild<SheetData>().Elements<Row>();
-                UInt32Value lastIndex = (UInt32Value)0U;
+                UInt32Value lastIndex = 0U;
                 Row workRow = null;
                 foreach (Row r in rows)
                 {
@@ -178,7 +178,7 @@ namespace obnovik.entities
                     SheetData sheetData = worksheetPart.Worksheet.GetFirstChild<SheetData>();
                     for (uint newRowIndex = uRow + 1; newRowIndex < rowSize; newRowIndex++)
                     {
-                        Row newRow = new Row() { RowIndex = (UInt32Value)newRowIndex };
+                        Row newRow = new Row() { RowIndex = newRowIndex };
                         sheetData.InsertAfter(newRow, workRow);
                         workRow = newRow;
 

@@ -81,7 +81,7 @@ namespace obnovik.entities
             Columns columns = new Columns();
             for (int i = 0; i < columnCount; i++)
             {
-                columns.Append(new DocumentFormat.OpenXml.Spreadsheet.Column() { Min = (uint)Convert.ToUInt32(i + 1), Max = (uint)Convert.ToUInt32(i + 1), Width = 40, CustomWidth = true });
+                columns.Append(new DocumentFormat.OpenXml.Spreadsheet.Column() { Min = Convert.ToUInt32(i + 1), Max = Convert.ToUInt32(i + 1), Width = 40, CustomWidth = true });
             }
             worksheetpart.Worksheet.AppendChild<Columns>(columns);
 
@@ -223,7 +223,7 @@ namespace obnovik.entities
                 c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(index.ToString());
                 c.DataType =
                     new EnumValue<DocumentFormat.OpenXml.Spreadsheet.CellValues>(DocumentFormat.OpenXml.Spreadsheet.CellValues.SharedString);
-                c.StyleIndex = (uint)styleIndex;
+                c.StyleIndex = styleIndex;
                 return c;
             }
             else
@@ -232,7 +232,7 @@ namespace obnovik.entities
                 c.CellReference = GetExcelColumnName(column) + line.ToString();
                 c.CellValue = new DocumentFormat.OpenXml.Spreadsheet.CellValue(value.Replace("OLD_VALUE", "NEW_VALUE"));
                 c.DataType = new EnumValue<DocumentFormat.OpenXml.Spreadsheet.CellValues>(dataType);
-                c.StyleIndex = (uint)styleIndex;
+                c.StyleIndex = styleIndex;
                 return c;
             }
         }
