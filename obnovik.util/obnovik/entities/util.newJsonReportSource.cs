@@ -15,7 +15,7 @@ namespace obnovik.entities {
 
 				string	namespaceName = null;
 				string	sourceType = null;
-				string	targeSource = null;
+				string	targetSource = null;
 				string	entityTypeName = null;
 
 				System.Xml.XmlDocument			xDoc = new System.Xml.XmlDocument();
@@ -43,32 +43,32 @@ namespace obnovik.entities {
 
 				sourceType = nodes[0].InnerText;
 
-				targeSource = modelName + "." + namespaceName;
+				targetSource = modelName + "." + namespaceName;
 
-				targeSource = System.Web.HttpUtility.UrlDecode(targeSource);
+				targetSource = System.Web.HttpUtility.UrlDecode(targetSource);
 
-				if (jsonReportTable.ContainsKey(targeSource)) {
-					obnovik.util.Log.Error(null, "radajbmw\n" + targeSource + "pagitlhy\n");
-					obnovik.util.Log.Trace(null, "radajbmw\n" + targeSource + "pagitlhy\n");
+				if (jsonReportTable.ContainsKey(targetSource)) {
+					obnovik.util.Log.Error(null, "radajbmw\n" + targetSource + "pagitlhy\n");
+					obnovik.util.Log.Trace(null, "radajbmw\n" + targetSource + "pagitlhy\n");
 					return false;
 				}
 
-				jsonReportSource	s = new jsonReportSource();
+				jsonReportSource	reportSource = new jsonReportSource();
 
-				s.targetSource = targeSource;
-				s.modelName = modelName;
+				reportSource.targetSource = targetSource;
+				reportSource.modelName = modelName;
 
-				jsonReportTable.Add(targeSource, s);
+				jsonReportTable.Add(targetSource, reportSource);
 
-				s.sourceType = sourceType;
+				reportSource.sourceType = sourceType;
 
 				ArrayList	attributeLabels = new ArrayList();
 
 				ArrayList	attributeTypes = new ArrayList();
 
-				s.attributeLabels = attributeLabels;
+				reportSource.attributeLabels = attributeLabels;
 
-				s.attributeTypes = attributeTypes;
+				reportSource.attributeTypes = attributeTypes;
 
 				entityTypeName = null;
 
@@ -90,7 +90,7 @@ namespace obnovik.entities {
 					return false;
 				}
 
-				s.fileName = jsonFileName;
+				reportSource.fileName = jsonFileName;
 
 				nodes = xDoc.GetElementsByTagName("Property");
 
