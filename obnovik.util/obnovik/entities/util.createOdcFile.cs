@@ -18,13 +18,13 @@ namespace obnovik.entities
         {
             String urlDsn = null;
             String sourceName = null;
-            String odataIp = null;
+            String odataHost = null;
             String aliasValue = null;
             String connectionString = null;
             String connectionValue = null;
             String aliasKey = null;
-            RegistryKey rk_dir = null;
-            XmlDocument doaDoc = null;
+            RegistryKey mruKey = null;
+            XmlDocument daoDoc = null;
 
             XmlElement vaDataSource = null;
             XmlElement vaPackage = null;
@@ -84,24 +84,24 @@ namespace obnovik.entities
             else
             {
                 // check for data source in registry
-                rk_dir = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\14.0\Excel\Workspace MRU", true);
+                mruKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\14.0\Excel\Workspace MRU", true);
 
-                if (rk_dir != null)
+                if (mruKey != null)
                 {
-                    String[] names = rk_dir.GetValueNames();
+                    String[] names = mruKey.GetValueNames();
                     for (int i = 0; i < names.Length; i++)
                     {
                         String n = names[i];
                         if (n.Equals("MaximizedItem"))
                         {
-                            aliasValue = (String)rk_dir.GetValue(n);
+                            aliasValue = (String)mruKey.GetValue(n);
                         }
                     }
                 }
 
-                if (rk_dir != null)
+                if (mruKey != null)
                 {
-                    rk_dir.Close();
+                    mruKey.Close();
                 }
 
                 // find instance data source
@@ -139,107 +139,107 @@ namespace obnovik.entities
                     String value = (String)en.Value;
                     if (key.Equals("ODataEntityHost") && value != null)
                     {
-                        odataIp = value;
+                        odataHost = value;
                         break;
                     }
                 }
 
                 if (System.IO.File.Exists(vaAbcPath + @"\locale.xml"))
                 {
-                    using (StreamReader doaReader = new StreamReader(vaAbcPath + @"\locale.xml"))
+                    using (StreamReader localeReader = new StreamReader(vaAbcPath + @"\locale.xml"))
                     {
                         String line;
-                        while ((line = doaReader.ReadLine()) != null)
+                        while ((line = localeReader.ReadLine()) != null)
                         {
                             if (line.IndexOf("=") != -1)
                             {
                                 String name = line.Substring(0, line.IndexOf("="));
                                 if (name.Equals("ODataEntityHost"))
                                 {
-                                    odataIp = line.Substring(line.LastIndexOf("=") + 1);
+                                    odataHost = line.Substring(line.LastIndexOf("=") + 1);
                                 }
                             }
                         }
                     }
                 }
 
-                if (odataIp == null)
+                if (odataHost == null)
                 {
-                    odataIp = System.Net.Dns.GetHostEntry("").HostName;
+                    odataHost = System.Net.Dns.GetHostEntry("").HostName;
                 }
 
-                connectionString = "http://" + odataIp + "/" + aliasValue;
+                connectionString = "http://" + odataHost + "/" + aliasValue;
             }
 
             // build XML dao
-            doaDoc = new XmlDocument();
+            daoDoc = new XmlDocument();
 
-            vaDataSource = doaDoc.CreateElement("m_DataSource");
+            vaDataSource = daoDoc.CreateElement("m_DataSource");
             vaDataSource.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
             vaDataSource.SetAttribute("xmlns:xsd", "http://www.w3.org/2001/XMLSchema");
-            doaDoc.AppendChild(vaDataSource);
+            daoDoc.AppendChild(vaDataSource);
 
-            vaPackage = doaDoc.CreateElement("m_Package");
+            vaPackage = daoDoc.CreateElement("m_Package");
             vaDataSource.AppendChild(vaPackage);
 
-            vaProperties = doaDoc.CreateElement("m_Properties");
+            vaProperties = daoDoc.CreateElement("m_Properties");
             vaProperties.SetAttribute("CREATEMETHOD", "NORMAL");
             vaProperties.SetAttribute("TYPE", "LONG");
             vaPackage.AppendChild(vaProperties);
 
-            vaProperties = doaDoc.CreateElement("m_Properties");
+            vaProperties = daoDoc.CreateElement("m_Properties");
             vaProperties.SetAttribute("SEGNAME", "VA_DATA_SOURCE");
             vaProperties.SetAttribute("TYPE", "UNSIGNED");
             vaPackage.AppendChild(vaProperties);
 
-            vaProperties = doaDoc.CreateElement("m_Properties");
+            vaProperties = daoDoc.CreateElement("m_Properties");
             vaProperties.SetAttribute("SEGNAME", "SEGVALUE");
             vaProperties.SetAttribute("TYPE", "VASTRING");
             vaPackage.AppendChild(vaProperties);
 
-            vaTitle = doaDoc.CreateElement("m_Title");
+            vaTitle = daoDoc.CreateElement("m_Title");
             vaPackage.AppendChild(vaTitle);
             vaTitle.InnerText = sourceName;
 
-            vaObjects = doaDoc.CreateElement("SEGMENT");
+            vaObjects = daoDoc.CreateElement("SEGMENT");
             vaObjects.SetAttribute("SEGTYPE", "U");
             vaPackage.AppendChild(vaObjects);
 
-            vaProtocolProperties = doaDoc.CreateElement("xsi", "m_ProtocolProperties", "http://www.w3.org/2001/XMLSchema-instance");
+            vaProtocolProperties = daoDoc.CreateElement("xsi", "m_ProtocolProperties", "http://www.w3.org/2001/XMLSchema-instance");
             vaProtocolProperties.SetAttribute("xmlns:xsi", "http://www.w3.org/2001/XMLSchema-instance");
             vaProtocolProperties.SetAttribute("xmlns:xsd", "http://www.w3.org/2001/XMLSchema");
             vaObjects.AppendChild(vaProtocolProperties);
 
-            vaImplicitIde = doaDoc.CreateElement("xsi", "m_ImplicitRowIdentifiers", "http://www.w3.org/2001/XMLSchema-instance");
+            vaImplicitIde = daoDoc.CreateElement("xsi", "m_ImplicitRowIdentifiers", "http://www.w3.org/2001/XMLSchema-instance");
             vaProtocolProperties.AppendChild(vaImplicitIde);
             vaImplicitIde.InnerText = sourceName;
 
-            vaObjects = doaDoc.CreateElement("SEGMENT");
+            vaObjects = daoDoc.CreateElement("SEGMENT");
             vaObjects.SetAttribute("SEGTYPE", "S");
             vaPackage.AppendChild(vaObjects);
 
-            vaClD = doaDoc.CreateElement("va", "VA_CL_D", "urn:schemas-dao");
+            vaClD = daoDoc.CreateElement("va", "VA_CL_D", "urn:schemas-dao");
             vaClD.SetAttribute("xmlns:xsd", "http://www.w3.org/2001/XMLSchema");
             vaObjects.AppendChild(vaClD);
 
-            vaClClass = doaDoc.CreateElement("va", "VA_CL_Class", "urn:schemas-dao");
+            vaClClass = daoDoc.CreateElement("va", "VA_CL_Class", "urn:schemas-dao");
             vaClClass.SetAttribute("FTYPE", "VASTRING");
             vaClD.AppendChild(vaClClass);
 
-            vaSegvalue = doaDoc.CreateElement("va", "SEGVALUE", "urn:schemas-dao");
+            vaSegvalue = daoDoc.CreateElement("va", "SEGVALUE", "urn:schemas-dao");
             vaClClass.AppendChild(vaSegvalue);
             vaSegvalue.InnerText = "Source=" + connectionString + ";Alias=" + connectionString;
 
-            vaClColumnWidths = doaDoc.CreateElement("va", "CL_ColumnWidths", "urn:schemas-dao");
+            vaClColumnWidths = daoDoc.CreateElement("va", "CL_ColumnWidths", "urn:schemas-dao");
             vaClClass.AppendChild(vaClColumnWidths);
             vaClColumnWidths.InnerText = "Customers:185, CustomerDemographics: 170, EmployeeTerritories: 80, Territories: 80";
 
-            vaImpliciteRowIdentifiers = doaDoc.CreateElement("va", "m_ImpliciteRowIdentifiers", "urn:schemas-dao");
+            vaImpliciteRowIdentifiers = daoDoc.CreateElement("va", "m_ImpliciteRowIdentifiers", "urn:schemas-dao");
             vaClClass.AppendChild(vaImpliciteRowIdentifiers);
             vaImpliciteRowIdentifiers.InnerText = sourceName;
 
             // save to the odc file
-            doaDoc.Save(fileName);
+            daoDoc.Save(fileName);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
