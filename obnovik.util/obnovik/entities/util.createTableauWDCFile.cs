@@ -94,12 +94,12 @@ namespace obnovik.entities
 
             foreach (System.Collections.DictionaryEntry de in System.Environment.GetEnvironmentVariables())
             {
-                string item1 = (string)de.Key;
-                string item2 = (string)de.Value;
+                string key = (string)de.Key;
+                string value = (string)de.Value;
 
-                if (item1.Equals(envName) && item2 != null)
+                if (key.Equals(envName) && value != null)
                 {
-                    baseUrl = item2;
+                    baseUrl = value;
                     break;
                 }
             }
@@ -119,12 +119,12 @@ namespace obnovik.entities
 
                 foreach (System.Collections.DictionaryEntry de in System.Environment.GetEnvironmentVariables())
                 {
-                    string item1 = (string)de.Key;
-                    string item2 = (string)de.Value;
+                    string key = (string)de.Key;
+                    string value = (string)de.Value;
 
-                    if (item1.Equals(envName) && item2 != null)
+                    if (key.Equals(envName) && value != null)
                     {
-                        port = item2;
+                        port = value;
                         break;
                     }
                 }
@@ -138,12 +138,12 @@ namespace obnovik.entities
 
                 foreach (System.Collections.DictionaryEntry de in System.Environment.GetEnvironmentVariables())
                 {
-                    string item1 = (string)de.Key;
-                    string item2 = (string)de.Value;
+                    string key = (string)de.Key;
+                    string value = (string)de.Value;
 
-                    if (item1.Equals("TABLEAU_WDC_HOST") && item2 != null)
+                    if (key.Equals("TABLEAU_WDC_HOST") && value != null)
                     {
-                        host = item2;
+                        host = value;
                         break;
                     }
                 }
