@@ -114,7 +114,7 @@ namespace obnovik.entities
         {
             try
             {
-                int szKB = 5000;
+                int linesPerFile = 5000;
                 int filenr = 1;
                 if (!Directory.Exists(reportingDir))
                 {
@@ -162,7 +162,7 @@ namespace obnovik.entities
                         ++i;
 
                         // the first file takes one line more than the following ones
-                        if ((filenr == 1 && i == szKB + 1) || (filenr > 1 && i == szKB))
+                        if ((filenr == 1 && i == linesPerFile + 1) || (filenr > 1 && i == linesPerFile))
                         {
                             swBuf.Close();
                             i = 0;
