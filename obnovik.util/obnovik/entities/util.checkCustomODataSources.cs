@@ -34,7 +34,7 @@ namespace obnovik.entities
             System.Collections.ArrayList processedStreams;
             int r;
 
-            bool er = false;
+            bool success = false;
 
             try
             {
@@ -319,20 +319,20 @@ namespace obnovik.entities
                                 break;
                             }
 
-                            string ds_caption = list[0].InnerText;
+                            string fileCaption = list[0].InnerText;
                             bool sameSource = false;
 
-                            if (ds_caption.Length > 12 && firstCaption.Length > 12)
+                            if (fileCaption.Length > 12 && firstCaption.Length > 12)
                             {
-                                if (ds_caption.Substring(0, 12).Equals(Strings.R20MaikDqi(26840)) && firstCaption.Substring(0, 12).Equals(Strings.R20MaikDqi(26840)))
+                                if (fileCaption.Substring(0, 12).Equals(Strings.R20MaikDqi(26840)) && firstCaption.Substring(0, 12).Equals(Strings.R20MaikDqi(26840)))
                                     sameSource = true;
                             }
 
                             // all files must come from the same source
-                            if (!ds_caption.Equals(firstCaption) && !sameSource)
+                            if (!fileCaption.Equals(firstCaption) && !sameSource)
                             {
-                                obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, Strings.R20MaikDqi(26868) + ds_caption + Strings.R20MaikDqi(26896) + fileName + Strings.R20MaikDqi(26918) + firstCaption + Strings.R20MaikDqi(26896) + firstFile);
-                                obnovik.util.Log.Error(sessionId, Strings.R20MaikDqi(26986) + ds_caption + Strings.R20MaikDqi(26896) + fileName + Strings.R20MaikDqi(26918) + firstCaption + Strings.R20MaikDqi(26896) + firstFile);
+                                obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, Strings.R20MaikDqi(26868) + fileCaption + Strings.R20MaikDqi(26896) + fileName + Strings.R20MaikDqi(26918) + firstCaption + Strings.R20MaikDqi(26896) + firstFile);
+                                obnovik.util.Log.Error(sessionId, Strings.R20MaikDqi(26986) + fileCaption + Strings.R20MaikDqi(26896) + fileName + Strings.R20MaikDqi(26918) + firstCaption + Strings.R20MaikDqi(26896) + firstFile);
                                 ok = false;
                                 break;
                             }
@@ -585,15 +585,15 @@ namespace obnovik.entities
                     }
                 }
 
-                er = true;
+                success = true;
             }
             catch (System.Exception ex)
             {
                 obnovik.util.Log.Error(sessionId, Strings.R20MaikDqi(28190) + ex.ToString());
-                er = false;
+                success = false;
             }
 
-            return er;
+            return success;
         }
     }
 }
