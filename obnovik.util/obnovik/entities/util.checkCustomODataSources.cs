@@ -47,7 +47,7 @@ namespace obnovik.entities
 
                 odSC = new obnovik.util.odataStreamsConfig(sessionId, vaInstallPath + @"\OData.json");
 
-                myStreams = (System.Collections.ArrayList)odSC.getCustomOdataStreams();
+                myStreams = odSC.getCustomOdataStreams();
                 processedStreams = new System.Collections.ArrayList();
 
                 // check all the streams

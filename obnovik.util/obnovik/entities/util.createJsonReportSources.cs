@@ -53,7 +53,7 @@ namespace obnovik.entities
 					odataStreamsConfigFilename = EADHOME + "/client/odataConfig/odataStreamsConfig.xml";
 					if (!File.Exists(odataStreamsConfigFilename))
 					{
-						Log.TextBox((string)null, Log.E, "OData streams configuration file not found");
+						Log.TextBox(null, Log.E, "OData streams configuration file not found");
 						Log.Error(null, "EADHOME not found");
 						return false;
 					}
@@ -81,7 +81,7 @@ namespace obnovik.entities
 				if (!File.Exists(instancesConfigFilename))
 				{
 					Log.Error(null, "Instances configuration file not found");
-					Log.TextBox((string)null, Log.E, "Instances configuration file not found");
+					Log.TextBox(null, Log.E, "Instances configuration file not found");
 					return false;
 				}
 
@@ -91,14 +91,14 @@ namespace obnovik.entities
 				odataStreamsConfigFilename = EADHOME + "/client/odataConfig/odataStreamsConfig.xml";
 				if (!File.Exists(odataStreamsConfigFilename))
 				{
-					Log.TextBox((string)null, Log.E, "OData streams configuration file not found");
+					Log.TextBox(null, Log.E, "OData streams configuration file not found");
 					Log.Error(null, "EADHOME not found");
 					return false;
 				}
 
 				odataStreamsConfig odataStreamsConfig = new odataStreamsConfig(null, odataStreamsConfigFilename);
 				string[] streams = null;
-				ArrayList odataStreamsList = (ArrayList)odataStreamsConfig.getOdataDirectories();
+				ArrayList odataStreamsList = odataStreamsConfig.getOdataDirectories();
 				if (odataStreamsList != null)
 				{
 					streams = new String[odataStreamsList.Count];
@@ -107,11 +107,11 @@ namespace obnovik.entities
 						streams[i] = (String)odataStreamsList[i];
 					}
 				}
-				String odataStreamsHomeDirectory = (String)odataStreamsConfig.getCustomOdataDirectory();
+				String odataStreamsHomeDirectory = odataStreamsConfig.getCustomOdataDirectory();
 
 				if (streams == null && odataStreamsHomeDirectory == null)
 				{
-					Log.TextBox((string)null, Log.E, "Datahome not found");
+					Log.TextBox(null, Log.E, "Datahome not found");
 					Log.Error(null, "No OData streams configured");
 					return false;
 				}
@@ -129,7 +129,7 @@ namespace obnovik.entities
 				{
 					if (!checkCustomODataSources(null, odataStreamsHomeDirectory, EADHOME, instanceName, culture))
 					{
-						Log.TextBox((string)null, Log.E, "OData streams home directory is not valid");
+						Log.TextBox(null, Log.E, "OData streams home directory is not valid");
 						Log.Error(null, "OData streams home directory is not valid");
 					}
 					else
@@ -144,7 +144,7 @@ namespace obnovik.entities
 
 					if (!System.IO.Directory.Exists(homeDirectory))
 					{
-						Log.TextBox((string)null, Log.E, "Directory " + homeDirectory + " not found");
+						Log.TextBox(null, Log.E, "Directory " + homeDirectory + " not found");
 						Log.Error(null, "Directory " + homeDirectory + " not found");
 						continue;
 					}
@@ -168,7 +168,7 @@ namespace obnovik.entities
 								Boolean isStreamPublicationEnable = odataStreamPublicationConfig.getODataPublishing();
 								if (!isStreamPublicationEnable)
 								{
-									Log.TextBox((string)null, "Stream " + streamName + " is not published");
+									Log.TextBox(null, "Stream " + streamName + " is not published");
 									Log.Trace(null, "Skipping stream " + streamName + " is not published");
 									continue;
 								}
@@ -179,14 +179,14 @@ namespace obnovik.entities
 
 						if (!System.IO.Directory.Exists(modeledatasources))
 						{
-							Log.TextBox((string)null, Log.E, "Any report source in " + streamPath + ". Please publish the stream first");
+							Log.TextBox(null, Log.E, "Any report source in " + streamPath + ". Please publish the stream first");
 							Log.Error(null, "Any report source in " + streamPath + ". Please publish the stream first");
 							continue;
 						}
 
 						if (File.Exists(streamPath + "/reportingUrl/noJsonReportSource"))
 						{
-							Log.TextBox((string)null, "Report sources are disabled for " + streamPath);
+							Log.TextBox(null, "Report sources are disabled for " + streamPath);
 							Log.Trace(null, "Skipping disabled report sources for " + streamPath);
 							continue;
 						}
@@ -234,7 +234,7 @@ namespace obnovik.entities
 
 								if (datasourceHome == null)
 								{
-									Log.TextBox((string)null, Log.W, "Datahome not found for custom stream " + streamName);
+									Log.TextBox(null, Log.W, "Datahome not found for custom stream " + streamName);
 									Log.Warning(null, "Datahome not found for custom stream " + streamName);
 									continue;
 								}
@@ -252,7 +252,7 @@ namespace obnovik.entities
 									if (!odataStreamsConfig.saveOdataStreamsConfigFile())
 									{
 										Log.Error(null, "Unable to save OData streams configuration");
-										Log.TextBox((string)null, "Unable to save OData streams configuration");
+										Log.TextBox(null, "Unable to save OData streams configuration");
 									}
 								}
 
@@ -269,7 +269,7 @@ namespace obnovik.entities
 							Boolean result_added = newJsonReportSource(homeDirectory, streamName, reportSourceFile, jsonReportSourceTab);
 							if (!result_added)
 							{
-								Log.TextBox((string)null, Log.E, "Unable to create report source " + reportSourceFile);
+								Log.TextBox(null, Log.E, "Unable to create report source " + reportSourceFile);
 								Log.Error(null, "Unable to create report source " + reportSourceFile);
 							}
 						}
