@@ -266,8 +266,7 @@ namespace obnovik.entities
 						String[] reportSourceFiles = System.IO.Directory.GetFiles(modeledatasources, "*.json");
 						foreach (String reportSourceFile in reportSourceFiles)
 						{
-							Boolean result_added = newJsonReportSource(homeDirectory, streamName, reportSourceFile, jsonReportSourceTab);
-							if (!result_added)
+							if (!newJsonReportSource(homeDirectory, streamName, reportSourceFile, jsonReportSourceTab))
 							{
 								Log.TextBox(null, Log.E, "Unable to create report source " + reportSourceFile);
 								Log.Error(null, "Unable to create report source " + reportSourceFile);

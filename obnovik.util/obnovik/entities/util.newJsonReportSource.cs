@@ -70,8 +70,6 @@ namespace obnovik.entities {
 
 				reportSource.attributeTypes = attributeTypes;
 
-				entityTypeName = null;
-
 				nodes = xDoc.GetElementsByTagName("DataFile");
 
 				if (nodes.Count != 1) {

@@ -13,10 +13,9 @@ namespace obnovik.entities {
 				string rowLine;
 				int i;
 				int i2;
-				bool password        = isDataIntegrationSecured;
 				htmlWriter           = new System.IO.StreamWriter(fileName, false, System.Text.Encoding.Default);
 
-				if (password) {
+				if (isDataIntegrationSecured) {
 					 htmlWriter.WriteLine("<!-- Basic authentication -->");
 					 htmlWriter.WriteLine("<script>");
 					 htmlWriter.WriteLine("   authtype='Basic';  ");
@@ -41,7 +40,7 @@ namespace obnovik.entities {
 				htmlWriter.WriteLine("// schema definition");
 				htmlWriter.WriteLine("connector.getSchema = function (schemaCallback) {");
 
-				if (password) {
+				if (isDataIntegrationSecured) {
 					 htmlWriter.WriteLine("    if (!tableau.username || !tableau.password) {");
 					 htmlWriter.WriteLine("        tableau.abortForAuth(loginMessage);");
 					 htmlWriter.WriteLine("        return;");
@@ -79,7 +78,7 @@ namespace obnovik.entities {
 				htmlWriter.WriteLine("");
 				htmlWriter.WriteLine("</script>");
 
-				if (password) {
+				if (isDataIntegrationSecured) {
 					 htmlWriter.WriteLine("<script>");
 					 htmlWriter.WriteLine("connector.init = function (initCallback) {");
 					 htmlWriter.WriteLine("    tableau.authType = tableau.authTypeEnum.basic;");
@@ -140,7 +139,7 @@ namespace obnovik.entities {
 				jsWriter.WriteLine("  description: \"" + System.Net.WebUtility.HtmlEncode(commandText) + "\",");
 				jsWriter.WriteLine("");
 
-				if (password) {
+				if (isDataIntegrationSecured) {
 					 jsWriter.WriteLine("  init: function (initCallback) {");
 					 jsWriter.WriteLine("    tableau.authType = tableau.authTypeEnum.basic;");
 					 jsWriter.WriteLine("    initCallback();");
