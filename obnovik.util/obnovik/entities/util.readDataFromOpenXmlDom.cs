@@ -188,8 +188,7 @@ namespace obnovik.entities {
 					rows = worksheetPart.Worksheet.Descendants<Row>().ToList();
 					
 					// Index de la dernière ligne
-					uint maxline = Convert.ToUInt32(rows[rows.Count - 1].RowIndex.Value);
-					maxRow = Convert.ToInt32(maxline);
+					maxRow = Convert.ToInt32(rows[rows.Count - 1].RowIndex.Value);
 
 					// Appel de la méthode readDataFromOpenXmlDom avec les lignes de la feuille
 					tmpData = readDataFromOpenXmlDom(sessionId, stringTablePart, cellFormats, numberingFormats, rows, firstLine, firstCol, maxRow, maxCols, canBeDate);

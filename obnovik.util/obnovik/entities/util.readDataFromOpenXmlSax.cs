@@ -78,8 +78,7 @@ namespace obnovik.entities {
                                     skipRow = true;
                                     break;
                                 };
-                                var str = GetOpenXmlValue(sessionId, sheetName, lineIndex, columnIndex, cell, stpList, cellFormats, numberingFormats, canBeDate);
-                                ret[lineIndex - firstLine + 1, columnIndex - firstCol + 1] = str;
+                                ret[lineIndex - firstLine + 1, columnIndex - firstCol + 1] = GetOpenXmlValue(sessionId, sheetName, lineIndex, columnIndex, cell, stpList, cellFormats, numberingFormats, canBeDate);
                             };
                             if (!skipRow && overLine) {
                                 break;
@@ -150,8 +149,7 @@ namespace obnovik.entities {
                                     skipRow = true;
                                     break;
                                 };
-                                var str = GetOpenXmlValue(sessionId, sheetName, lineIndex, columnIndex, cell, stpList, cellFormats, numberingFormats, canBeDate);
-                                ret[lineIndex - firstLine + 1, columnIndex - firstCol + 1] = str;
+                                ret[lineIndex - firstLine + 1, columnIndex - firstCol + 1] = GetOpenXmlValue(sessionId, sheetName, lineIndex, columnIndex, cell, stpList, cellFormats, numberingFormats, canBeDate);
                             };
                             if (!skipRow && overLine) {
                                 break;

@@ -37,7 +37,7 @@ namespace obnovik.entities
             }
             if (null != replaceMinus)
                 text = text.Replace(oldValue: "-", newValue: replaceMinus);
-            return text = new XText(value: text).Value
+            return new XText(value: text).Value
             .Replace(oldValue: "'", newValue: "_")
             .Replace(oldValue: "´", newValue: "_")
             .Replace(oldValue: "`", newValue: "_")

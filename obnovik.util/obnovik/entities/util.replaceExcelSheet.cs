@@ -131,8 +131,7 @@ namespace obnovik.entities
                                 cell.CellFormula.Remove();
                             }
 
-                            var job = data[dataRow, col] != null && nonStringColumnList.Contains(col);
-                            if (job)
+                            if (data[dataRow, col] != null && nonStringColumnList.Contains(col))
                             {
                                 cell.CellValue = new CellValue(Convert.ToString(data[dataRow, col], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 cell.DataType = new EnumValue<CellValues>(CellValues.Number);
@@ -153,8 +152,7 @@ namespace obnovik.entities
                             Cell newCell = new Cell();
                             newCell.CellReference = GetExcelColumnName(newCol - 1) + index.ToString();
 
-                            var job = data[dataRow, newCol - 1] != null && nonStringColumnList.Contains(newCol - 1);
-                            if (job)
+                            if (data[dataRow, newCol - 1] != null && nonStringColumnList.Contains(newCol - 1))
                             {
                                 newCell.CellValue = new CellValue(Convert.ToString(data[dataRow, newCol - 1], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 newCell.DataType = new EnumValue<CellValues>(CellValues.Number);
@@ -188,8 +186,7 @@ namespace obnovik.entities
                             Cell newCell = new Cell();
                             newCell.CellReference = GetExcelColumnName(col + 1) + newRowIndex.ToString();
 
-                            var job = data[dataRow, col + 1] != null && nonStringColumnList.Contains(col + 1);
-                            if (job)
+                            if (data[dataRow, col + 1] != null && nonStringColumnList.Contains(col + 1))
                             {
                                 newCell.CellValue = new CellValue(Convert.ToString(data[dataRow, col + 1], System.Globalization.CultureInfo.InvariantCulture).Replace("\r\n", "\n"));
                                 newCell.DataType = new EnumValue<CellValues>(CellValues.Number);

@@ -122,10 +122,8 @@ namespace obnovik.entities
 
             try
             {
-                WorkbookPart wbPart = (WorkbookPart) workbookPart;
-
                 // Get the CalculationChainpart
-                CalculationChainPart calcChainPart = wbPart.CalculationChainPart;
+                CalculationChainPart calcChainPart = workbookPart.CalculationChainPart;
 
                 // Get the 'calcChain.xml' Root element 
                 CalculationChain xCalcChain = calcChainPart?.CalculationChain;
@@ -194,7 +192,7 @@ namespace obnovik.entities
                 string refCellReference = refCell.CellReference;
 
                 // the entry of this sheet: an entry without sheet id has the one of the entry before it
-                uint sheetId = wbPart.Workbook.Descendants<Sheet>().First(s => s.Id == wbPart.GetIdOfPart(worksheetPart)).SheetId;
+                uint sheetId = workbookPart.Workbook.Descendants<Sheet>().First(s => s.Id == workbookPart.GetIdOfPart(worksheetPart)).SheetId;
                 int chainSheetId = 0;
                 calculationCell = calcCellArray.Where(x => (chainSheetId = x.SheetId != null ? x.SheetId.Value : chainSheetId) == sheetId && x.CellReference == refCellReference).FirstOrDefault();
 
