@@ -79,9 +79,7 @@ namespace obnovik.util
 
 
 		public DateTime getUserCreationDate(){
-			DateTime ret;
-			ret=userCreationDate;
-			return ret;
+			return userCreationDate;
 		}
 
 		public void setUserCreationDate(DateTime ucd)

@@ -585,9 +585,7 @@ namespace obnovik.util
             else
             {
                 // creates a new user.
-                user u;
-
-                u = new user(name, password, checkADLicense);
+                user u = new user(name, password, checkADLicense);
 
                 users_list.Add(name, u);
 
@@ -1327,10 +1325,7 @@ namespace obnovik.util
          */
         public bool saveUsersFile()
         {
-            bool result = true;
-
-            result = saveUsersFile(true);
-            return (result);
+            return (saveUsersFile(true));
         }
 
 
@@ -1612,15 +1607,12 @@ namespace obnovik.util
         public Hashtable getModelPrivileges(String modelName)
         {
 
-            Hashtable acl_list = null;
-
             if (!model_acl_list.ContainsKey(modelName))
             {
                 return (new Hashtable());
             }
 
-            acl_list = (Hashtable)model_acl_list[modelName];
-            return (acl_list);
+            return ((Hashtable)model_acl_list[modelName]);
         }
 
 
