@@ -1337,7 +1337,7 @@ namespace obnovik.util
         public bool saveUsersFile(bool checkSavedFile)
         {
             XmlDocument xd;
-            XmlElement users_node, user_list_node;
+            XmlElement users_node, privilege_lists_node;
             ArrayList keys;
             string backupFile = Path.ChangeExtension(users_file, ".bak");
 
@@ -1402,9 +1402,9 @@ namespace obnovik.util
                 user_node.AppendChild(passwordModificationDate_node);
                 passwordModificationDate_node.InnerText = HTMLEncodeSpecialChars(u.getPasswordModificationDate().ToString());
 
-                XmlElement User_creation_date = xd.CreateElement("User_creation_date");
-                user_node.AppendChild(User_creation_date);
-                User_creation_date.InnerText = HTMLEncodeSpecialChars(u.getUserCreationDate().ToString());
+                XmlElement userCreationDate_node = xd.CreateElement("User_creation_date");
+                user_node.AppendChild(userCreationDate_node);
+                userCreationDate_node.InnerText = HTMLEncodeSpecialChars(u.getUserCreationDate().ToString());
 
                 if (u.getOTPSecret() != null)
                 {
@@ -1423,8 +1423,8 @@ namespace obnovik.util
             }
 
             // Models privileges.
-            user_list_node = xd.CreateElement("PrivilegeLists");
-            users_node.AppendChild(user_list_node);
+            privilege_lists_node = xd.CreateElement("PrivilegeLists");
+            users_node.AppendChild(privilege_lists_node);
 
             ArrayList models = new ArrayList(model_acl_list.Keys);
             models.Sort();
@@ -1432,7 +1432,7 @@ namespace obnovik.util
             for (int i = 0; i < models.Count; i++)
             {
                 XmlElement list_node = xd.CreateElement("PrivilegeList");
-                user_list_node.AppendChild(list_node);
+                privilege_lists_node.AppendChild(list_node);
 
                 XmlElement model_name_node = xd.CreateElement("ModelName");
                 list_node.AppendChild(model_name_node);
@@ -1543,17 +1543,17 @@ namespace obnovik.util
         public void clonePrivileges(String sourceModelName, String targetModelName)
         {
             Hashtable old_acl_list;
-            ArrayList keys1;
+            ArrayList keys;
 
             if (model_acl_list.ContainsKey(sourceModelName))
             {
                 old_acl_list = (Hashtable)model_acl_list[sourceModelName];
-                keys1 = new ArrayList(old_acl_list.Keys);
+                keys = new ArrayList(old_acl_list.Keys);
                 Hashtable new_acl_list = new Hashtable();
 
-                for (int i = 0; i < keys1.Count; i++)
+                for (int i = 0; i < keys.Count; i++)
                 {
-                    userPrivilege curUserPrivilege = (userPrivilege)old_acl_list[keys1[i]];
+                    userPrivilege curUserPrivilege = (userPrivilege)old_acl_list[keys[i]];
                     userPrivilege newUserPrivilege = new userPrivilege(curUserPrivilege.getUserName(), curUserPrivilege.getMode());
                     new_acl_list.Add(curUserPrivilege.getUserName(), newUserPrivilege);
                 }
@@ -1769,19 +1769,19 @@ namespace obnovik.util
         */
         public string checkUserCaseNonSensitive(String name)
         {
-            String resulting = null;
-            ArrayList keys2 = new ArrayList(users_list.Keys);
+            String result = null;
+            ArrayList keys = new ArrayList(users_list.Keys);
 
-            for (int i = 0; i < keys2.Count; i++)
+            for (int i = 0; i < keys.Count; i++)
             {
-                if (name.ToUpper().Equals(((String)keys2[i]).ToUpper()))
+                if (name.ToUpper().Equals(((String)keys[i]).ToUpper()))
                 {
-                    resulting = (String)keys2[i];
+                    result = (String)keys[i];
                     break;
                 }
             }
 
-            return (resulting);
+            return (result);
         }
 
         /**
