@@ -43,7 +43,7 @@ namespace obnovik.util
         private double temporary_password_validity_period = 0;
 
         /** Password control settings read from the environment. */
-        private String inputString = null;
+        private String passwordControlValue = null;
 
         /** Instance name. */
         private String instanceName = null;
@@ -88,7 +88,7 @@ namespace obnovik.util
         }
 
         /** Status */
-        private bool result = true;
+        private bool status = true;
 
         /**
          * Get users list status.
@@ -96,7 +96,7 @@ namespace obnovik.util
          */
         public bool getStatus()
         {
-            return (result);
+            return (status);
         }
 
 
@@ -194,7 +194,7 @@ namespace obnovik.util
 
                 if (strKey.Equals(environmentName) && strValue != null)
                 {
-                    inputString = strValue;
+                    passwordControlValue = strValue;
                     break;
                 }
             }
@@ -205,7 +205,7 @@ namespace obnovik.util
             {
                 Log.Error(md, "users constructor : Users file " + users_file + " not found.");
                 Log.TextBox(md, "Users file " + users_file + " does not exist.");
-                result = false;
+                status = false;
                 return;
             }
 
@@ -519,7 +519,7 @@ namespace obnovik.util
             {
                 Log.TextBox(md, "users constructor : " + e.ToString());
                 Log.Error(md, "users constructor : " + e.ToString());
-                result = false;
+                status = false;
                 if (fs != null)
                 {
                     fs.Close();
@@ -737,9 +737,9 @@ namespace obnovik.util
             number = true;
             specialChar = true;
 
-            if (inputString != null && !inputString.Equals(""))
+            if (passwordControlValue != null && !passwordControlValue.Equals(""))
             {
-                if (inputString.Length != 3)
+                if (passwordControlValue.Length != 3)
                 {
                     Log.Error(md, "Invalid password control settings.");
                     Log.TextBox(md, "Invalid password control settings.");
@@ -749,22 +749,22 @@ namespace obnovik.util
                     passwordControlSettings = 0;
                     try
                     {
-                        minLength = Convert.ToInt32(inputString.Substring(0, 2));
+                        minLength = Convert.ToInt32(passwordControlValue.Substring(0, 2));
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
-                        Log.TextBox(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
+                        Log.Error(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
+                        Log.TextBox(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
                     }
 
                     try
                     {
-                        passwordControlSettings = (uint)int.Parse(inputString.Substring(2), System.Globalization.NumberStyles.HexNumber);
+                        passwordControlSettings = (uint)int.Parse(passwordControlValue.Substring(2), System.Globalization.NumberStyles.HexNumber);
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "Invalid password control flags : " + inputString.Substring(2));
-                        Log.TextBox(md, "Invalid password control flags : " + inputString.Substring(2));
+                        Log.Error(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
+                        Log.TextBox(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
                     }
 
                     lowerCase = (passwordControlSettings & 1) != 0;
@@ -874,9 +874,9 @@ namespace obnovik.util
             number = true;
             specialChar = true;
 
-            if (inputString != null)
+            if (passwordControlValue != null)
             {
-                if (inputString.Length != 3)
+                if (passwordControlValue.Length != 3)
                 {
                     Log.Error(md, "Invalid password control settings.");
                     Log.TextBox(md, "Invalid password control settings.");
@@ -886,22 +886,22 @@ namespace obnovik.util
                     passwordControlSettings = 0;
                     try
                     {
-                        minLength = Convert.ToInt32(inputString.Substring(0, 2));
+                        minLength = Convert.ToInt32(passwordControlValue.Substring(0, 2));
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
-                        Log.TextBox(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
+                        Log.Error(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
+                        Log.TextBox(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
                     }
 
                     try
                     {
-                        passwordControlSettings = (uint)int.Parse(inputString.Substring(2), System.Globalization.NumberStyles.HexNumber);
+                        passwordControlSettings = (uint)int.Parse(passwordControlValue.Substring(2), System.Globalization.NumberStyles.HexNumber);
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "Invalid password control flags : " + inputString.Substring(2));
-                        Log.TextBox(md, "Invalid password control flags : " + inputString.Substring(2));
+                        Log.Error(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
+                        Log.TextBox(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
                     }
 
                     lowerCase = (passwordControlSettings & 1) != 0;
@@ -975,9 +975,9 @@ namespace obnovik.util
             number = true;
             specialChar = true;
 
-            if (inputString != null)
+            if (passwordControlValue != null)
             {
-                if (inputString.Length != 3)
+                if (passwordControlValue.Length != 3)
                 {
                     Log.Error(md, "changePasswordByAdmin : Invalid password control settings.");
                     Log.TextBox(md, "Invalid password control settings.");
@@ -987,22 +987,22 @@ namespace obnovik.util
                     passwordControlSettings = 0;
                     try
                     {
-                        minLength = Convert.ToInt32(inputString.Substring(0, 2));
+                        minLength = Convert.ToInt32(passwordControlValue.Substring(0, 2));
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "changePasswordByAdmin : Invalid password minimal length : " + inputString.Substring(0, 2));
-                        Log.TextBox(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
+                        Log.Error(md, "changePasswordByAdmin : Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
+                        Log.TextBox(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
                     }
 
                     try
                     {
-                        passwordControlSettings = (uint)int.Parse(inputString.Substring(2), System.Globalization.NumberStyles.HexNumber);
+                        passwordControlSettings = (uint)int.Parse(passwordControlValue.Substring(2), System.Globalization.NumberStyles.HexNumber);
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "changePasswordByAdmin : Invalid password control flags : " + inputString.Substring(2));
-                        Log.TextBox(md, "Invalid password control flags : " + inputString.Substring(2));
+                        Log.Error(md, "changePasswordByAdmin : Invalid password control flags : " + passwordControlValue.Substring(2));
+                        Log.TextBox(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
                     }
 
                     lowerCase = (passwordControlSettings & 1) != 0;
@@ -1109,9 +1109,9 @@ namespace obnovik.util
             number = true;
             specialChar = true;
 
-            if (inputString != null)
+            if (passwordControlValue != null)
             {
-                if (inputString.Length != 3)
+                if (passwordControlValue.Length != 3)
                 {
                     Log.Error(md, "changePasswordByAdmin : Invalid password control settings.");
                     Log.TextBox(md, "Invalid password control settings.");
@@ -1121,22 +1121,22 @@ namespace obnovik.util
                     passwordControlSettings = 0;
                     try
                     {
-                        minLength = Convert.ToInt32(inputString.Substring(0, 2));
+                        minLength = Convert.ToInt32(passwordControlValue.Substring(0, 2));
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "changePasswordByAdmin : Invalid password minimal length : " + inputString.Substring(0, 2));
-                        Log.TextBox(md, "Invalid password minimal length : " + inputString.Substring(0, 2));
+                        Log.Error(md, "changePasswordByAdmin : Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
+                        Log.TextBox(md, "Invalid password minimal length : " + passwordControlValue.Substring(0, 2));
                     }
 
                     try
                     {
-                        passwordControlSettings = (uint)int.Parse(inputString.Substring(2), System.Globalization.NumberStyles.HexNumber);
+                        passwordControlSettings = (uint)int.Parse(passwordControlValue.Substring(2), System.Globalization.NumberStyles.HexNumber);
                     }
                     catch (Exception)
                     {
-                        Log.Error(md, "changePasswordByAdmin : Invalid password control flags : " + inputString.Substring(2));
-                        Log.TextBox(md, "Invalid password control flags : " + inputString.Substring(2));
+                        Log.Error(md, "changePasswordByAdmin : Invalid password control flags : " + passwordControlValue.Substring(2));
+                        Log.TextBox(md, "Invalid password control flags : " + passwordControlValue.Substring(2));
                     }
 
                     lowerCase = (passwordControlSettings & 1) != 0;
