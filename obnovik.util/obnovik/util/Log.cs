@@ -85,16 +85,16 @@ namespace obnovik.util
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void Open(String path, CustomRichTextBox l, int t)
+        public static void Open(String path, CustomRichTextBox box, int level)
         {
             if (isOpenFlag)
             {
                 return;
             }
 
-            if (l != null)
+            if (box != null)
             {
-                l.Text = "";
+                box.Text = "";
             }
 
             try
@@ -114,15 +114,15 @@ namespace obnovik.util
             }
             catch (Exception)
             {
-                if (l != null)
+                if (box != null)
                 {
-                    l.SelectionColor = Color.Red;
-                    l.SelectedText = l.SelectedText + (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) +
-                                     "LOGFILE NOT OPENED!!!!!!!!!";
-                    l.SelectedText = l.SelectedText + "\r\n";
-                    l.SelectionStart = l.Text.Length;
-                    l.SelectionLength = 0;
-                    l.ScrollToCaret();
+                    box.SelectionColor = Color.Red;
+                    box.SelectedText = box.SelectedText + (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) +
+                                       "LOGFILE NOT OPENED!!!!!!!!!";
+                    box.SelectedText = box.SelectedText + "\r\n";
+                    box.SelectionStart = box.Text.Length;
+                    box.SelectionLength = 0;
+                    box.ScrollToCaret();
                 }
                 errorFile = null;
                 traceFile = null;
@@ -135,11 +135,11 @@ namespace obnovik.util
             warningEnv = Environment.GetEnvironmentVariable("ABC_WARNING");
             fatalEnv = Environment.GetEnvironmentVariable("ABC_FATAL");
 
-            traceLevel = t;
+            traceLevel = level;
 
-            if (l != null)
+            if (box != null)
             {
-                logBox = l;
+                logBox = box;
                 winMode = true;
             }
             else
@@ -189,16 +189,16 @@ namespace obnovik.util
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Error(String sessionId, String msg)
         {
-            bool b;
+            bool toConsole;
             if (errorEnv != null)
             {
-                b = errorEnv.Equals("console");
+                toConsole = errorEnv.Equals("console");
             }
             else
             {
-                b = false;
+                toConsole = false;
             }
-            if (b)
+            if (toConsole)
             {
                 Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
                 return;
@@ -228,19 +228,19 @@ namespace obnovik.util
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Trace(String sessionId, String msg)
         {
-            bool b = traceLevel == 1;
-            if (b)
+            bool tracing = traceLevel == 1;
+            if (tracing)
             {
-                bool c;
+                bool toConsole;
                 if (traceEnv != null)
                 {
-                    c = traceEnv.Equals("console");
+                    toConsole = traceEnv.Equals("console");
                 }
                 else
                 {
-                    c = false;
+                    toConsole = false;
                 }
-                if (c)
+                if (toConsole)
                 {
                     Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
                 }
@@ -266,16 +266,16 @@ namespace obnovik.util
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Warning(String sessionId, String msg)
         {
-            bool b;
+            bool toConsole;
             if (warningEnv != null)
             {
-                b = warningEnv.Equals("console");
+                toConsole = warningEnv.Equals("console");
             }
             else
             {
-                b = false;
+                toConsole = false;
             }
-            if (b)
+            if (toConsole)
             {
                 Console.WriteLine(DateTime.Now.ToString() + " | " + msg);
             }
@@ -311,16 +311,16 @@ namespace obnovik.util
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Fatal(String sessionId, Microsoft.Office.Interop.Excel.Application xlApp, String msg)
         {
-            bool t;
+            bool toConsole;
             if (fatalEnv != null)
             {
-                t = fatalEnv.Equals("console");
+                toConsole = fatalEnv.Equals("console");
             }
             else
             {
-                t = false;
+                toConsole = false;
             }
-            if (t)
+            if (toConsole)
             {
                 Console.WriteLine(DateTime.Now.ToString() + " | " + msg + "\n");
             }
@@ -339,28 +339,28 @@ namespace obnovik.util
 
                     if (sessionId != null)
                     {
-                        Queue s;
+                        Queue sessionMessages;
                         if (!messages.ContainsKey(sessionId))
                         {
-                            s = new System.Collections.Queue();
-                            messages.Add(sessionId, s);
+                            sessionMessages = new System.Collections.Queue();
+                            messages.Add(sessionId, sessionMessages);
                         }
                         else
                         {
-                            s = (System.Collections.Queue) messages[sessionId];
+                            sessionMessages = (System.Collections.Queue) messages[sessionId];
                         }
-                        s.Enqueue("FATAL: " + msg);
+                        sessionMessages.Enqueue("FATAL: " + msg);
 
                         if (!persistentMessages.ContainsKey(sessionId))
                         {
-                            List<String> ac = new List<String>();
-                            ac.Add(DateTime.Now.ToString() + " | " + msg);
-                            persistentMessages.Add(sessionId, ac);
+                            List<String> sessionPersistentMessages = new List<String>();
+                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                            persistentMessages.Add(sessionId, sessionPersistentMessages);
                         }
                         else
                         {
-                            List<string> z = (List<string>) persistentMessages[sessionId];
-                            z.Add(DateTime.Now.ToString() + " | " + msg);
+                            List<string> sessionPersistentMessages = (List<string>) persistentMessages[sessionId];
+                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
                         }
                     }
                 }
@@ -500,17 +500,17 @@ namespace obnovik.util
                     {
                         if (sessionId != null)
                         {
-                            Queue aa;
+                            Queue sessionMessages;
                             if (!messages.ContainsKey(sessionId))
                             {
-                                aa = new System.Collections.Queue();
-                                messages.Add(sessionId, aa);
+                                sessionMessages = new System.Collections.Queue();
+                                messages.Add(sessionId, sessionMessages);
                             }
                             else
                             {
-                                aa = (System.Collections.Queue) messages[sessionId];
+                                sessionMessages = (System.Collections.Queue) messages[sessionId];
                             }
-                            aa.Enqueue(msg);
+                            sessionMessages.Enqueue(msg);
                         }
                     }
 
@@ -520,14 +520,14 @@ namespace obnovik.util
                         {
                             if (!persistentMessages.ContainsKey(sessionId))
                             {
-                                List<String> ab = new List<String>();
-                                ab.Add(DateTime.Now.ToString() + " | " + msg);
-                                persistentMessages.Add(sessionId, ab);
+                                List<String> sessionPersistentMessages = new List<String>();
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                persistentMessages.Add(sessionId, sessionPersistentMessages);
                             }
                             else
                             {
-                                List<String> ab = (List<String>) persistentMessages[sessionId];
-                                ab.Add(DateTime.Now.ToString() + " | " + msg);
+                                List<String> sessionPersistentMessages = (List<String>) persistentMessages[sessionId];
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
                             }
                         }
                     }
@@ -561,9 +561,9 @@ namespace obnovik.util
                     VALogBox.AppendText((DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + pre + msg + "\r\n");
                 }
             }
-            catch (Exception ad)
+            catch (Exception ex)
             {
-                Log.TextBox(sessionId, Log.E, "Exception: " + ad.ToString());
+                Log.TextBox(sessionId, Log.E, "Exception: " + ex.ToString());
             }
         }
 
@@ -641,30 +641,30 @@ namespace obnovik.util
                         }
                     }
 
-                    Queue aa;
+                    Queue sessionMessages;
                     if (!messages.ContainsKey(lm.getSessionId()))
                     {
-                        aa = new System.Collections.Queue();
-                        messages.Add(lm.getSessionId(), aa);
+                        sessionMessages = new System.Collections.Queue();
+                        messages.Add(lm.getSessionId(), sessionMessages);
                     }
                     else
                     {
-                        aa = (System.Collections.Queue) messages[lm.getSessionId()];
+                        sessionMessages = (System.Collections.Queue) messages[lm.getSessionId()];
                     }
-                    aa.Enqueue(msg_prfx + lm.getMsg());
+                    sessionMessages.Enqueue(msg_prfx + lm.getMsg());
 
                     if (lm.getType() == Log.E || lm.getType() == Log.W)
                     {
                         if (!persistentMessages.ContainsKey(lm.getSessionId()))
                         {
-                            List<String> ac = new List<String>();
-                            ac.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
-                            persistentMessages.Add(lm.getSessionId(), ac);
+                            List<String> sessionPersistentMessages = new List<String>();
+                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            persistentMessages.Add(lm.getSessionId(), sessionPersistentMessages);
                         }
                         else
                         {
-                            List<String> ac = (List<String>) persistentMessages[lm.getSessionId()];
-                            ac.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            List<String> sessionPersistentMessages = (List<String>) persistentMessages[lm.getSessionId()];
+                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
                         }
                     }
                 }
@@ -676,34 +676,34 @@ namespace obnovik.util
         {
             if (winMode)
             {
-                bool l;
+                bool hasLogBox;
                 if (logBox != null)
                 {
-                    l = true;
+                    hasLogBox = true;
                 }
                 else
                 {
-                    l = false;
+                    hasLogBox = false;
                 }
-                if (l)
+                if (hasLogBox)
                 {
-                    int c = logBox.Text.Length;
+                    int length = logBox.Text.Length;
                     // This is error prone because lines that contain Asian multibyte characters are wider than twice the size of the printable chars.
-                    if (c > count)
+                    if (length > count)
                     {
-                        logBox.Text = logBox.Text.Remove(c - count - 1, count);
+                        logBox.Text = logBox.Text.Remove(length - count - 1, count);
                     }
 
-                    bool m;
+                    bool atTop;
                     if (logBox.VerticalPosition == 0)
                     {
-                        m = true;
+                        atTop = true;
                     }
                     else
                     {
-                        m = false;
+                        atTop = false;
                     }
-                    if (m)
+                    if (atTop)
                     {
                         scrollPos = 0;
                     }
@@ -711,7 +711,7 @@ namespace obnovik.util
                     // scroll to the bottom
                     if (logBox.VerticalPosition >= scrollPos)
                     {
-                        logBox.SelectionStart = c;
+                        logBox.SelectionStart = length;
                         logBox.SelectionLength = 0;
                     }
                 }
@@ -723,27 +723,27 @@ namespace obnovik.util
         {
             if (winMode)
             {
-                bool l;
+                bool hasLogBox;
                 if (logBox != null)
                 {
-                    l = true;
+                    hasLogBox = true;
                 }
                 else
                 {
-                    l = false;
+                    hasLogBox = false;
                 }
-                if (l)
+                if (hasLogBox)
                 {
-                    bool c;
+                    bool hasLastMessage;
                     if (lastMessageLength >= 0)
                     {
-                        c = true;
+                        hasLastMessage = true;
                     }
                     else
                     {
-                        c = false;
+                        hasLastMessage = false;
                     }
-                    if (c)
+                    if (hasLastMessage)
                     {
                         TextBoxRemove(lastMessageLength + 1);
                         lastMessageLength = -1;
@@ -809,29 +809,29 @@ namespace obnovik.util
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void removeSessionLogs(String sessionId)
         {
-            bool l;
+            bool hasSessionMessages;
             if (messages != null)
             {
-                l = messages.ContainsKey(sessionId);
+                hasSessionMessages = messages.ContainsKey(sessionId);
             }
             else
             {
-                l = false;
+                hasSessionMessages = false;
             }
-            if (l)
+            if (hasSessionMessages)
             {
                 messages.Remove(sessionId);
             }
-            bool c;
+            bool hasSessionPersistentMessages;
             if (persistentMessages != null)
             {
-                c = persistentMessages.ContainsKey(sessionId);
+                hasSessionPersistentMessages = persistentMessages.ContainsKey(sessionId);
             }
             else
             {
-                c = false;
+                hasSessionPersistentMessages = false;
             }
-            if (c)
+            if (hasSessionPersistentMessages)
             {
                 persistentMessages.Remove(sessionId);
             }
