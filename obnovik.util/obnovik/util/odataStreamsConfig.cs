@@ -70,9 +70,9 @@ namespace obnovik.util
 				aes.Key = Encoding.ASCII.GetBytes("REPLACE_WITH_A_32_CHARACTER_KEY!");
 				aes.IV = Encoding.ASCII.GetBytes("REPLACE_WITH_IV!");
 
-				ICryptoTransform cyptoTransform = aes.CreateDecryptor(aes.Key, aes.IV);
+				ICryptoTransform cryptoTransform = aes.CreateDecryptor(aes.Key, aes.IV);
 				using (FileStream fileStream = new FileStream(configFile, FileMode.Open, FileAccess.Read)) {
-					using (CryptoStream cryptoStream = new CryptoStream(fileStream, cyptoTransform, CryptoStreamMode.Read)) {
+					using (CryptoStream cryptoStream = new CryptoStream(fileStream, cryptoTransform, CryptoStreamMode.Read)) {
 						using (StreamReader streamReader = new StreamReader(cryptoStream)) {
 							doc.LoadXml(streamReader.ReadToEnd());
 						}
@@ -456,15 +456,15 @@ namespace obnovik.util
                 bool changed = false;
 
                 for (int k = 0; k < list.Count; k++) {
-                    string files = (string)list[k];
-                    int nameStart = files.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
+                    string file = (string)list[k];
+                    int nameStart = file.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
 
-                    bool gotcha = files.Substring(nameStart).StartsWith(sourceModelName + ".");
+                    bool gotcha = file.Substring(nameStart).StartsWith(sourceModelName + ".");
                     if (gotcha) {
                         changed = true;
-                        newList.Add(files.Substring(0, nameStart) + targetModelName + files.Substring(nameStart + sourceModelName.Length));
+                        newList.Add(file.Substring(0, nameStart) + targetModelName + file.Substring(nameStart + sourceModelName.Length));
                     } else {
-                        newList.Add(files);
+                        newList.Add(file);
                     }
                 }
 
@@ -585,21 +585,21 @@ namespace obnovik.util
 		
 		public bool removeCustomOdataStream(string name) {
             for (int i = 0; i < customStreams.Count; i++) {
-                customStreamConfig c = (customStreamConfig)customStreams[i];
-                if (c.getName().Equals(name)) {
+                customStreamConfig csc = (customStreamConfig)customStreams[i];
+                if (csc.getName().Equals(name)) {
                     // delete customStreamConfig in odataStreams.xml
-                    customStreams.Remove(c);
+                    customStreams.Remove(csc);
 
                     // delete the directory of the stream
-                    if (Directory.Exists(customDir + "\\" + c.getName())) {
-                        if (!File.Exists(customDir + "\\" + c.getName() + "\\stream.xml")) {
+                    if (Directory.Exists(customDir + "\\" + csc.getName())) {
+                        if (!File.Exists(customDir + "\\" + csc.getName() + "\\stream.xml")) {
                             try {
-                                Directory.Delete(customDir + "\\" + c.getName(), true);
+                                Directory.Delete(customDir + "\\" + csc.getName(), true);
                             } catch (Exception e) {
-                                Log.Error(session, "Problem while deleting " + customDir + "\\" + c.getName() + "! " + e.ToString());
+                                Log.Error(session, "Problem while deleting " + customDir + "\\" + csc.getName() + "! " + e.ToString());
                             }
                         } else {
-                            Log.Error(session, "Directory " + customDir + "\\" + c.getName() + " was not deleted as it still holds stream data.");
+                            Log.Error(session, "Directory " + customDir + "\\" + csc.getName() + " was not deleted as it still holds stream data.");
                         }
                     }
                     
@@ -685,10 +685,10 @@ namespace obnovik.util
             // we also need an initial value
             aes.IV = Encoding.ASCII.GetBytes("REPLACE_WITH_IV!");
 
-            ICryptoTransform cyptoTransform = aes.CreateEncryptor(aes.Key, aes.IV);
+            ICryptoTransform cryptoTransform = aes.CreateEncryptor(aes.Key, aes.IV);
 
             // and then we have to attach it to our regular FileStream
-            using (CryptoStream cryptoStream = new CryptoStream(fileStream, cyptoTransform, CryptoStreamMode.Write)) {
+            using (CryptoStream cryptoStream = new CryptoStream(fileStream, cryptoTransform, CryptoStreamMode.Write)) {
                 // we are used to dealing with streams and in this case we have TextWriter readily available
                 using (StreamWriter streamWriter = new StreamWriter(cryptoStream)) {
                     streamWriter.Write(doc.OuterXml);
@@ -820,18 +820,18 @@ namespace obnovik.util
 		/** handover a completely new configuration of attribute filters to the consumer side */
         public void setCustomStreamAttributeFilters(string streamName, Hashtable attributeFilters) {
 
-            bool streamModified = false;
+            bool streamFound = false;
             // check if the csc exists
             customStreamConfig csc = null;
             for (int i = 0; i < customStreams.Count; i++) {
                 csc = (customStreamConfig)(customStreams[i]);
                 if (csc.getName().Equals(streamName)) {
-                    streamModified = true;
+                    streamFound = true;
                     break;
                 }
             }
 
-            if (streamModified == false) {
+            if (streamFound == false) {
                 Log.Error(session, "Error in setting up odata streams parameter filter set." + streamName + ": Internal configuration not loaded.");
                 Log.TextBox(session, Log.E, "Canoot set / modify parameter for custom stream " + streamName + ": Internal configuration not loaded.");
                 return;
@@ -844,7 +844,7 @@ namespace obnovik.util
                 return;
             }
 
-            ArrayList csc_keys = new ArrayList(attributeFilters.Keys);
+            ArrayList attributeNames = new ArrayList(attributeFilters.Keys);
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.Load(configFile);
@@ -878,10 +878,10 @@ namespace obnovik.util
                 }
 
                 bool found = false;
-                for (int k = 0; k < csc_keys.Count; k++) {
-                    if (((string)csc_keys[k]).Equals(attributeName)) {
+                for (int k = 0; k < attributeNames.Count; k++) {
+                    if (((string)attributeNames[k]).Equals(attributeName)) {
                         found = true;
-                        bool on = (bool)attributeFilters[csc_keys[k]];
+                        bool on = (bool)attributeFilters[attributeNames[k]];
 
                         if (file == null) {
                             file = doc.CreateElement("file");
