@@ -37,8 +37,8 @@ namespace obnovik.util
 			for(int i = 0; i < fileList.Count; i++)
 			{
                 string path = (string)fileList[i];
-				string modPath = null;
-				string maln = null;
+				string modelLabel = null;
+				string modelName = null;
 				bool valid = true;
 
 				if (!File.Exists(path))
@@ -67,12 +67,12 @@ namespace obnovik.util
 
 					if (valid)
 					{
-						maln = modelDir.Substring(modelDir.LastIndexOf((char) customODataSpecialSettings.S) + 1);
+						modelName = modelDir.Substring(modelDir.LastIndexOf((char) customODataSpecialSettings.S) + 1);
 
-						if (!File.Exists(vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + customODataSpecialSettings.TRC))
+						if (!File.Exists(vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + customODataSpecialSettings.TRC))
 						{
-							Log.Error(sessionId, "Custom OData configuration " + vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + " not exist");
-							Log.TextBox(sessionId, Log.E, vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + " not exist");
+							Log.Error(sessionId, "Custom OData configuration " + vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + " not exist");
+							Log.TextBox(sessionId, Log.E, vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + " not exist");
 							valid = false;
 						}
 					}
@@ -112,7 +112,7 @@ namespace obnovik.util
 					continue;
 				}
 
-				int priv = usersList.getUserPrivilege(maln, curUser);
+				int priv = usersList.getUserPrivilege(modelName, curUser);
 				if (priv < userPriv)
 					userPriv = priv;
 
@@ -147,10 +147,10 @@ namespace obnovik.util
                 if (xmlModelNodeList.Count == 1)
                 {
                     XmlNode xmlModelNode = xmlModelNodeList[0];
-                    modPath = xmlModelNode.InnerText;
+                    modelLabel = xmlModelNode.InnerText;
 				}
 
-				if (modPath == null)
+				if (modelLabel == null)
 				{
 					XmlNodeList xmlFilterNodeList = xmlDoc.GetElementsByTagName("filter");
 
@@ -170,16 +170,16 @@ namespace obnovik.util
 						return null;
 					}
 
-					string dataDir = vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + "\\OData";
+					string dataDir = vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + "\\OData";
 
 					if (!Directory.Exists(dataDir))
 					{
-						Log.Error(sessionId, "Model data directory " + vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + " not exist");
-						Log.TextBox(sessionId, Log.E, "Model data directory " + vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + " not exist");
+						Log.Error(sessionId, "Model data directory " + vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + " not exist");
+						Log.TextBox(sessionId, Log.E, "Model data directory " + vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + " not exist");
 						return null;
 					}
 
-					string[] files = Directory.GetFiles(vaAbcModelsPath + (char) customODataSpecialSettings.S + maln + "\\OData");
+					string[] files = Directory.GetFiles(vaAbcModelsPath + (char) customODataSpecialSettings.S + modelName + "\\OData");
 
 					for (int j = 0; j < files.Length; j++)
 					{
@@ -190,12 +190,12 @@ namespace obnovik.util
 
 						if (ind != -1 && ind == fileName.Length - 21 && filter.IndexOf(fileName.Substring(0, ind)) == 0)
 						{
-							modPath = fileName.Substring(0, ind);
+							modelLabel = fileName.Substring(0, ind);
 							break;
 						}
 					}
 
-					if (modPath == null)
+					if (modelLabel == null)
 					{
 						Log.Error(sessionId, "Custom OData model not found");
 						Log.TextBox(sessionId, Log.E, "Model not found");
@@ -203,7 +203,7 @@ namespace obnovik.util
 					}
 				}
 
-				customStreamModels = new modelInstance(maln, modPath);
+				customStreamModels = new modelInstance(modelName, modelLabel);
 				cfgModels.Add(customStreamModels);
 			}
 
