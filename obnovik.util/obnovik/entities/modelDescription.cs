@@ -16,7 +16,7 @@ namespace obnovik.entities
         string modelFileName;
         string modelResultsFileName;
         string modelPath;
-        string solverPath;
+        string configFile;
         int traceLevel;
         string xlInterface;
         bool oDataPublishing;
@@ -36,7 +36,7 @@ namespace obnovik.entities
             modelFileName = null;
             modelResultsFileName = null;
             modelPath = null;
-            solverPath = null;
+            configFile = null;
             traceLevel = 0;
             xlInterface = null;
             oDataPublishing = true;
@@ -44,15 +44,15 @@ namespace obnovik.entities
             modelFileName = null;
             modelResultsFileName = null;
             modelPath = pa;
-            solverPath = cf;
+            configFile = cf;
             xlInterface = "default";
             oDataPublishing = true;
             status = true;
             this.sess = sess;
-            if (!File.Exists(solverPath))
+            if (!File.Exists(configFile))
             {
-                Log.TextBox(sess, Log.E, "Model configuration file: " + solverPath + " does not exist.");
-                Log.Error(sess, "Configuration file " + solverPath + " was not found for model " + n);
+                Log.TextBox(sess, Log.E, "Model configuration file: " + configFile + " does not exist.");
+                Log.Error(sess, "Configuration file " + configFile + " was not found for model " + n);
                 status = false;
                 return;
             }
@@ -70,11 +70,11 @@ namespace obnovik.entities
                 doc.XmlResolver = null;
                 try
                 {
-                    doc.Load(solverPath);
+                    doc.Load(configFile);
                 }
                 catch (System.Xml.XmlException ex)
                 {
-                    Log.TextBox(sess, Log.E, "Exception parsing " + solverPath + " Line=" + ex.LineNumber + " Position=" + ex.LinePosition + " " + ex.Message);
+                    Log.TextBox(sess, Log.E, "Exception parsing " + configFile + " Line=" + ex.LineNumber + " Position=" + ex.LinePosition + " " + ex.Message);
                     Log.Error(sess, "Exception " + ex.ToString());
                     status = false;
                     return;
@@ -294,7 +294,7 @@ namespace obnovik.entities
                 element14.AppendChild(element16);
                 element16.InnerText = (string)outRequestedWorktables[order[counter]];
             }
-            XmlWriter writer = new XmlTextWriter(solverPath, null);
+            XmlWriter writer = new XmlTextWriter(configFile, null);
             configDoc.Save(writer);
             writer.Close();
 
