@@ -23,7 +23,7 @@ public class abcException : System.ApplicationException
 {
 
 	public string message;
-	public static string version() { return((string)"0.1"); }
+	public static string version() { return "0.1"; }
 
     public abcException() { }
     public abcException(string m) : base(m) { message = m; }

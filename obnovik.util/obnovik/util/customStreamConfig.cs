@@ -129,7 +129,7 @@ namespace obnovik.util
 					return null;
                 }
 
-				XmlNode xmlNode = (XmlNode)xmlNodeList[0];
+				XmlNode xmlNode = xmlNodeList[0];
 
 				if (i == 0)
 				{
@@ -161,7 +161,7 @@ namespace obnovik.util
 						return null;
 					}
 
-					string filter = ((XmlNode)xmlFilterNodeList[0]).InnerText;
+					string filter = xmlFilterNodeList[0].InnerText;
 
 					if (filter.IndexOf("*") == -1)
 					{
