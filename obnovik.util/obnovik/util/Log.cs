@@ -775,8 +775,7 @@ namespace obnovik.util
             {
                 if (persistentMessages.ContainsKey(sessionId))
                 {
-                    List<String> v = (List<String>) persistentMessages[sessionId];
-                    return v;
+                    return (List<String>) persistentMessages[sessionId];
                 }
             }
 

@@ -27,12 +27,10 @@ namespace obnovik.util
 		public customStreamCfg getCustomStreamCfg(string vaAbcModelsPath, string curUser, users usersList, string customOdataDirectory, ArrayList needToSaveCfg)
 		{
 			List<modelInstance> cfgModels = new List<modelInstance>();
-			customStreamCfg customCfg;
 
 			string streamInfo = null;
 			string cfgState = null;
 			int userPriv = 7;
-			modelInstance customStreamModels;
 
 			for(int i = 0; i < fileList.Count; i++)
 			{
@@ -203,8 +201,7 @@ namespace obnovik.util
 					}
 				}
 
-				customStreamModels = new modelInstance(modelName, modelLabel);
-				cfgModels.Add(customStreamModels);
+				cfgModels.Add(new modelInstance(modelName, modelLabel));
 			}
 
 			if (File.Exists(customOdataDirectory + (char) customODataSpecialSettings.S + name + ".xml"))
@@ -212,9 +209,7 @@ namespace obnovik.util
 			else
 				cfgState = "new";
 
-            customCfg = new customStreamCfg(name, streamInfo, cfgModels, userPriv, cfgState);
-
-            return customCfg;
+            return new customStreamCfg(name, streamInfo, cfgModels, userPriv, cfgState);
 		}
 	}
 }

@@ -625,8 +625,7 @@ namespace obnovik.util
                 File.Copy(configFile, Path.ChangeExtension(configFile, "orig"), true);
             }
 
-            odataStreamsConfig tempConfig = null;
-            tempConfig = new odataStreamsConfig(session, configFile);
+            odataStreamsConfig tempConfig = new odataStreamsConfig(session, configFile);
             if (tempConfig == null) {
                 Log.Error(session, "Problem while importing the encrypted odataSceamsConfig values.");
                 Log.TextBox(session, Log.E, "The odata streams configuration could not be saved.");
@@ -696,8 +695,7 @@ namespace obnovik.util
             }
 
             // read the written file again to verify it
-            odataStreamsConfig checkConfig = null;
-            checkConfig = new odataStreamsConfig(session, configFile);
+            odataStreamsConfig checkConfig = new odataStreamsConfig(session, configFile);
             if (checkConfig == null) {
                 Log.Error(session, "Problem while importing the encrypted odataSceamsConfig values.");
                 Log.TextBox(session, Log.E, "The odata streams configuration could not be saved.");
