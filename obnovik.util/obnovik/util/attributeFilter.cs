@@ -11,8 +11,7 @@ namespace obnovik.util{
 		[DataMember]
 		public bool filter;
 		public attributeFilter() {
-				return;
-			}
+		}
 		public attributeFilter(String _attributeName, bool _filter)	{
 			attributeName = _attributeName;
 			filter = _filter;

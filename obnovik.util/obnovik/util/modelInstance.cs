@@ -11,7 +11,6 @@ namespace obnovik.util{
 		[DataMember]
 		public String modelLabel;
 		public modelInstance() {
-				return;
 		}
 		public modelInstance(String _modelName, String _modelLabel)	{
 			modelName = _modelName;
