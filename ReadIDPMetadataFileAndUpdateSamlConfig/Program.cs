@@ -157,8 +157,16 @@ namespace ReadIDPMetadataFileAndUpdateSamlConfig
                 }
                 string content = File.ReadAllText(samlConfigFile);
                 content = content.Replace("IDP Identity", IDPEntityID);
-                content = content.Replace("https://idp_url_login", IDPUrlLogin);
-                content = content.Replace("https://idp_url_logout", IDPUrlLogout);
+                if (IDPUrlLogin == null)
+                {
+                    Console.Error.WriteLine("No HTTP-POST login location in the metadata: https://idp_url_login is left in " + samlConfigFile);
+                }
+                if (IDPUrlLogout == null)
+                {
+                    Console.Error.WriteLine("No HTTP-Redirect logout location in the metadata: https://idp_url_logout is left in " + samlConfigFile);
+                }
+                content = content.Replace("https://idp_url_login", IDPUrlLogin ?? "https://idp_url_login");
+                content = content.Replace("https://idp_url_logout", IDPUrlLogout ?? "https://idp_url_logout");
                 File.WriteAllText(samlConfigFile, content);
                 Console.WriteLine(content);
             }

@@ -92,6 +92,15 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void MissingLogoutLocationLeavesItsPlaceholderAndIsReported()
+        {
+            var result = Run(Write("idp.xml", Entity("https://idp.test/saml", "IDPSSODescriptor",
+                Endpoint("SingleLogoutService", Post, "https://idp.test/slo-post"), Endpoint("SingleSignOnService", Post, "https://idp.test/sso"))), Write("saml.config", Config));
+            AssertWritten(result.Out, "idp.cer", "https://idp.test/saml", "https://idp.test/sso", "https://idp_url_logout");
+            Assert.Contains("No HTTP-Redirect logout location in the metadata: https://idp_url_logout is left in saml.config", result.Err);
+        }
+
+        [Fact]
         public void EntitiesDescriptorIsPrintedAgainAsXml()
         {
             var result = Run(Write("all.xml", "<EntitiesDescriptor xmlns=\"urn:oasis:names:tc:SAML:2.0:metadata\" Name=\"federation\">" + Idp + Sp + "</EntitiesDescriptor>"),
