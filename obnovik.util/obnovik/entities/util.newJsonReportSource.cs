@@ -58,8 +58,6 @@ namespace obnovik.entities {
 				reportSource.targetSource = targetSource;
 				reportSource.modelName = modelName;
 
-				jsonReportTable.Add(targetSource, reportSource);
-
 				reportSource.sourceType = sourceType;
 
 				ArrayList	attributeLabels = new ArrayList();
@@ -89,6 +87,8 @@ namespace obnovik.entities {
 				}
 
 				reportSource.fileName = jsonFileName;
+
+				jsonReportTable.Add(targetSource, reportSource);
 
 				nodes = xDoc.GetElementsByTagName("Property");
 
