@@ -295,8 +295,14 @@ namespace obnovik.entities
                 element16.InnerText = (string)outRequestedWorktables[order[counter]];
             }
             XmlWriter writer = new XmlTextWriter(configFile, null);
-            configDoc.Save(writer);
-            writer.Close();
+            try
+            {
+                configDoc.Save(writer);
+            }
+            finally
+            {
+                writer.Close();
+            }
 
             return true;
         }
