@@ -35,6 +35,19 @@ namespace Enterprise.Tests
             Assert.Contains("does not exist", ODataEnv.Logged(sess));
         }
 
+        [Fact]
+        public void ModelDescription_SaveAgainAfterAFailedSave()
+        {
+            string sess = ODataEnv.Session(), d = ODataEnv.Dir(), cf = d + "/model.xml";
+            File.WriteAllText(cf, "<configuration><model><name>m.xlsx</name></model></configuration>");
+            var md = new modelDescription(sess, "m", d, cf, null);
+            md.setModelFileName("Umsatz \uD83D");   // a name cut inside a surrogate pair: the save fails while writing
+            Assert.Throws<ArgumentException>(() => md.saveConfigFile());
+            md.setModelFileName("m2.xlsx");
+            Assert.True(md.saveConfigFile());
+            Assert.Equal("m2.xlsx", new modelDescription(sess, "m", d, cf, null).getModelFileName());
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -150,7 +163,20 @@ namespace Enterprise.Tests
             Assert.True(util.newJsonReportSource(d, "m1", d + "/none.json", tab));
             Assert.False(util.newJsonReportSource(d, "m1", JsonDesc(d + "/b.json", null, "orders.json"), tab));
             Assert.False(util.newJsonReportSource(d, "m1", JsonDesc(d + "/c.json", "other", "none.json"), tab));
-            Assert.Null(((obnovik.entities.jsonReportSource)tab["m1.other"]).fileName);
+            Assert.False(tab.ContainsKey("m1.other"));
+        }
+
+        [Fact]
+        public void NewJsonReportSource_RetryOnceTheDataFileIsThere()
+        {
+            string d = ODataEnv.Dir();
+            Directory.CreateDirectory(d + "/m1");
+            var tab = new Hashtable();
+            string desc = JsonDesc(d + "/a.json", "s", "orders.json");
+            Assert.False(util.newJsonReportSource(d, "m1", desc, tab));
+            File.WriteAllText(d + "/m1/orders.json", "[]");
+            Assert.True(util.newJsonReportSource(d, "m1", desc, tab));
+            Assert.Equal(d + "/m1/orders.json", ((obnovik.entities.jsonReportSource)tab["m1.s"]).fileName);
         }
 
         [Fact]
