@@ -64,7 +64,7 @@ namespace obnovik.entities
                         return false;
                     }
 
-                    string[] files = null;
+                    string[] files = new string[0];
                     System.Collections.ArrayList fileList = myOData.getFileList();
 
                     if (fileList != null)
