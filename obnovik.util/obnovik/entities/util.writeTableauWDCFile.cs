@@ -13,7 +13,7 @@ namespace obnovik.entities {
 				string rowLine;
 				int i;
 				int i2;
-				htmlWriter           = new System.IO.StreamWriter(fileName, false, System.Text.Encoding.Default);
+				htmlWriter           = new System.IO.StreamWriter(fileName, false, new System.Text.UTF8Encoding(false));
 
 				if (isDataIntegrationSecured) {
 					 htmlWriter.WriteLine("<!-- Basic authentication -->");
