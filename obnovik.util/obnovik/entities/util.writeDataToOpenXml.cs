@@ -35,7 +35,7 @@ namespace obnovik.entities
                     workbookpart = document.WorkbookPart;
 
                     Sheet existingSheet = workbookpart.Workbook.Descendants<Sheet>().Where(a => a.Name == sheetName).SingleOrDefault();
-                    sheetId = Convert.ToUInt32(workbookpart.Workbook.Descendants<Sheet>().Count());
+                    sheetId = workbookpart.Workbook.Descendants<Sheet>().Select(s => s.SheetId.Value).DefaultIfEmpty(0u).Max();
                     if (existingSheet != null)
                     {
                         obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, String.Concat(new string[] { "Sheet already exists in document: ", fileName, " sheetName: ", sheetName, "." }));
