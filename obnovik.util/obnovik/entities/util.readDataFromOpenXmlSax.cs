@@ -41,7 +41,7 @@ namespace obnovik.entities {
                 SharedStringTablePart sharedStringTablePart = workbookPart.SharedStringTablePart;
                 CellFormats cellFormats = workbookPart.WorkbookStylesPart.Stylesheet.CellFormats;
                 NumberingFormats numberingFormats = workbookPart.WorkbookStylesPart.Stylesheet.NumberingFormats;
-                SharedStringItem[] stpList = sharedStringTablePart.SharedStringTable.Elements<SharedStringItem>().ToArray();
+                SharedStringItem[] stpList = sharedStringTablePart?.SharedStringTable.Elements<SharedStringItem>().ToArray();
                 if (part != null) {
                     ret = new string[(maxLines - firstLine) + 2, (maxCols + 1) - firstCol + 1];
                     OpenXmlReader reader = OpenXmlReader.Create(part);
