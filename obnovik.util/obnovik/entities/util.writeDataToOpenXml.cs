@@ -48,6 +48,7 @@ namespace obnovik.entities
                 {
                     obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, String.Concat("Something gone wrong with creation/open of: ", fileName, "."));
                     obnovik.util.Log.Error(sessionId, String.Concat("Not able to open updated document: ", fileName, "."));
+                    document?.Close();
                     return false;
                 }
             }
