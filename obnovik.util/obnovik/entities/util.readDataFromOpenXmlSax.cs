@@ -44,7 +44,7 @@ namespace obnovik.entities {
                 SharedStringItem[] stpList = sharedStringTablePart?.SharedStringTable.Elements<SharedStringItem>().ToArray();
                 if (part != null) {
                     ret = new string[(maxLines - firstLine) + 2, (maxCols + 1) - firstCol + 1];
-                    OpenXmlReader reader = OpenXmlReader.Create(part);
+                    using OpenXmlReader reader = OpenXmlReader.Create(part);
                     bool overLine = false;
                     bool skipRow = false;
                     while (reader.Read()) {
@@ -115,7 +115,7 @@ namespace obnovik.entities {
             try {
                 if (worksheetPart != null) {
                     ret = new string[(maxLines - firstLine) + 2, (maxCols + 1) - firstCol + 1];
-                    OpenXmlReader reader = OpenXmlReader.Create(worksheetPart);
+                    using OpenXmlReader reader = OpenXmlReader.Create(worksheetPart);
                     bool overLine = false;
                     bool skipRow = false;
                     while (reader.Read()) {
