@@ -188,7 +188,7 @@ namespace obnovik.entities
                 value = "";
 
             if (shareStringPart.SharedStringTable == null)
-                shareStringTab = new SharedStringTable();
+                shareStringTab = shareStringPart.SharedStringTable = new SharedStringTable();
             else
                 shareStringTab = shareStringPart.SharedStringTable;
 
