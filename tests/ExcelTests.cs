@@ -201,6 +201,59 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ReadsANumbersOnlyWorkbookWithoutSharedStrings()
+        {
+            string path = Path.Combine(dir, "num.xlsx");
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Create(path, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
+            {
+                WorkbookPart wb = doc.AddWorkbookPart();
+                wb.Workbook = new Workbook();
+                wb.AddNewPart<WorkbookStylesPart>().Stylesheet = new Stylesheet(new CellFormats(new CellFormat()));
+                WorksheetPart ws = wb.AddNewPart<WorksheetPart>();
+                ws.Worksheet = new Worksheet(new SheetData(R(1, N("A1", "1"), N("B1", "2.5")), R(2, N("A2", "3"))));
+                wb.Workbook.AppendChild(new Sheets(new Sheet { Id = wb.GetIdOfPart(ws), SheetId = 1, Name = "N" }));
+            }
+            object[,] data = new object[3, 3];
+            data[2, 1] = "text"; // the first string of the workbook
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+            {
+                string[,] d = util.readDataFromOpenXmlSax("x", doc, doc.WorkbookPart, "N", 1, 1, 2, 2, true);
+                Assert.Equal(new[] { "1", "2.5", "3", null }, new[] { d[1, 1], d[1, 2], d[2, 1], d[2, 2] });
+                Assert.True(util.replaceExcelSheet("x", doc, doc.WorkbookPart, "N", data, new ArrayList()));
+            }
+            Assert.Equal("text", ReadSheet(path, "N", 2, 2)[2, 1]);
+        }
+
+        [Fact]
+        public void AddsASheetAfterADeletedOneWithAFreeId()
+        {
+            string path = Path.Combine(dir, "gap.xlsx");
+            foreach (string name in new[] { "One", "Two", "Three" })
+                Assert.True(util.writeDataToOpenXml("x", path, name, new object[,] { { name } }));
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+            {
+                Sheet two = doc.WorkbookPart.Workbook.Descendants<Sheet>().Single(s => s.Name == "Two");
+                doc.WorkbookPart.DeletePart(two.Id);
+                two.Remove();
+            }
+            Assert.True(util.writeDataToOpenXml("x", path, "Four", new object[,] { { "H" }, { "v" } }));
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, false))
+                Assert.Equal(new[] { "One:1", "Three:3", "Four:4" }, doc.WorkbookPart.Workbook.Descendants<Sheet>().Select(s => s.Name + ":" + s.SheetId));
+            Assert.Equal("v", ReadSheet(path, "Four", 2, 1)[2, 1]);
+        }
+
+        [Fact]
+        public void ClosesTheFileWhenAddingASheetFails()
+        {
+            string path = Path.Combine(dir, "twice.xlsx");
+            Assert.True(util.writeDataToOpenXml("x", path, "A", new object[,] { { "H" } }));
+            using (SpreadsheetDocument doc = SpreadsheetDocument.Open(path, true))
+                doc.WorkbookPart.Workbook.Sheets.AppendChild(new Sheet { Id = doc.WorkbookPart.Workbook.Descendants<Sheet>().First().Id, SheetId = 2, Name = "A" });
+            Assert.False(util.writeDataToOpenXml("x", path, "A", new object[,] { { "H" } })); // two sheets "A": the lookup throws
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        }
+
+        [Fact]
         public void CleansNamesAndConvertsColumns()
         {
             Assert.Equal("_1st-price ___", util.removeSpecialCharacters("1st-price (€)", null));
