@@ -35,7 +35,7 @@ namespace obnovik.entities
                     workbookpart = document.WorkbookPart;
 
                     Sheet existingSheet = workbookpart.Workbook.Descendants<Sheet>().Where(a => a.Name == sheetName).SingleOrDefault();
-                    sheetId = Convert.ToUInt32(workbookpart.Workbook.Descendants<Sheet>().Count());
+                    sheetId = workbookpart.Workbook.Descendants<Sheet>().Select(s => s.SheetId.Value).DefaultIfEmpty(0u).Max();
                     if (existingSheet != null)
                     {
                         obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, String.Concat(new string[] { "Sheet already exists in document: ", fileName, " sheetName: ", sheetName, "." }));
@@ -48,6 +48,7 @@ namespace obnovik.entities
                 {
                     obnovik.util.Log.TextBox(sessionId, obnovik.util.Log.E, String.Concat("Something gone wrong with creation/open of: ", fileName, "."));
                     obnovik.util.Log.Error(sessionId, String.Concat("Not able to open updated document: ", fileName, "."));
+                    document?.Close();
                     return false;
                 }
             }
@@ -187,7 +188,7 @@ namespace obnovik.entities
                 value = "";
 
             if (shareStringPart.SharedStringTable == null)
-                shareStringTab = new SharedStringTable();
+                shareStringTab = shareStringPart.SharedStringTable = new SharedStringTable();
             else
                 shareStringTab = shareStringPart.SharedStringTable;
 
