@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using obnovik.util;
 using Xunit;
@@ -138,6 +139,27 @@ namespace Enterprise.Tests
                 Log.TextBoxCls();
                 Assert.Equal("", box.Text);
             }
+        }
+
+        // a text box that fails at each write, as a disposed control does
+        class BrokenBox : CustomRichTextBox
+        {
+            public override string SelectedText { get { return ""; } set { throw new ObjectDisposedException("box"); } }
+        }
+
+        [Fact]
+        public void AFailingTextBoxGoesToTheErrorLogAndTheQueueEnds()
+        {
+            Log.Open(dir, new BrokenBox(), 1);
+            Log.TextBox("s4", "lost");
+            Thread drain = new Thread(Log.DisplayLogMessages) { IsBackground = true };
+            drain.Start();
+            bool ended = drain.Join(5000);
+            Log.logBox = null; // lets an endless drain end
+            drain.Join();
+            Assert.True(ended);
+            Log.Close();
+            Assert.Contains("| s4 | Exception: System.ObjectDisposedException", LogFile("error"));
         }
     }
 }

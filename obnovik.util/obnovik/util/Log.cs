@@ -563,7 +563,8 @@ namespace obnovik.util
             }
             catch (Exception ex)
             {
-                Log.TextBox(sessionId, Log.E, "Exception: " + ex.ToString());
+                // to the error log, not the text box queue: DisplayLogMessages would show it here and fail again
+                Log.Error(sessionId, "Exception: " + ex.ToString());
             }
         }
 
