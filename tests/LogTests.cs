@@ -108,6 +108,22 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void TwoThreadsLoggingForTheSameNewSessionsKeepEveryMessage()
+        {
+            Log.Open(dir, null, 1);
+            Exception failed = null;
+            ThreadStart logAll = () => { try { for (int i = 0; i < 20000; i++) Log.TextBox("k" + i, Log.W, "m"); } catch (Exception e) { failed = e; } };
+            Thread one = new Thread(logAll), two = new Thread(logAll);
+            one.Start(); two.Start(); one.Join(); two.Join();
+            Assert.Null(failed);
+            for (int i = 0; i < 20000; i++)
+            {
+                Assert.Equal(2, ((Queue)Log.getMessages()["k" + i]).Count);
+                Assert.Equal(2, Log.getPersistentMessages("k" + i).Count);
+            }
+        }
+
+        [Fact]
         public void WindowModeShowsQueuedMessagesInTheTextBox()
         {
             using (Form form = new Form())

@@ -340,27 +340,33 @@ namespace obnovik.util
                     if (sessionId != null)
                     {
                         Queue sessionMessages;
-                        if (!messages.ContainsKey(sessionId))
+                        lock (messages)
                         {
-                            sessionMessages = new System.Collections.Queue();
-                            messages.Add(sessionId, sessionMessages);
+                            if (!messages.ContainsKey(sessionId))
+                            {
+                                sessionMessages = new System.Collections.Queue();
+                                messages.Add(sessionId, sessionMessages);
+                            }
+                            else
+                            {
+                                sessionMessages = (System.Collections.Queue) messages[sessionId];
+                            }
+                            sessionMessages.Enqueue("FATAL: " + msg);
                         }
-                        else
-                        {
-                            sessionMessages = (System.Collections.Queue) messages[sessionId];
-                        }
-                        sessionMessages.Enqueue("FATAL: " + msg);
 
-                        if (!persistentMessages.ContainsKey(sessionId))
+                        lock (persistentMessages)
                         {
-                            List<String> sessionPersistentMessages = new List<String>();
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
-                            persistentMessages.Add(sessionId, sessionPersistentMessages);
-                        }
-                        else
-                        {
-                            List<string> sessionPersistentMessages = (List<string>) persistentMessages[sessionId];
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                            if (!persistentMessages.ContainsKey(sessionId))
+                            {
+                                List<String> sessionPersistentMessages = new List<String>();
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                persistentMessages.Add(sessionId, sessionPersistentMessages);
+                            }
+                            else
+                            {
+                                List<string> sessionPersistentMessages = (List<string>) persistentMessages[sessionId];
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                            }
                         }
                     }
                 }
@@ -501,16 +507,19 @@ namespace obnovik.util
                         if (sessionId != null)
                         {
                             Queue sessionMessages;
-                            if (!messages.ContainsKey(sessionId))
+                            lock (messages)
                             {
-                                sessionMessages = new System.Collections.Queue();
-                                messages.Add(sessionId, sessionMessages);
+                                if (!messages.ContainsKey(sessionId))
+                                {
+                                    sessionMessages = new System.Collections.Queue();
+                                    messages.Add(sessionId, sessionMessages);
+                                }
+                                else
+                                {
+                                    sessionMessages = (System.Collections.Queue) messages[sessionId];
+                                }
+                                sessionMessages.Enqueue(msg);
                             }
-                            else
-                            {
-                                sessionMessages = (System.Collections.Queue) messages[sessionId];
-                            }
-                            sessionMessages.Enqueue(msg);
                         }
                     }
 
@@ -518,16 +527,19 @@ namespace obnovik.util
                     {
                         if (sessionId != null)
                         {
-                            if (!persistentMessages.ContainsKey(sessionId))
+                            lock (persistentMessages)
                             {
-                                List<String> sessionPersistentMessages = new List<String>();
-                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
-                                persistentMessages.Add(sessionId, sessionPersistentMessages);
-                            }
-                            else
-                            {
-                                List<String> sessionPersistentMessages = (List<String>) persistentMessages[sessionId];
-                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                if (!persistentMessages.ContainsKey(sessionId))
+                                {
+                                    List<String> sessionPersistentMessages = new List<String>();
+                                    sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                    persistentMessages.Add(sessionId, sessionPersistentMessages);
+                                }
+                                else
+                                {
+                                    List<String> sessionPersistentMessages = (List<String>) persistentMessages[sessionId];
+                                    sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                }
                             }
                         }
                     }
@@ -643,29 +655,35 @@ namespace obnovik.util
                     }
 
                     Queue sessionMessages;
-                    if (!messages.ContainsKey(lm.getSessionId()))
+                    lock (messages)
                     {
-                        sessionMessages = new System.Collections.Queue();
-                        messages.Add(lm.getSessionId(), sessionMessages);
-                    }
-                    else
-                    {
-                        sessionMessages = (System.Collections.Queue) messages[lm.getSessionId()];
-                    }
-                    sessionMessages.Enqueue(msg_prfx + lm.getMsg());
-
-                    if (lm.getType() == Log.E || lm.getType() == Log.W)
-                    {
-                        if (!persistentMessages.ContainsKey(lm.getSessionId()))
+                        if (!messages.ContainsKey(lm.getSessionId()))
                         {
-                            List<String> sessionPersistentMessages = new List<String>();
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
-                            persistentMessages.Add(lm.getSessionId(), sessionPersistentMessages);
+                            sessionMessages = new System.Collections.Queue();
+                            messages.Add(lm.getSessionId(), sessionMessages);
                         }
                         else
                         {
-                            List<String> sessionPersistentMessages = (List<String>) persistentMessages[lm.getSessionId()];
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            sessionMessages = (System.Collections.Queue) messages[lm.getSessionId()];
+                        }
+                        sessionMessages.Enqueue(msg_prfx + lm.getMsg());
+                    }
+
+                    if (lm.getType() == Log.E || lm.getType() == Log.W)
+                    {
+                        lock (persistentMessages)
+                        {
+                            if (!persistentMessages.ContainsKey(lm.getSessionId()))
+                            {
+                                List<String> sessionPersistentMessages = new List<String>();
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                                persistentMessages.Add(lm.getSessionId(), sessionPersistentMessages);
+                            }
+                            else
+                            {
+                                List<String> sessionPersistentMessages = (List<String>) persistentMessages[lm.getSessionId()];
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            }
                         }
                     }
                 }
