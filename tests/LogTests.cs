@@ -80,6 +80,19 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void LoggingAfterCloseWritesNothingAndThrowsNothing()
+        {
+            Log.Open(dir, null, 1);
+            Log.Close();
+            Log.Error("s1", "late");
+            Log.Warning("s1", "late");
+            Log.Trace("s1", "late");
+            Assert.Throws<abcException>(() => Log.Fatal("s1", null, "late"));
+            Log.Close();
+            Assert.Equal("", LogFile("error") + LogFile("warning") + LogFile("trace") + LogFile("fatal"));
+        }
+
+        [Fact]
         public void ServiceModeKeepsMessagesPerSessionAndFatalThrows()
         {
             Log.Open(dir, null, 1);

@@ -174,6 +174,10 @@ namespace obnovik.util
             if (warningFile != null) warningFile.Close();
             if (fatalFile != null) fatalFile.Flush();
             if (fatalFile != null) fatalFile.Close();
+            errorFile = null;
+            traceFile = null;
+            warningFile = null;
+            fatalFile = null;
             isOpenFlag = false;
         }
 
