@@ -124,6 +124,7 @@ namespace obnovik.util
                     box.SelectionLength = 0;
                     box.ScrollToCaret();
                 }
+                Close(); // the files opened before the one that failed
                 errorFile = null;
                 traceFile = null;
                 warningFile = null;
