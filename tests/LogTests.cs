@@ -177,6 +177,7 @@ namespace Enterprise.Tests
 
                 Log.TextBoxCls();
                 Assert.Equal("", box.Text);
+                Log.ClearTextBox(); // no second box (VALogBox) assigned: nothing to clear
             }
         }
 

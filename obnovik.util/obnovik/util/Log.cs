@@ -823,8 +823,11 @@ namespace obnovik.util
         {
             if (winMode)
             {
-                VALogBox.Clear();
-                VALogBox.SelectionStart = 0;
+                if (VALogBox != null)
+                {
+                    VALogBox.Clear();
+                    VALogBox.SelectionStart = 0;
+                }
                 scrollPos = 0;
             }
         }
