@@ -178,6 +178,17 @@ namespace Enterprise.Tests
                 Log.TextBoxCls();
                 Assert.Equal("", box.Text);
                 Log.ClearTextBox(); // no second box (VALogBox) assigned: nothing to clear
+
+                Log.TextBox("s3", "kept");
+                Log.DisplayLogMessages();
+                string kept = box.Text;
+                foreach (int type in new[] { Log.I, Log.W, Log.E, Log.F })
+                {
+                    Log.TextBox("s3", type, "gone");
+                    Log.DisplayLogMessages();
+                    Log.TextBoxRemoveLastLine(); // takes back just the last line, whatever its type
+                    Assert.Equal(kept, box.Text);
+                }
             }
         }
 

@@ -33,7 +33,7 @@ namespace obnovik.util
         public static bool isOpenFlag;
         public static Queue logMessages;
 
-        public static int lastMessageLength; // length of the last message (to remove it)
+        public static int lastMessageLength; // length of the last message (to remove it): time and type (11), text and "\r\n", less the last char, kept by TextBoxRemove
         public static bool lastLineRemoved;
 
         public static int I;
@@ -409,7 +409,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " I ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (17 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -430,7 +430,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " W ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (20 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -451,7 +451,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " E ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (18 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -472,7 +472,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " F ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (18 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
