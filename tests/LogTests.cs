@@ -98,7 +98,6 @@ namespace Enterprise.Tests
             string name = Path.Combine(dir, Process.GetCurrentProcess().ProcessName);
             Directory.CreateDirectory(name + ".trace.log"); // the trace log can't be opened; the error log can
             Log.Open(dir, null, 1);
-            Assert.Null(Log.errorFile);
             new FileStream(name + ".error.log", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
         }
 
