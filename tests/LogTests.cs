@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using obnovik.util;
 using Xunit;
@@ -79,6 +80,28 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void LoggingAfterCloseWritesNothingAndThrowsNothing()
+        {
+            Log.Open(dir, null, 1);
+            Log.Close();
+            Log.Error("s1", "late");
+            Log.Warning("s1", "late");
+            Log.Trace("s1", "late");
+            Assert.Throws<abcException>(() => Log.Fatal("s1", null, "late"));
+            Log.Close();
+            Assert.Equal("", LogFile("error") + LogFile("warning") + LogFile("trace") + LogFile("fatal"));
+        }
+
+        [Fact]
+        public void AFailedOpenLeavesNoLogFileOpen()
+        {
+            string name = Path.Combine(dir, Process.GetCurrentProcess().ProcessName);
+            Directory.CreateDirectory(name + ".trace.log"); // the trace log can't be opened; the error log can
+            Log.Open(dir, null, 1);
+            new FileStream(name + ".error.log", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+        }
+
+        [Fact]
         public void ServiceModeKeepsMessagesPerSessionAndFatalThrows()
         {
             Log.Open(dir, null, 1);
@@ -104,6 +127,22 @@ namespace Enterprise.Tests
             Log.removeSessionLogs("s2");
             Assert.False(Log.getMessages().ContainsKey("s2"));
             Assert.Single(Log.getPersistentMessages("other"));
+        }
+
+        [Fact]
+        public void TwoThreadsLoggingForTheSameNewSessionsKeepEveryMessage()
+        {
+            Log.Open(dir, null, 1);
+            Exception failed = null;
+            ThreadStart logAll = () => { try { for (int i = 0; i < 20000; i++) Log.TextBox("k" + i, Log.W, "m"); } catch (Exception e) { failed = e; } };
+            Thread one = new Thread(logAll), two = new Thread(logAll);
+            one.Start(); two.Start(); one.Join(); two.Join();
+            Assert.Null(failed);
+            for (int i = 0; i < 20000; i++)
+            {
+                Assert.Equal(2, ((Queue)Log.getMessages()["k" + i]).Count);
+                Assert.Equal(2, Log.getPersistentMessages("k" + i).Count);
+            }
         }
 
         [Fact]
@@ -137,7 +176,40 @@ namespace Enterprise.Tests
 
                 Log.TextBoxCls();
                 Assert.Equal("", box.Text);
+                Log.ClearTextBox(); // no second box (VALogBox) assigned: nothing to clear
+
+                Log.TextBox("s3", "kept");
+                Log.DisplayLogMessages();
+                string kept = box.Text;
+                foreach (int type in new[] { Log.I, Log.W, Log.E, Log.F })
+                {
+                    Log.TextBox("s3", type, "gone");
+                    Log.DisplayLogMessages();
+                    Log.TextBoxRemoveLastLine(); // takes back just the last line, whatever its type
+                    Assert.Equal(kept, box.Text);
+                }
             }
+        }
+
+        // a text box that fails at each write, as a disposed control does
+        class BrokenBox : CustomRichTextBox
+        {
+            public override string SelectedText { get { return ""; } set { throw new ObjectDisposedException("box"); } }
+        }
+
+        [Fact]
+        public void AFailingTextBoxGoesToTheErrorLogAndTheQueueEnds()
+        {
+            Log.Open(dir, new BrokenBox(), 1);
+            Log.TextBox("s4", "lost");
+            Thread drain = new Thread(Log.DisplayLogMessages) { IsBackground = true };
+            drain.Start();
+            bool ended = drain.Join(5000);
+            Log.logBox = null; // lets an endless drain end
+            drain.Join();
+            Assert.True(ended);
+            Log.Close();
+            Assert.Contains("| s4 | Exception: System.ObjectDisposedException", LogFile("error"));
         }
     }
 }

@@ -33,7 +33,7 @@ namespace obnovik.util
         public static bool isOpenFlag;
         public static Queue logMessages;
 
-        public static int lastMessageLength; // length of the last message (to remove it)
+        public static int lastMessageLength; // length of the last message (to remove it): time and type (11), text and "\r\n", less the last char, kept by TextBoxRemove
         public static bool lastLineRemoved;
 
         public static int I;
@@ -124,6 +124,7 @@ namespace obnovik.util
                     box.SelectionLength = 0;
                     box.ScrollToCaret();
                 }
+                Close(); // the files opened before the one that failed
                 errorFile = null;
                 traceFile = null;
                 warningFile = null;
@@ -174,6 +175,10 @@ namespace obnovik.util
             if (warningFile != null) warningFile.Close();
             if (fatalFile != null) fatalFile.Flush();
             if (fatalFile != null) fatalFile.Close();
+            errorFile = null;
+            traceFile = null;
+            warningFile = null;
+            fatalFile = null;
             isOpenFlag = false;
         }
 
@@ -340,27 +345,33 @@ namespace obnovik.util
                     if (sessionId != null)
                     {
                         Queue sessionMessages;
-                        if (!messages.ContainsKey(sessionId))
+                        lock (messages)
                         {
-                            sessionMessages = new System.Collections.Queue();
-                            messages.Add(sessionId, sessionMessages);
+                            if (!messages.ContainsKey(sessionId))
+                            {
+                                sessionMessages = new System.Collections.Queue();
+                                messages.Add(sessionId, sessionMessages);
+                            }
+                            else
+                            {
+                                sessionMessages = (System.Collections.Queue) messages[sessionId];
+                            }
+                            sessionMessages.Enqueue("FATAL: " + msg);
                         }
-                        else
-                        {
-                            sessionMessages = (System.Collections.Queue) messages[sessionId];
-                        }
-                        sessionMessages.Enqueue("FATAL: " + msg);
 
-                        if (!persistentMessages.ContainsKey(sessionId))
+                        lock (persistentMessages)
                         {
-                            List<String> sessionPersistentMessages = new List<String>();
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
-                            persistentMessages.Add(sessionId, sessionPersistentMessages);
-                        }
-                        else
-                        {
-                            List<string> sessionPersistentMessages = (List<string>) persistentMessages[sessionId];
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                            if (!persistentMessages.ContainsKey(sessionId))
+                            {
+                                List<String> sessionPersistentMessages = new List<String>();
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                persistentMessages.Add(sessionId, sessionPersistentMessages);
+                            }
+                            else
+                            {
+                                List<string> sessionPersistentMessages = (List<string>) persistentMessages[sessionId];
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                            }
                         }
                     }
                 }
@@ -398,7 +409,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " I ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (17 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -419,7 +430,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " W ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (20 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -440,7 +451,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " E ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (18 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -461,7 +472,7 @@ namespace obnovik.util
                                 logBox.SelectedText = (DateTime.Now.TimeOfDay).ToString().Substring(0, 8) + " F ";
                             }
                             logBox.SelectedText = msg;
-                            lastMessageLength = (18 + msg.Length);
+                            lastMessageLength = (12 + msg.Length);
                         }
                         else
                         {
@@ -501,16 +512,19 @@ namespace obnovik.util
                         if (sessionId != null)
                         {
                             Queue sessionMessages;
-                            if (!messages.ContainsKey(sessionId))
+                            lock (messages)
                             {
-                                sessionMessages = new System.Collections.Queue();
-                                messages.Add(sessionId, sessionMessages);
+                                if (!messages.ContainsKey(sessionId))
+                                {
+                                    sessionMessages = new System.Collections.Queue();
+                                    messages.Add(sessionId, sessionMessages);
+                                }
+                                else
+                                {
+                                    sessionMessages = (System.Collections.Queue) messages[sessionId];
+                                }
+                                sessionMessages.Enqueue(msg);
                             }
-                            else
-                            {
-                                sessionMessages = (System.Collections.Queue) messages[sessionId];
-                            }
-                            sessionMessages.Enqueue(msg);
                         }
                     }
 
@@ -518,16 +532,19 @@ namespace obnovik.util
                     {
                         if (sessionId != null)
                         {
-                            if (!persistentMessages.ContainsKey(sessionId))
+                            lock (persistentMessages)
                             {
-                                List<String> sessionPersistentMessages = new List<String>();
-                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
-                                persistentMessages.Add(sessionId, sessionPersistentMessages);
-                            }
-                            else
-                            {
-                                List<String> sessionPersistentMessages = (List<String>) persistentMessages[sessionId];
-                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                if (!persistentMessages.ContainsKey(sessionId))
+                                {
+                                    List<String> sessionPersistentMessages = new List<String>();
+                                    sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                    persistentMessages.Add(sessionId, sessionPersistentMessages);
+                                }
+                                else
+                                {
+                                    List<String> sessionPersistentMessages = (List<String>) persistentMessages[sessionId];
+                                    sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg);
+                                }
                             }
                         }
                     }
@@ -563,7 +580,8 @@ namespace obnovik.util
             }
             catch (Exception ex)
             {
-                Log.TextBox(sessionId, Log.E, "Exception: " + ex.ToString());
+                // to the error log, not the text box queue: DisplayLogMessages would show it here and fail again
+                Log.Error(sessionId, "Exception: " + ex.ToString());
             }
         }
 
@@ -642,29 +660,35 @@ namespace obnovik.util
                     }
 
                     Queue sessionMessages;
-                    if (!messages.ContainsKey(lm.getSessionId()))
+                    lock (messages)
                     {
-                        sessionMessages = new System.Collections.Queue();
-                        messages.Add(lm.getSessionId(), sessionMessages);
-                    }
-                    else
-                    {
-                        sessionMessages = (System.Collections.Queue) messages[lm.getSessionId()];
-                    }
-                    sessionMessages.Enqueue(msg_prfx + lm.getMsg());
-
-                    if (lm.getType() == Log.E || lm.getType() == Log.W)
-                    {
-                        if (!persistentMessages.ContainsKey(lm.getSessionId()))
+                        if (!messages.ContainsKey(lm.getSessionId()))
                         {
-                            List<String> sessionPersistentMessages = new List<String>();
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
-                            persistentMessages.Add(lm.getSessionId(), sessionPersistentMessages);
+                            sessionMessages = new System.Collections.Queue();
+                            messages.Add(lm.getSessionId(), sessionMessages);
                         }
                         else
                         {
-                            List<String> sessionPersistentMessages = (List<String>) persistentMessages[lm.getSessionId()];
-                            sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            sessionMessages = (System.Collections.Queue) messages[lm.getSessionId()];
+                        }
+                        sessionMessages.Enqueue(msg_prfx + lm.getMsg());
+                    }
+
+                    if (lm.getType() == Log.E || lm.getType() == Log.W)
+                    {
+                        lock (persistentMessages)
+                        {
+                            if (!persistentMessages.ContainsKey(lm.getSessionId()))
+                            {
+                                List<String> sessionPersistentMessages = new List<String>();
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                                persistentMessages.Add(lm.getSessionId(), sessionPersistentMessages);
+                            }
+                            else
+                            {
+                                List<String> sessionPersistentMessages = (List<String>) persistentMessages[lm.getSessionId()];
+                                sessionPersistentMessages.Add(DateTime.Now.ToString() + " | " + msg_prfx + lm.getMsg());
+                            }
                         }
                     }
                 }
@@ -799,8 +823,11 @@ namespace obnovik.util
         {
             if (winMode)
             {
-                VALogBox.Clear();
-                VALogBox.SelectionStart = 0;
+                if (VALogBox != null)
+                {
+                    VALogBox.Clear();
+                    VALogBox.SelectionStart = 0;
+                }
                 scrollPos = 0;
             }
         }
