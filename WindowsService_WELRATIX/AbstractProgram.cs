@@ -50,7 +50,7 @@ namespace WindowsService_WELRATIX
                 //
                 // Grava a base de dados
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                var configStream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server-Config.exe.config");
+                using (var configStream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server-Config.exe.config"))
                 using (var outFile = File.Create(config))
                 {
                     configStream.CopyTo(outFile);
@@ -58,7 +58,7 @@ namespace WindowsService_WELRATIX
                 Obnovik_Log.WriteLine($"Este é o caminho do config: {config}");
                 //
                 // Copia o arquivo
-                var stream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server.dll");
+                using (var stream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.Obnovik-Server.dll"))
                 using (var outFile = File.Create(dataBaseFile))
                 {
                     stream.CopyTo(outFile);
@@ -84,7 +84,7 @@ namespace WindowsService_WELRATIX
                 // Grava o XML de configurações do serviço
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 XML_File_Name = Path.Combine(workingDirectory, "WELRATIX_Import-Config.xml");
-                var stream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.WELRATIX_Import-Config.xml");
+                using (var stream = assembly.GetManifestResourceStream("WindowsService_WELRATIX.Config.WELRATIX_Import-Config.xml"))
                 using (var outFile = File.Create(XML_File_Name))
                 {
                     stream.CopyTo(outFile);
