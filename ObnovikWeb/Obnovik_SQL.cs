@@ -46,6 +46,7 @@ namespace ObnovikWeb
             catch (Exception e)
             {
                 Obnovik_Log.WriteLine("SafeConnect Error", e);
+                helper.connectionError = e;
             }
             return helper;
         }
@@ -100,6 +101,8 @@ namespace ObnovikWeb
     public class Obnovik_SQL_Helper : IDisposable
     {
         public bool connectionState;
+        // Why the connection failed to open (SafeConnect), or null
+        internal Exception connectionError;
 
         internal SqliteConnection Connection;
 
@@ -113,6 +116,11 @@ namespace ObnovikWeb
         /// </summary>
         internal SqliteCommand Command(string text, params object[] values)
         {
+            // A connection that failed to open runs no command: its open error is the one to see
+            if (connectionError != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(connectionError).Throw();
+            }
             SqliteCommand command = Connection.CreateCommand();
             command.CommandText = text;
             for (int i = 0; i < values.Length; i++)

@@ -4,6 +4,7 @@ using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
+using Microsoft.Data.Sqlite;
 using ObnovikWeb;
 using WindowsService_WELRATIX;
 using Xunit;
@@ -103,6 +104,14 @@ namespace Enterprise.Tests
             using (Obnovik_SQL_Helper helper = sql.SafeConnect())
                 Assert.False(helper.connectionState);
             Assert.False(File.Exists(Path.Combine(dir, "Obnovik-Server.dll")));
+        }
+
+        [Fact]
+        public void Read_And_Execute_ThrowTheOpenError_WhenTheDatabaseDoesNotOpen()
+        {
+            File.Delete(Path.Combine(dir, "Obnovik-Server.dll"));
+            Assert.Contains("unable to open database file", Assert.Throws<SqliteException>(() => sql.Read("SELECT 1")).Message);
+            Assert.Contains("unable to open database file", Assert.Throws<SqliteException>(() => sql.Execute("DELETE FROM file")).Message);
         }
 
         // Runs in a domain whose config file is the program's: database and mail settings (pickup folder).
