@@ -64,7 +64,7 @@ namespace WindowsService_WELRATIX
                     stream.CopyTo(outFile);
                 }
             }
-            catch (Exception) { Obnovik_Log.WriteLine("Init_Obnovik_Db" + workingDirectory); }
+            catch (Exception e) { Obnovik_Log.WriteLine("Init_Obnovik_Db - workingDirectory: " + workingDirectory, e); }
 
             return dataBaseFile;
         }

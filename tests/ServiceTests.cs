@@ -66,6 +66,13 @@ namespace Enterprise.Tests
             Assert.Contains("Este é o caminho do config: " + config, File.ReadAllText(log));
         }
 
+        [Fact]
+        public void Init_Obnovik_Db_LogsWhyTheDatabaseCouldNotBeWritten()
+        {
+            AbstractProgram.Init_Obnovik_Db(dir + "\\Missing\\");
+            Assert.Contains("Init_Obnovik_Db - workingDirectory: " + dir + "\\Missing\\" + Environment.NewLine + "System.IO.DirectoryNotFoundException", File.ReadAllText(log));
+        }
+
         // The program itself, started with a service name of its own (it logs the name beside the exe)
         [Fact]
         public void Program_TakesTheNameOfItsServiceNameOption()
