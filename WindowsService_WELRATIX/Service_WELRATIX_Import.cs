@@ -136,7 +136,8 @@ namespace WindowsService_WELRATIX
                     sql.Save(file_Object_BO);
 
 
-                    alert = new Obnovik_Alert_BO("", "");
+                    // The import log, on one line: the description is also the alert mail's subject
+                    alert = new Obnovik_Alert_BO("", message.Replace(Environment.NewLine, "; "));
                     alert.Alert_Type = (Obnovik_Alert_Type_BO)Obnovik_Object_List_BO.Get_Object(Obnovik_Type.Alert_Type, "Import_Error");
                     alert.Person = null;
 
@@ -148,7 +149,7 @@ namespace WindowsService_WELRATIX
 
                     if (alert.Alert_Type != null)
                     {
-                        alert.Set_Description(alert.Alert_Type.Description);
+                        alert.Set_Description(alert.Alert_Type.Description + ": " + alert.Description);
                     }
 
 

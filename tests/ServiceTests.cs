@@ -108,6 +108,17 @@ namespace Enterprise.Tests
             Assert.Contains("Unallowed attempt to read Import_Other, no import frame found.", text);
         }
 
+        [Fact]
+        public void ImportErrorAlert_CarriesTheImportLog()
+        {
+            Configure("");
+            Obnovik_Object_List_BO.SQL = new Obnovik_SQL(Path.Combine(dir, "Config", "Obnovik-Server-Config.exe.config"));
+            typeof(Service_WELRATIX_Import).GetMethod("BuildAlert", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { "Line 2: no value in key column 'code'" + Environment.NewLine + "Line 3: no value in key column 'code'", "bad.xlsx" });
+            Assert.Equal("Import error: a file could not be imported: Line 2: no value in key column 'code'; Line 3: no value in key column 'code'",
+                Obnovik_Object_List_BO.SQL.Read("SELECT description FROM alert").Single()[0]);
+        }
+
         [Theory]
         [InlineData("IMPORT_CRON_PATTERN", "0/1 * * * * ?")]
         [InlineData("IMPORT_TIMER", "200")]
