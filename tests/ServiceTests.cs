@@ -66,6 +66,13 @@ namespace Enterprise.Tests
             Assert.Contains("Este é o caminho do config: " + config, File.ReadAllText(log));
         }
 
+        [Fact]
+        public void Init_Obnovik_Db_LogsWhyTheDatabaseCouldNotBeWritten()
+        {
+            AbstractProgram.Init_Obnovik_Db(dir + "\\Missing\\");
+            Assert.Contains("Init_Obnovik_Db - workingDirectory: " + dir + "\\Missing\\" + Environment.NewLine + "System.IO.DirectoryNotFoundException", File.ReadAllText(log));
+        }
+
         // The program itself, started with a service name of its own (it logs the name beside the exe)
         [Fact]
         public void Program_TakesTheNameOfItsServiceNameOption()
@@ -99,6 +106,17 @@ namespace Enterprise.Tests
             string text = File.ReadAllText(log);
             Assert.Contains("Done processing 2 new record(s)", text);
             Assert.Contains("Unallowed attempt to read Import_Other, no import frame found.", text);
+        }
+
+        [Fact]
+        public void ImportErrorAlert_CarriesTheImportLog()
+        {
+            Configure("");
+            Obnovik_Object_List_BO.SQL = new Obnovik_SQL(Path.Combine(dir, "Config", "Obnovik-Server-Config.exe.config"));
+            typeof(Service_WELRATIX_Import).GetMethod("BuildAlert", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { "Line 2: no value in key column 'code'" + Environment.NewLine + "Line 3: no value in key column 'code'", "bad.xlsx" });
+            Assert.Equal("Import error: a file could not be imported: Line 2: no value in key column 'code'; Line 3: no value in key column 'code'",
+                Obnovik_Object_List_BO.SQL.Read("SELECT description FROM alert").Single()[0]);
         }
 
         [Theory]
