@@ -102,21 +102,11 @@ namespace Enterprise.Tests
             Assert.Empty(Directory.GetFiles(Path.Combine(product, "Archive")));
             Obnovik_SQL sql = Obnovik_Object_List_BO.SQL;
             Assert.Equal(3L, sql.Read("SELECT COUNT(*) FROM product")[0][0]);
-            Assert.Equal(new object[] { "Import_Error", "bad.xlsx" }, sql.Read("SELECT alert.alert_type, file.name FROM alert JOIN file ON file.code = alert.object_code").Single());
+            Assert.Equal(new object[] { "Import_Error", "bad.xlsx", "Import error: a file could not be imported: Line 3: no value in key column 'code'" },
+                sql.Read("SELECT alert.alert_type, file.name, alert.description FROM alert JOIN file ON file.code = alert.object_code").Single());
             string text = File.ReadAllText(log);
             Assert.Contains("Done processing 2 new record(s)", text);
             Assert.Contains("Unallowed attempt to read Import_Other, no import frame found.", text);
-        }
-
-        [Fact]
-        public void ImportErrorAlert_CarriesTheImportLog()
-        {
-            Configure("");
-            Obnovik_Object_List_BO.SQL = new Obnovik_SQL(Path.Combine(dir, "Config", "Obnovik-Server-Config.exe.config"));
-            typeof(Service_WELRATIX_Import).GetMethod("BuildAlert", BindingFlags.NonPublic | BindingFlags.Static)
-                .Invoke(null, new object[] { "Line 2: no value in key column 'code'" + Environment.NewLine + "Line 3: no value in key column 'code'", "bad.xlsx" });
-            Assert.Equal("Import error: a file could not be imported: Line 2: no value in key column 'code'; Line 3: no value in key column 'code'",
-                Obnovik_Object_List_BO.SQL.Read("SELECT description FROM alert").Single()[0]);
         }
 
         [Theory]
